@@ -1,0 +1,9 @@
+namespace Domain.Enums;
+
+/// <summary>
+/// Processing state of a cloud change event.
+/// </summary>
+public enum CiEventStatus
+{
+    Pending, Processed, Failed
+}

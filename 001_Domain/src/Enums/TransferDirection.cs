@@ -1,0 +1,9 @@
+namespace Domain.Enums;
+
+/// <summary>
+/// Transfer direction relative to the local disk.
+/// </summary>
+public enum TransferDirection
+{
+    Upload, Download
+}

@@ -1,0 +1,99 @@
+using Application.Common.Interfaces;
+using Domain.Entities;
+using Domain.Enums;
+using EFCore.BulkExtensions;
+using Microsoft.EntityFrameworkCore;
+
+namespace Application.Services;
+
+/// <summary>
+/// Fills in FailureReasonCode for batches whose import finished without one.
+/// </summary>
+public interface IBatchStatusService
+{
+    public Task BackFillMissingStatusAndReason(List<long> batchIds, CancellationToken cancellationToken);
+}
+
+public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusService
+{
+    /// <summary>
+    /// 取込完了時に更新されなかったエラー理由を DB から集計して補完する
+    /// </summary>
+    public async Task BackFillMissingStatusAndReason(List<long> batchIds, CancellationToken cancellationToken)
+    {
+        List<BatchTransfer> batches = [];
+        
+        // Counts are computed per batch inside one query. Ids with no matching batch are silently
+        // skipped, and an empty list updates nothing.
+        var batchProjections = await dbContext.BatchTransfers.AsNoTracking()
+            .Where(batch => batchIds.Contains(batch.Id))
+            .Select(batch => new
+            {
+                Batch = batch,
+                FileCount = dbContext.BatchItems
+                    .Where(item => item.BatchId == batch.Id)
+                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Count(),
+                FailedCount = dbContext.BatchItems
+                    .Where(item => item.BatchId == batch.Id)
+                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Where(item => item.TransferStatus == TransferStatus.Failed && !item.CanRetry)
+                    .Count(),
+                VerificationFailedCount = dbContext.BatchItems
+                    .Where(item => item.BatchId == batch.Id)
+                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Where(item => item.TransferStatus == TransferStatus.Failed)
+                    .Where(item => item.IsVerificationFailed)
+                    .Count(),
+                FirstItem = dbContext.BatchItems
+                    .First(item => item.BatchId == batch.Id)
+            })
+            .ToListAsync(cancellationToken);
+
+        foreach (var item in batchProjections)
+        {
+            var batch = item.Batch;
+            batches.Add(batch);
+                
+            // With exactly one CSV file, its reason is copied as is. The first item is not
+            // filtered by type, so it may not be that file.
+            switch (item.FileCount)
+            {
+                case 1:
+                    batch.FailureReasonCode = item.FirstItem.FailureReasonCode;
+                    break;
+                default:
+                {
+                    // A single non-retryable failure supplies its own reason; OtherError covers
+                    // the case where it is not found on the re-query.
+                    if (item.FailedCount == 1)
+                    {
+                        var failureItem = await dbContext.BatchItems.AsNoTracking()
+                            .Where(item => item.BatchId == batch.Id)
+                            .Where(item => item.Type == ConstItem.TypeCsv)
+                            .Where(item => item.TransferStatus == TransferStatus.Failed && !item.CanRetry)
+                            .FirstOrDefaultAsync(cancellationToken);
+                        batch.FailureReasonCode = failureItem?.FailureReasonCode ?? TransferReasonCode.OtherError;
+                    }
+                    else if (item.VerificationFailedCount > 0)
+                    {
+                        batch.FailureReasonCode = TransferReasonCode.AllRecordNotImported;
+                    }
+                    else
+                    {
+                        batch.FailureReasonCode = TransferReasonCode.OtherError;
+                    }
+
+                    break;
+                }
+            }
+        }
+
+        // Only FailureReasonCode is written, in one bulk call; the rows were read with
+        // AsNoTracking, so SaveChanges would not persist these changes.
+        await dbContext.BulkUpdateEntitiesAsync(batches, new BulkConfig
+        {
+            PropertiesToInclude = ["FailureReasonCode"]
+        }, cancellationToken: cancellationToken);
+    }
+}

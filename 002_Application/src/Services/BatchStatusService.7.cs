@@ -1,0 +1,5 @@
+namespace Application.Services;
+
+public partial class BatchStatusService : IBatchStatusService
+{
+}

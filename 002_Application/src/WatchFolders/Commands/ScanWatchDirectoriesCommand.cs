@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace Application.WatchFolders.Commands;
+
+/// <summary>
+/// Carries no data and declares no handler of its own.
+/// </summary>
+public record ScanWatchDirectoriesCommand : IRequest;

@@ -1,0 +1,9 @@
+namespace Downloader;
+
+public interface ICiDownloaderStatus
+{
+    /// <summary>
+    /// Current overall transfer speed.
+    /// </summary>
+    long Speed { get; }
+}
