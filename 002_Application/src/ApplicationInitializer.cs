@@ -43,7 +43,7 @@ internal class ApplicationInitializer(
                 .Where(b => b.PrepareStatus == PrepareStatus.Preparing)
                 .ExecuteUpdateAsync(b =>
                     {
-                        b.SetProperty(bt => bt.PrepareStatus, PrepareStatus.NotStarted);
+                        b.SetProperty(bt => bt.PrepareStatus, PrepareStatus.Pending);
                     },
                     cancellationToken);
 
@@ -52,25 +52,25 @@ internal class ApplicationInitializer(
                 .Where(t => t.PrepareStatus == PrepareStatus.Preparing)
                 .ExecuteUpdateAsync(t =>
                     {
-                        t.SetProperty(ti => ti.PrepareStatus, PrepareStatus.NotStarted);
+                        t.SetProperty(ti => ti.PrepareStatus, PrepareStatus.Pending);
                     },
                     cancellationToken);
 
             // Reset batch transfer status
             var ____ = await dbContext.BatchTransfers
-                .Where(b => b.TransferStatus == BatchTransferStatus.Transferring)
+                .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
                 .ExecuteUpdateAsync(b =>
                     {
-                        b.SetProperty(bt => bt.TransferStatus, BatchTransferStatus.None);
+                        b.SetProperty(bt => bt.TransferStatus, BatchTransferStatus.InProgress);
                     },
                     cancellationToken);
 
             // Reset asset transfer status
             var _____ = await dbContext.BatchItems
-                .Where(t => t.TransferStatus == TransferStatus.Transferring || t.TransferStatus == TransferStatus.Paused)
+                .Where(t => t.TransferStatus == TransferStatus.InProgress || t.TransferStatus == TransferStatus.Paused)
                 .ExecuteUpdateAsync(t =>
                     {
-                        t.SetProperty(ti => ti.TransferStatus, TransferStatus.NotStarted);
+                        t.SetProperty(ti => ti.TransferStatus, TransferStatus.Pending);
                     },
                     cancellationToken);
         }

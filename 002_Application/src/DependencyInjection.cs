@@ -2,17 +2,17 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Abstractions;
 using Application.Common.Behaviours;
 using Application.Downloads;
-using Application.Downloads.Clients;
 using Application.Downloads.Services;
 using Application.Services;
 using Application.Uploads;
 using Application.Uploads.Services;
 using Application.WatchFolders.Helpers;
 using Application.WatchFolders.Services;
-using Application.WatchFolders.Workers;
 using Application.Workers;
 using CiApi;
 using Common;
+using Downloader;
+using FluentValidation;
 using MediatR.Pipeline;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -22,6 +22,35 @@ namespace Application;
  
 public static class DependencyInjection
 {
+    /// <summary>
+    /// The one entry that registers the Application: its pieces below and the services that they
+    /// take.
+    /// </summary>
+    public static IServiceCollection AddCiTransferApplication(this IServiceCollection services)
+    {
+        services.AddSingleton<IEnvironmentService, EnvironmentService>();
+        services.AddSingleton<IRequestTypeMapper, RequestTypeMapper>();
+        services.AddSingleton<ICurrentUser, CurrentUser>();
+        services.AddSingleton<ICredentialsService, ApplicationCredentialsService>();
+        services.AddSingleton<ITokenRefreshService, TokenRefreshService>();
+        services.AddSingleton<IAppConfig, AppConfig>();
+        services.AddSingleton<ITransferTracker, TransferTracker>();
+        services.AddScoped<ApplicationInitializer>();
+        services.AddAutoMapper(_ => { }, typeof(DependencyInjection).Assembly);
+        services.AddValidatorsFromAssembly(typeof(DependencyInjection).Assembly);
+
+        return services
+            .AddApplication()
+            .AddCiApi()
+            .AddApplicationFileSystemAbstractions()
+            .AddApplicationUploaderServices()
+            .AddApplicationTaskPools()
+            .AddApplicationUploaderClients()
+            .AddCiDownloader()
+            .AddUploadManager()
+            .AddWatchFolders();
+    }
+
     [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Extension method")]
     public static IServiceCollection AddApplication(this IServiceCollection services)
     {
@@ -48,7 +77,7 @@ public static class DependencyInjection
 
         // The key is read once when the singleton is first resolved; changing the environment
         // variable afterwards has no effect until restart.
-        services.AddSingleton<EncryptionService>(provider =>
+        services.AddSingleton<IEncryptionService>(provider =>
         {
             IEnvironmentService environmentService = provider.GetRequiredService<IEnvironmentService>();
             // The value may be null if the variable is unset; it is passed through unchanged to
@@ -65,7 +94,7 @@ public static class DependencyInjection
     [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Extension method")]
     public static IServiceCollection AddCiApi(this IServiceCollection services)
     {
-        services.AddCiApiClient((_, configuration) =>
+        services.AddCiApi((_, configuration) =>
         {
             // The environment variable takes precedence; the literal URL is used only when the
             // variable is unset.
@@ -93,14 +122,14 @@ public static class DependencyInjection
     [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Used by AddUploader services module")]
     public static IServiceCollection AddApplicationUploaderServices(this IServiceCollection services)
     {
-        services.AddSingleton<UnauthorizedResponseHandler>(provider =>
+        services.AddTransient<UnauthorizedResponseHandler>(provider =>
         {
             var credentialsService = provider.GetRequiredService<IAccessTokenAccessor>();
             var tokenRefreshService = provider.GetRequiredService<ITokenRefreshService>();
             var logger = provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<UnauthorizedResponseHandler>>();
             // Allows at most three refresh-and-retry attempts on an unauthorized response; no
             // paths are excluded from the handling.
-            return new UnauthorizedResponseHandler(credentialsService, tokenRefreshService, maxRetries: 3, logger, bypassPaths: null);
+            return new UnauthorizedResponseHandler(credentialsService, tokenRefreshService, maxTokenRefreshAttempts: 3, logger, authorizedBaseUrls: null);
         });
  
         return services;
@@ -109,17 +138,17 @@ public static class DependencyInjection
     [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Extension method")]
     public static IServiceCollection AddApplicationTaskPools(this IServiceCollection services)
     {
-        // Poller and watcher get separate keyed pools, so saturation of one cannot starve the
+        // Uploads and downloads get separate keyed pools, so saturation of one cannot starve the
         // other.
-        services.AddKeyedSingleton<ITaskPool>(WorkerPoolKeys.FilePoller, (_, _) =>
+        services.AddKeyedSingleton<ITaskPool>(WorkerPoolKeys.UploadTaskPool, (_, _) =>
         {
-            // LIFO scheduling runs the newest queued work first.
-            return new TaskPool(300, 300, TaskPoolSchedulingMode.Lifo);
+            // Priority scheduling runs the oldest transfer (lowest CreatedOn ticks) first.
+            return new TaskPool(300, 300, TaskPoolSchedulingMode.Priority);
         });
 
-        services.AddKeyedSingleton<ITaskPool>(WorkerPoolKeys.FileWatcher, (_, _) =>
+        services.AddKeyedSingleton<ITaskPool>(WorkerPoolKeys.DownloadTaskPool, (_, _) =>
         {
-            return new TaskPool(300, 300, TaskPoolSchedulingMode.Lifo);
+            return new TaskPool(300, 300, TaskPoolSchedulingMode.Priority);
         });
 
         return services;
@@ -128,7 +157,7 @@ public static class DependencyInjection
     [SuppressMessage("Style", "IDE0060:Remove unused parameter", Justification = "Extension method")]
     public static IServiceCollection AddApplicationUploaderClients(this IServiceCollection services)
     {
-        services.AddSingleton<Uploader.UploaderConfiguration>(provider =>
+        services.AddCiUploader(provider =>
         {
             IEnvironmentService environmentService = provider.GetRequiredService<IEnvironmentService>();
             // Both URLs may be null here and are stored as is; the configuration does no
@@ -142,8 +171,6 @@ public static class DependencyInjection
             };
         });
 
-        services.AddSingleton<IIoApiClient, IoApiClient>();
-
         return services;
     }
 
@@ -153,25 +180,31 @@ public static class DependencyInjection
         // Every manager and buffer is a singleton, so they share state across all hosted workers
         // and must be thread-safe.
         services.AddSingleton<IDriveMonitorRegistry, DriveMonitorRegistry>();
-        services.AddSingleton<IFileCollisionHelper, FileCollisionHelper>();
+        services.AddScoped<IFileCollisionHelper, FileCollisionHelper>();
         services.AddSingleton<IS3MultipartUploadService, S3MultipartUploadService>();
-        services.AddSingleton<ISleepPreventionService, SleepPreventionService>();
+        services.AddSingleton<ISleepPreventionService>(provider => OperatingSystem.IsWindows()
+            ? new SleepPreventionServiceWindows()
+            : ActivatorUtilities.CreateInstance<SleepPreventionServiceMac>(provider));
         services.AddSingleton<IChecksumService, ChecksumService>();
         services.AddSingleton<ISaveTransferStateBuffer, SaveTransferStateBuffer>();
         services.AddSingleton<ITransferPartManager, TransferPartManager>();
-        services.AddSingleton<IUploadManager, UploadManager>();
+        services.AddScoped<IUploadManager, UploadManager>();
         services.AddSingleton<IDownloadManager, DownloadManager>();
         services.AddSingleton<IAwsCredentialCache, AwsCredentialCache>();
+        services.AddScoped<ICheckStorageAndResumeTransfersService, CheckStorageAndResumeTransfersService>();
+        services.AddScoped<IBatchStatsService, BatchStatsService>();
+        services.AddScoped<IBatchCleanupService, BatchCleanupService>();
+        services.AddScoped<IDownloadBatchCleanupService, DownloadBatchCleanupService>();
+        services.AddScoped<IUploadBatchCleanupService, UploadBatchCleanupService>();
         // Hosted services start in registration order, so storage checks and transfer resumption
         // begin before the upload and download workers.
-        services.AddHostedService<CheckStorageAndResumeTransfersService>();
-        services.AddHostedService<UploadManagerWorker>();
-        services.AddHostedService<DownloadManagerWorker>();
-        services.AddHostedService<TransferPartCleanupWorker>();
-        services.AddHostedService<BatchStatsWorker>();
-        services.AddHostedService<BatchStatusService>();
-        services.AddHostedService<SaveTransfersPeriodicWorker>();
-        services.AddHostedService<BatchCleanupService>();
+        services.AddHostedService<CheckStorageAndResumeTransfersWorker>();
+        services.AddHostedService<UploadWorker>();
+        services.AddHostedService<DownloadWorker>();
+        services.AddHostedService<SaveFilePartsWorker>();
+        services.AddHostedService<CalculateBatchStatsWorker>();
+        services.AddHostedService<SaveTransfersStateWorker>();
+        services.AddHostedService<BatchCleanupWorker>();
 
         return services;
     }
@@ -180,12 +213,11 @@ public static class DependencyInjection
     public static IServiceCollection AddWatchFolders(this IServiceCollection services)
     {
         // Watch-folder services are singletons shared with the hosted worker below.
-        services.AddSingleton<IDownloadFolderService, DownloadFolderService>();
+        services.AddScoped<IDownloadFolderService, DownloadFolderService>();
         services.AddSingleton<IFileSystemEventBuffer, FileSystemEventBuffer>();
         services.AddSingleton<IWatchAuditEntryBuffer, WatchAuditEntryBuffer>();
-        services.AddSingleton<IFolderWatcher, FolderWatcher>();
-        services.AddSingleton<ILocalFolderScanService, LocalFolderScanService>();
-        services.AddHostedService<WatchFoldersWorker>();
+        services.AddSingleton<IFolderWatcher, LocalFolderWatcher>();
+        services.AddScoped<ILocalFolderScanService, LocalFolderScanService>();
 
         return services;
     }

@@ -43,13 +43,13 @@ public static class DependencyInjection
 
                 options.AddInterceptors(new SqliteQueryPlanWarningInterceptor(
                     loggerFactory.CreateLogger<SqliteQueryPlanWarningInterceptor>(),
-                    scanThreshold: 5,
-                    rowsReadThreshold: 50,
-                    logOnlyWhenSuspicious: false));
+                    explainOnOverMs: 5,
+                    slowWriteMs: 50,
+                    alwaysExplain: false));
 
                 options.AddInterceptors(new SqliteBulkOperationWarningInterceptor(
                      loggerFactory.CreateLogger<SqliteBulkOperationWarningInterceptor>(),
-                     rowThreshold: 200));
+                     slowConnectionMs: 200));
             }
             options.UseSqlite(connectionString);
         });

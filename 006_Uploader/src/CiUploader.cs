@@ -140,7 +140,7 @@ public class CiUploader : ICiUploader, IDisposable
 
         S3UploadBackend backend = new(
             credentials: request.Credentials,
-            contentLength: fileInfo.Length,
+            fileSize: fileInfo.Length,
             credentialsProvider: request.CredentialsProvider);
 
         return new Upload(request.FilePath, _globalBandwidth, _retryProvider, _uploadHttpClient, backend,

@@ -61,9 +61,9 @@ public static class CiUploaderServiceCollectionExtensions
             return new UnauthorizedResponseHandler(
                 tokenAccessor,
                 tokenRefreshService,
-                maxRetryAttempts: 3,
+                maxTokenRefreshAttempts: 3,
                 logger: logger,
-                expectedRootUrl: [config.IoApiBaseUrl, config.CiApiBaseUrl]);
+                authorizedBaseUrls: [config.IoApiBaseUrl, config.CiApiBaseUrl]);
         });
 
         // Named HttpClient using the shared primaryHandler

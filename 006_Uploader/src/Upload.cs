@@ -323,13 +323,13 @@ public class Upload : IUpload
 
         // Example: the helper may adjust the requested size against the file size; the adjusted
         // value is stored back so uploading uses the same size the asset was created with.
-        var calculatedPartSize = FilePartHelper.GetPartSize(fileSize: FileSize, partSize: request.PartSize);
+        var calculatedPartSize = FilePartHelper.GetPartSize(fileSize: FileSize, requestedPartSize: request.PartSize);
         var createRequest = new CreateAssetForUploadRequest
         {
             CreateManifest = true,
             FolderId = request.FolderId,
             Name = FileInfo.Name,
-            PartSize = FilePartHelper.GetPartSize(fileSize: FileSize, partSize: request.PartSize),
+            PartSize = FilePartHelper.GetPartSize(fileSize: FileSize, requestedPartSize: request.PartSize),
             Size = FileSize
         };
         request.PartSize = calculatedPartSize;
@@ -342,8 +342,8 @@ public class Upload : IUpload
         // The request has an asset id but still needs creating, so the upload is attached to that
         // existing asset.
         var asset = request.HasAssetId()
-            ? await ((ICiUploadBackend)_backend).UploadToExistingAssetAsync(assetId: request.AssetId!, request: createRequest)
-            : await ((ICiUploadBackend)_backend).CreateAssetForUploadAsync(request: createRequest);
+            ? await ((ICiUploadBackend)_backend).UploadToExistingAssetAsync(assetId: request.AssetId!, request: createRequest, cancellationToken)
+            : await ((ICiUploadBackend)_backend).CreateAssetForUploadAsync(request: createRequest, cancellationToken);
 
         AssetId = asset.AssetId;
 
@@ -362,7 +362,7 @@ public class Upload : IUpload
         var filePartHelper = new UploadBatchBuilder(_backend);
         // Duplicate part numbers in the uploaded list are reduced to the first entry, because
         // ToDictionary would throw on repeated keys.
-        var filePartBatches = await filePartHelper.BuildFilePartBatchesAsync(partCount: partCount, ciAssetId: ciAssetId, partSize: partSize, fileSize: FileSize, filePartBatchSize: FilePartBatchSize, uploadedParts: uploadedParts?.GroupBy(part => part.PartNumber).ToDictionary(group => group.Key, group => group.First()), cancellationToken: cancellationToken);
+        var filePartBatches = await filePartHelper.BuildFilePartBatchesAsync(partCount: partCount, ciAssetId: ciAssetId, partSize: partSize, fileSize: FileSize, batchSize: FilePartBatchSize, uploadedParts: uploadedParts?.GroupBy(part => part.PartNumber).ToDictionary(group => group.Key, group => group.First()), cancellationToken: cancellationToken);
         return filePartBatches;
     }
 
@@ -380,16 +380,16 @@ public class Upload : IUpload
 
         var manager = new FilePartManager(
             httpClient: _uploadHttpClient,
-            partBatches: partBatches,
+            filePartBatches: partBatches,
             retryProvider: _retryProvider,
-            parentPartSize: PartSize,
-            globalBandwidth: _globalBandwidth,
+            partSize: PartSize,
+            gloBandwidth: _globalBandwidth,
             taskPool: _taskPool,
             uploaderBandit: UploaderBandit,
-            logger: _uploadLogger,
+            uploadLogger: _uploadLogger,
             backend: _backend,
             localBandwidth: _localBandwidth,
-            assetId: ciAssetId,
+            ciAssetId: ciAssetId,
             filePath: FilePath,
             cancellationToken: cancellationToken)
             {

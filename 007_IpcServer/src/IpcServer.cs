@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using FluentValidation;
 using MediatR;
 using Ardalis.GuardClauses;
-using Application.System.Commands;
+using Application.SystemCommands;
 using Domain.Common;
 namespace IpcServer;
 

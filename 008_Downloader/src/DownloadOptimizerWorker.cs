@@ -1,5 +1,6 @@
 using Downloader.Services;
 using Microsoft.Extensions.DependencyInjection;
+using Common;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 

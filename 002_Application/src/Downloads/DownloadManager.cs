@@ -118,7 +118,7 @@ public class DownloadManager(ICiDownloader downloader, ISaveTransferStateBuffer 
             asset.Pause();
             asset.ErrorCode = "InsufficientSpaceAvailable";
             asset.ErrorMessage = exception.Message;
-            asset.FailureReasonCode = TransferReasonCode.InsufficientSpaceAvailable;
+            asset.FailureReasonCode = TransferReasonCode.InsufficientStorageAvailable;
             transferInsufficientStorage = new Application.Events.Transfers.TransferInsufficientStorage
             {
                 BatchId = asset.BatchId,

@@ -1,8 +1,5 @@
-using Application.Downloads.Clients;
-using Application.Downloads.Helpers;
 using Application.Downloads.Models;
 using Application.Services;
-using CiApi.Models.UploadSessions.Exceptions;
 using Domain.Entities;
 using Domain.Enums;
 using Downloader;

@@ -45,11 +45,11 @@ public class BatchCleanupService : IBatchCleanupService
         _logger.LogInformation("Starting cleanup for batch {Batch}", batch);
         try
         {
-            if (batch.Direction == TransferDirection.Receiving)
+            if (batch.Direction == TransferDirection.Download)
             {
                 await _downloadBatchCleanupService.DeleteDownloadedFilesAsync(batch.Id, cancellationToken);
             }
-            else if (batch.Direction == TransferDirection.Sending)
+            else if (batch.Direction == TransferDirection.Upload)
             {
                 await _uploadBatchCleanupService.DeleteUploadedFilesAsync(batch.Id, cancellationToken);
             }
@@ -77,12 +77,12 @@ public class BatchCleanupService : IBatchCleanupService
         try
         {
             IQueryable<BatchTransfer> query = _dbContext.BatchTransfers
-                .Where(bt => bt.TransferStatus == TransferStatus.Cancelled)
+                .Where(bt => bt.TransferStatus == BatchTransferStatus.Canceled)
                 .Where(bt => bt.DeleteFilesOnCancel);
 
             // Picks the oldest eligible batch by CreatedOn, or null when none is left.
             BatchTransfer? batch = await query
-                .Where(bt => bt.CleanupStatus == BatchCleanupStatus.None)
+                .Where(bt => bt.CleanupStatus == BatchCleanupStatus.Pending)
                 .OrderBy(bt => bt.CreatedOn)
                 .FirstOrDefaultAsync(cancellationToken);
 

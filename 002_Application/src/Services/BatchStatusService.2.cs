@@ -73,15 +73,15 @@ public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusS
                             .Where(item => item.Type == ConstItem.TypeCsv)
                             .Where(item => item.TransferStatus == TransferStatus.Failed && !item.CanRetry)
                             .FirstOrDefaultAsync(cancellationToken);
-                        batch.FailureReasonCode = failureItem?.FailureReasonCode ?? TransferReasonCode.OtherError;
+                        batch.FailureReasonCode = failureItem?.FailureReasonCode ?? TransferReasonCode.UnexpectedError;
                     }
                     else if (item.VerificationFailedCount > 0)
                     {
-                        batch.FailureReasonCode = TransferReasonCode.AllRecordNotImported;
+                        batch.FailureReasonCode = TransferReasonCode.VerificationFailed;
                     }
                     else
                     {
-                        batch.FailureReasonCode = TransferReasonCode.OtherError;
+                        batch.FailureReasonCode = TransferReasonCode.UnexpectedError;
                     }
 
                     break;

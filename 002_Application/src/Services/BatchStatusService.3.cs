@@ -30,7 +30,7 @@ public partial class BatchStatusService : IBatchStatusService
         var uploadingBatches = await _uploaderContext.BatchTransfers
             .AsNoTracking()
             .Where(batch => batch.CreatedById == _currentUser.GetUserId())
-            .Where(batch => batch.TransferStatus == TransferStatus.Uploading)
+            .Where(batch => batch.TransferStatus == TransferStatus.InProgress)
             .ToListAsync(cancellationToken);
 
         // Each batch is handed over one by one after the query finishes; an empty result tracks

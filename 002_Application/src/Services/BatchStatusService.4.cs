@@ -19,7 +19,7 @@ public partial class BatchStatusService(
             .Where(batch => batch.CreatedById == currentUser.GetUserId())
             .Where(batch => batch.PrepareStatus == PrepareStatus.Pending)
             .Where(batch => dbContext.BatchItems
-                .Where(item => item.Type == BatchItemType.File)
+                .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Any(item => item.PrepareStatus == PrepareStatus.Preparing))
             .ExecuteUpdateAsync(
@@ -38,11 +38,11 @@ public partial class BatchStatusService(
             .Where(batch => batch.CreatedById == currentUser.GetUserId())
             .Where(batch => batch.PrepareStatus <= PrepareStatus.Preparing)
             .Where(batch => dbContext.BatchItems
-                .Where(item => item.Type == BatchItemType.File)
+                .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Count() > 0)
             .Where(batch => batch.FileCount == dbContext.BatchItems
-                .Where(item => item.Type == BatchItemType.File)
+                .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Count())
             .Where(batch => batch.FolderCount == dbContext.BatchItems
@@ -50,9 +50,9 @@ public partial class BatchStatusService(
                 .Where(item => item.BatchId == batch.Id)
                 .Count())
             .Where(batch => dbContext.BatchItems
-                .Where(item => item.Type == BatchItemType.File)
+                .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
-                .All(item => item.PrepareStatus == PrepareStatus.Success))
+                .All(item => item.PrepareStatus == PrepareStatus.Ready))
             .ExecuteUpdateAsync(
                 setters => setters.SetProperty(batch => batch.PrepareStatus, PrepareStatus.Ready),
                 cancellationToken);

@@ -32,12 +32,12 @@ public partial class BatchStatusService : IBatchStatusService
         // Get batch IDs for prepared InProgress batches whose upload items are all uploaded
         var completedBatchIds = await _context.BatchTransfers
             .Where(b => b.CreatedById == _currentUser.GetUserId())
-            .Where(b => b.PrepareStatus == PrepareStatus.Prepared)
+            .Where(b => b.PrepareStatus == PrepareStatus.Ready)
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
             .Where(b => _context.BatchItems
-                .Where(i => i.Type == BatchItemType.Upload)
+                .Where(i => i.Type == BatchItemType.Asset)
                 .Where(i => i.BatchId == b.Id)
-                .All(i => i.TransferStatus == ItemTransferStatus.Uploaded))
+                .All(i => i.TransferStatus == TransferStatus.Completed))
             .Select(b => b.Id)
             .ToListAsync(cancellationToken);
 
@@ -64,14 +64,14 @@ public partial class BatchStatusService : IBatchStatusService
             .Where(b => b.CreatedById == _currentUser.GetUserId())
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
             .Where(b => _context.BatchItems
-                    .Where(i => i.Type == BatchItemType.Upload)
+                    .Where(i => i.Type == BatchItemType.Asset)
                     .Where(i => i.BatchId == b.Id)
-                    .Any(i => i.TransferStatus == ItemTransferStatus.Failed && !i.CanRetry)
+                    .Any(i => i.TransferStatus == TransferStatus.Failed && !i.CanRetry)
                 && _context.BatchItems
-                    .Where(i => i.Type == BatchItemType.Upload)
+                    .Where(i => i.Type == BatchItemType.Asset)
                     .Where(i => i.BatchId == b.Id)
-                    .All(i => (i.TransferStatus == ItemTransferStatus.Failed && !i.CanRetry)
-                           || i.TransferStatus == ItemTransferStatus.Uploaded))
+                    .All(i => (i.TransferStatus == TransferStatus.Failed && !i.CanRetry)
+                           || i.TransferStatus == TransferStatus.Completed))
             .Select(b => b.Id)
             .ToListAsync(cancellationToken);
 

@@ -6,8 +6,6 @@ using Application.Features.Reconciliation.Commands.BankTransfer.BatchFailedEvent
 using Domain.Entities;
 using MediatR;
 using Microsoft.Extensions.Logging;
-using Domain.Common.Constants;
-using Domain.Common.Exceptions;
 using Application.Common.Extensions;
 
 namespace Application.Services;
@@ -37,7 +35,7 @@ public partial class BatchStatusService(
             ) // Pending -> Verifying
             .Where(batch =>
                 context
-                    .BatchItems.Where(item => item.Type == TransferType.Item)
+                    .BatchItems.Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.BatchId == batch.Id)
                     .Any(item => item.VerificationStatus >= VerificationStatus.Verifying)
             )
@@ -66,7 +64,7 @@ public partial class BatchStatusService(
             .Where(batch => batch.VerificationStatus == VerificationStatus.Verifying) // Verifying -> Verified
             .Where(batch =>
                 context
-                    .BatchItems.Where(item => item.Type == TransferType.Item)
+                    .BatchItems.Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.BatchId == batch.Id)
                     .All(item => item.VerificationStatus == VerificationStatus.Verified)
             )
@@ -104,14 +102,14 @@ public partial class BatchStatusService(
             ) // Verifying -> Failed
             .Where(batch =>
                 context
-                    .BatchItems.Where(item => item.Type == TransferType.Item)
+                    .BatchItems.Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.BatchId == batch.Id)
                     .All(item =>
                         item.VerificationStatus == VerificationStatus.Verified
                         || item.VerificationStatus == VerificationStatus.Failed
                     )
                 && context
-                    .BatchItems.Where(item => item.Type == TransferType.Item)
+                    .BatchItems.Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.BatchId == batch.Id)
                     .Any(item =>
                         item.VerificationStatus == VerificationStatus.Failed && !item.CanRetry

@@ -4,7 +4,6 @@ using Domain.Common;
 using Domain.Entities;
 using Domain.Enums;
 using Application.Common.Interfaces;
-using Application.Enums;
 using Application.Users;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
@@ -35,7 +34,7 @@ public class BatchStatusService (
     private async Task TrackRunningBatchesAsync(CancellationToken cancellationToken)
     {
         var runningBatchIds = await context.BatchTransfers.AsNoTracking()
-            .Where(batch => batch.TransferStatus == BatchTransferStatus.Running)
+            .Where(batch => batch.TransferStatus == BatchTransferStatus.InProgress)
             .Select(batch => batch.Id)
             .ToListAsync(cancellationToken);
 
@@ -59,8 +58,8 @@ public class BatchStatusService (
     private async Task UpdatePrepareStatusAsync(CancellationToken cancellationToken)
     {
         var batches = await context.BatchTransfers
-            .Where(batch => batch.TransferStatus == BatchTransferStatus.Running)
-            .Where(batch => batch.PrepareStatus == PrepareStatus.Created || batch.PrepareStatus == PrepareStatus.Preparing)
+            .Where(batch => batch.TransferStatus == BatchTransferStatus.InProgress)
+            .Where(batch => batch.PrepareStatus == PrepareStatus.Pending || batch.PrepareStatus == PrepareStatus.Preparing)
             .Select(batch => new {batch.Id, batch.PrepareStatus })
             .ToListAsync(cancellationToken);
 
@@ -68,7 +67,7 @@ public class BatchStatusService (
         var preparingIds = transferTracker.GetPreparingBatchIds();
 
         var updatePreparingIds = batches
-            .Where(batch => batch.PrepareStatus == PrepareStatus.Created)
+            .Where(batch => batch.PrepareStatus == PrepareStatus.Pending)
             .Join(preparingIds, batch => batch.Id, id => id, (batch, _) => batch.Id)
             .ToList();
 
@@ -76,7 +75,7 @@ public class BatchStatusService (
         // Preparing. The query above only loads Created or Preparing batches, so these filters
         // never remove any.
         var updatePreparedIds = batches
-            .Where(batch => batch.PrepareStatus != PrepareStatus.Prepared)
+            .Where(batch => batch.PrepareStatus != PrepareStatus.Ready)
             .Where(batch => batch.PrepareStatus != PrepareStatus.PreparationFailed)
             .Join(preparedIds, batch => batch.Id, id => id, (batch, _) => batch.Id)
             .ToList();
@@ -97,7 +96,7 @@ public class BatchStatusService (
             await context.BatchTransfers
                 .Where(batch => updatePreparedIds.Contains(batch.Id))
                 .ExecuteUpdateAsync(calls => calls
-                        .SetProperty(batch => batch.PrepareStatus, PrepareStatus.Prepared)
+                        .SetProperty(batch => batch.PrepareStatus, PrepareStatus.Ready)
                         .SetProperty(batch => batch.PreparedOn, DateTime.UtcNow),
                     cancellationToken);
         }
@@ -111,7 +110,7 @@ public class BatchStatusService (
     {
         // Batches whose preparation failed are left out and never reach Completed or Failed here.
         var batches = await context.BatchTransfers
-            .Where(batch => batch.TransferStatus == BatchTransferStatus.Running)
+            .Where(batch => batch.TransferStatus == BatchTransferStatus.InProgress)
             .Where(batch => batch.PrepareStatus!=PrepareStatus.PreparationFailed)
             .Select(batch => new { batch.Id, Ids = batch.Items.Select(item => item.Id).ToList()})
             .ToListAsync(cancellationToken);
@@ -137,12 +136,12 @@ public class BatchStatusService (
 
                 var c = new
                 {
-                    Idle = batch.Ids.Count(id => !batchItems.TryGetValue(id, out var s) || s == TransferStatus.Idle),
+                    Idle = batch.Ids.Count(id => !batchItems.TryGetValue(id, out var s) || s == TransferStatus.Pending),
                     Queued = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Queued),
-                    Running = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Running),
+                    Running = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.InProgress),
                     Completed = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Completed),
                     Failed = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Failed),
-                    Cancelled = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Cancelled)
+                    Cancelled = batch.Ids.Count(id => batchItems.TryGetValue(id, out var s) && s == TransferStatus.Canceled)
                 };
 
                 // A batch is final only when none of its items is idle, queued or running. One
@@ -216,7 +215,7 @@ public class BatchStatusService (
     private async Task UpdateVerificationStatusAsync(CancellationToken cancellationToken)
     {
         var batches = await context.BatchTransfers
-            .Where(batch => batch.VerificationStatus == VerificationStatus.Idle)
+            .Where(batch => batch.VerificationStatus == VerificationStatus.Pending)
             .Select(batch => new { batch.Id, Ids = batch.Items.Select(item => item.Id).ToList() })
             .ToListAsync(cancellationToken);
 
@@ -269,7 +268,7 @@ public class BatchStatusService (
         var batchIds = await context.BatchTransfers.AsNoTracking()
             .Where(batch => batch.TransferStatus == BatchTransferStatus.Completed
                 || batch.TransferStatus == BatchTransferStatus.Failed
-                || batch.TransferStatus == BatchTransferStatus.Created)
+                || batch.TransferStatus == BatchTransferStatus.InProgress)
             .Select(batch => batch.Id)
             .ToListAsync(cancellationToken);
 

@@ -36,7 +36,7 @@ public class DownloadBatchCleanupService(
         var batchItemsToDownload = await dbContext.BatchItems
             .Where(bi => bi.BatchId == batch.Id)
             .Where(bi => bi.Direction == TransferDirection.Download)
-            .Where(bi => bi.Type == BatchItemType.File)
+            .Where(bi => bi.Type == BatchItemType.Asset)
             .OrderBy(bi => bi.Id)
             .Take(100)
             .ToListAsync();
@@ -72,7 +72,7 @@ public class DownloadBatchCleanupService(
             batchItemsToDownload = await dbContext.BatchItems
                .Where(bi => bi.BatchId == batch.Id)
                .Where(bi => bi.Direction == TransferDirection.Download)
-               .Where(bi => bi.Type == BatchItemType.File)
+               .Where(bi => bi.Type == BatchItemType.Asset)
                .OrderBy(bi => bi.Id)
                .Skip((page - 1) * 100)
                .Take(100)
@@ -87,7 +87,7 @@ public class DownloadBatchCleanupService(
         var downloadedDirectoryPaths = await dbContext.BatchItems
             .Where(bi => bi.BatchId == batch.Id)
             .Where(bi => bi.Direction == TransferDirection.Download)
-            .Where(bi => bi.Type == BatchItemType.Directory)
+            .Where(bi => bi.Type == BatchItemType.Folder)
             .Select(bi => bi.Path)
             .Distinct()
             .ToListAsync();

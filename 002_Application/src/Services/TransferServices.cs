@@ -39,10 +39,10 @@ public class RunningBatch
     public IReadOnlyDictionary<long, TransferInfo> RunningTransfers => _runningTransfers;
 
     // Gets the number of running download transfers.
-    public int RunningDownloadCount => _runningTransfers.Values.Count(t => t.Direction == TransferDirection.Down);
+    public int RunningDownloadCount => _runningTransfers.Values.Count(t => t.Direction == TransferDirection.Download);
 
     // Gets the number of running upload transfers.
-    public int RunningUploadCount => _runningTransfers.Values.Count(t => t.Direction == TransferDirection.Up);
+    public int RunningUploadCount => _runningTransfers.Values.Count(t => t.Direction == TransferDirection.Upload);
 
     // Pauses all active transfers in this running batch.
     public async Task PauseAsync(CancellationToken cancellationToken)

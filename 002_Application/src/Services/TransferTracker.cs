@@ -201,7 +201,7 @@ public class TransferTracker(
         batch.Pause();
 
         // cancel pool batch
-        if (batch.Direction == TransferDirection.DOWNLOAD)
+        if (batch.Direction == TransferDirection.Download)
             downloadTaskPool.CancelBatch($"{batch.Id}");
         else
             uploadTaskPool.CancelBatch($"{batch.Id}");
@@ -303,7 +303,7 @@ public class TransferTracker(
         foreach (var batch in _runningBatches.Values)
         {
             batch.Cancel();
-            if (batch.Direction == TransferDirection.DOWNLOAD)
+            if (batch.Direction == TransferDirection.Download)
                 downloadTaskPool.CancelBatch($"{batch.Id}");
             else
                 uploadTaskPool.CancelBatch($"{batch.Id}");
@@ -341,7 +341,7 @@ public class TransferTracker(
         foreach (var batch in runningBatches)
         {
             batch.Pause();
-            if (batch.Direction == TransferDirection.DOWNLOAD)
+            if (batch.Direction == TransferDirection.Download)
                 downloadTaskPool.CancelBatch($"{batch.Id}");
             else
                 uploadTaskPool.CancelBatch($"{batch.Id}");

@@ -36,9 +36,9 @@ internal static class WindowsClassifier
             // e.g. \\server\share\path
             var root = GetUncRoot(full);
             return new FileLocationInfo(
-                storageRootPath: root,
-                kind: StorageKind.Network,
-                detectedFsType: "UNC"
+                MonitoringRoot: root,
+                Kind: StorageKind.Network,
+                FsType: "UNC"
             );
         }
 
@@ -60,29 +60,29 @@ internal static class WindowsClassifier
         return type switch
         {
             DRIVE_REMOTE => new FileLocationInfo(
-                storageRootPath: driveRoot,
-                kind: StorageKind.Network,
-                detectedFsType: "SMB/WebDAV (remote)"
+                MonitoringRoot: driveRoot,
+                Kind: StorageKind.Network,
+                FsType: "SMB/WebDAV (remote)"
             ),
             DRIVE_REMOVABLE => new FileLocationInfo(
-                storageRootPath: driveRoot,
-                kind: StorageKind.Removable,
-                detectedFsType: "Removable"
+                MonitoringRoot: driveRoot,
+                Kind: StorageKind.Removable,
+                FsType: "Removable"
             ),
             DRIVE_CDROM => new FileLocationInfo(
-                        storageRootPath: driveRoot,
-                        kind: StorageKind.Optical,
-                        detectedFsType: "CD/DVD"
+                        MonitoringRoot: driveRoot,
+                        Kind: StorageKind.Optical,
+                        FsType: "CD/DVD"
                     ),
             DRIVE_FIXED => new FileLocationInfo(
-                storageRootPath: driveRoot,
-                kind: StorageKind.Local,
-                detectedFsType: "NTFS/ReFS/FAT (fixed)"
+                MonitoringRoot: driveRoot,
+                Kind: StorageKind.Local,
+                FsType: "NTFS/ReFS/FAT (fixed)"
             ),
             _ => new FileLocationInfo(
-                storageRootPath: driveRoot,
-                kind: StorageKind.Unknown,
-                detectedFsType: "Unknown"
+                MonitoringRoot: driveRoot,
+                Kind: StorageKind.Unknown,
+                FsType: "Unknown"
             ),
         };
     }

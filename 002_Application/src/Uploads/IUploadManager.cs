@@ -1,9 +1,6 @@
 using Application.Services;
-using Application.Uploads.Clients;
 using Application.Uploads.Models;
-using CiApi.Models.Assets;
 using CiApi.Models.UploadSessions;
-using CiApi.Models.UploadSessions.Exceptions;
 using Domain.Entities;
 using Domain.Enums;
 using Microsoft.Extensions.Logging;

@@ -18,6 +18,8 @@ using Uploader;
 using Uploader.Exceptions;
 using Uploader.Helpers;
 using Uploader.Models;
+using CiApiException = Uploader.Exceptions.CiApiException;
+using FilePart = Domain.Entities.FilePart;
 
 namespace Application.Uploads;
 
@@ -75,7 +77,7 @@ public class UploadManager(
         var result = TransferExecutionResult.Failed;
         TransferInsufficientStorage? insufficientStorageNotification = null;
 
-        asset.TransferStatus = TransferStatus.In_Progress;
+        asset.TransferStatus = TransferStatus.InProgress;
 
         // Both handlers are kept in locals so the finally block can detach the same delegate
         // instances. Without that, a reused upload object would keep writing into this asset.
@@ -234,7 +236,7 @@ public class UploadManager(
         catch (DataTransferLimitExceededException ex)
         {
             logger.LogError(ex, "Data transfer limit exceeded for asset {CiId}", asset.CiId);
-            asset.Fail(TransferReasonCode.Data_transfer_limit_exceeded);
+            asset.Fail(TransferReasonCode.DataTransferLimitExceed);
             return TransferExecutionResult.Failed;
         }
         catch (InsufficientSpaceAvailableException ex)
@@ -253,7 +255,7 @@ public class UploadManager(
         catch (InvalidFileTypeException ex)
         {
             logger.LogError(ex, "Invalid file type for asset {CiId}", asset.CiId);
-            asset.Fail(TransferReasonCode.File_type_not_supported);
+            asset.Fail(TransferReasonCode.ExecutableFile);
             return TransferExecutionResult.Failed;
         }
         catch (AwsCredentialRefreshException ex) when (asset.UseDirectS3Upload && ex.IsTerminal)
@@ -342,7 +344,7 @@ public class UploadManager(
     /// </summary>
     private static TransferExecutionResult RequeueTransfer(BatchItem asset)
     {
-        asset.TransferStatus = TransferStatus.Not_Started;
+        asset.TransferStatus = TransferStatus.Queued;
         asset.InFlightTransferredSize = 0;
         asset.Speed = 0;
         return TransferExecutionResult.Requeued;
@@ -382,7 +384,7 @@ public class UploadManager(
         asset.ErrorMessage = exception is CiApiException ciApiException
             ? ciApiException.ErrorBody?.Message ?? exception.Message
             : exception.Message;
-        asset.FailureReasonCode = TransferReasonCode.Insufficient_storage;
+        asset.FailureReasonCode = TransferReasonCode.InsufficientStorageAvailable;
 
         return new TransferInsufficientStorage
         {
@@ -571,11 +573,11 @@ public class UploadManager(
         var assets = await context.BatchItems
             .AsNoTracking()
             .Where(item => item.CreatedById == user.GetUserId()!.Value)
-            .Where(item => item.Batch.TransferStatus != TransferStatus.Failed
-                && item.Batch.TransferStatus != TransferStatus.Completed)
-            .Where(item => item.Batch.VerificationStatus == VerificationStatus.Not_Started
-                || item.Batch.VerificationStatus == VerificationStatus.In_Progress)
-            .Where(item => item.Type == BatchItemType.File)
+            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.Failed
+                && item.Batch.TransferStatus != BatchTransferStatus.Completed)
+            .Where(item => item.Batch.VerificationStatus == VerificationStatus.Pending
+                || item.Batch.VerificationStatus == VerificationStatus.Verifying)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.Direction == TransferDirection.Upload)
             .Where(item => item.TransferStatus == TransferStatus.Completed)
             .Where(item => !item.UseDirectS3Upload || item.S3MultipartCompleted)
@@ -610,7 +612,7 @@ public class UploadManager(
             if (!remoteAssetsDictionary.TryGetValue(item.CiId, out var remote))
             {
                 logger.LogWarning("Remote asset not found for local asset {CiId}", item.CiId);
-                item.Fail(TransferReasonCode.Remote_resource_not_found);
+                item.Fail(TransferReasonCode.NotFound);
                 continue;
             }
 
@@ -618,7 +620,7 @@ public class UploadManager(
             if (remote.Status == "Failed")
             {
                 logger.LogWarning("Remote asset status is Failed for local asset {CiId}", item.CiId);
-                item.Fail(TransferReasonCode.Resource_is_in_failed_state);
+                item.Fail(TransferReasonCode.UnexpectedError);
                 continue;
             }
 
@@ -685,11 +687,11 @@ public class UploadManager(
                 {
                     BatchId = asset.BatchId,
                     BatchItemId = asset.Id,
-                    CreatedById = user.GetUserId()!.Value
+                    CreatedById = user.GetUserId()!.Value,
+                    PartSize = partDto.PartSize,
+                    PartNumber = partDto.PartNumber
                 };
 
-                part.PartNumber = partDto.PartNumber;
-                part.PartSize = partDto.PartSize;
                 part.ETag = partDto.ETag;
 
                 return part;

@@ -8,7 +8,7 @@ namespace Application.Workers;
 /// <summary>
 /// Each pass cleans at most one batch; backlog drains one batch per interval.
 /// </summary>
-public class BatchCleanupWorker(IServiceScopeFactory scopeFactory, ICurrentUser user, ILogger<BatchCleanupWorker> logger) : WorkerBase<BatchCleanupWorker>(user, logger, useLongInterval: true)
+public class BatchCleanupWorker(IServiceScopeFactory scopeFactory, ICurrentUser user, ILogger<BatchCleanupWorker> logger) : WorkerBase<BatchCleanupWorker>(user, logger, addJitter: true)
 {
     protected override int GetIntervalDelay()
     {

@@ -29,8 +29,8 @@ public class BatchStatsService : IBatchStatsService
         var unfinishedBatches = _context.BatchTransfers
             .AsNoTracking()
             .Where(b => b.CreatedById == _user.GetUserId())
-            .Where(b => b.TransferStatus != TransferStatus.Completed)
-            .Where(b => b.TransferStatus == TransferStatus.InProgress || b.TransferStatus == TransferStatus.Pending || b.FileCount != b.TransferredCount + b.FailedCount || b.FileCount != b.VerifiedCount + b.VerificationFailedCount + b.FailedCount)
+            .Where(b => b.TransferStatus != BatchTransferStatus.Completed)
+            .Where(b => b.TransferStatus == BatchTransferStatus.InProgress || b.FileCount != b.TransferredCount + b.FailedCount || b.FileCount != b.VerifiedCount + b.VerificationFailedCount + b.FailedCount)
             .OrderBy(b => b.CreatedOn)
             .Take(batchesToUpdateLimit)
             .Select(b => new { b.Id, Batch = b });
@@ -48,12 +48,12 @@ public class BatchStatsService : IBatchStatsService
             .Select(g => new
             {
                 BatchId = g.Key,
-                TransferredSize = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.TransferredSize),
-                InFlightTransferredSize = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.InFlightTransferredSize),
-                TransferredCount = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.TransferStatus == TransferStatus.Completed ? 1L : 0L),
-                FailedCount = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.TransferStatus == TransferStatus.Failed ? 1L : 0L),
-                VerifiedCount = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.VerificationStatus == VerificationStatus.Verified ? 1L : 0L),
-                VerificationFailedCount = g.Where(i => i.Type == BatchItemType.File).Sum(i => i.TransferStatus == TransferStatus.Completed && i.VerificationStatus == VerificationStatus.Diff ? 1L : 0L)
+                TransferredSize = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.TransferredSize),
+                InFlightTransferredSize = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.InFlightTransferredSize),
+                TransferredCount = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.TransferStatus == TransferStatus.Completed ? 1L : 0L),
+                FailedCount = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.TransferStatus == TransferStatus.Failed ? 1L : 0L),
+                VerifiedCount = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.VerificationStatus == VerificationStatus.Verified ? 1L : 0L),
+                VerificationFailedCount = g.Where(i => i.Type == BatchItemType.Asset).Sum(i => i.TransferStatus == TransferStatus.Completed && i.VerificationStatus == VerificationStatus.Failed ? 1L : 0L)
             });
 
         var batches = await unfinishedBatches

@@ -36,12 +36,12 @@ public class FetchRemoteHashWorker(
                     .Include(i => i.Batch)
                     .Where(i => i.CreatedById == user.GetUserId())
                     .Where(i => i.Type == BatchItemType.Asset)
-                    .Where(i => i.TransferStatus == BatchItemTransferStatus.Completed)
-                    .Where(i => i.VerificationStatus == BatchItemVerificationStatus.InProgress ||
-                                i.VerificationStatus == BatchItemVerificationStatus.Failed)
+                    .Where(i => i.TransferStatus == TransferStatus.Completed)
+                    .Where(i => i.VerificationStatus == VerificationStatus.Verifying ||
+                                i.VerificationStatus == VerificationStatus.Failed)
                     .Where(i => string.IsNullOrWhiteSpace(i.CiMd5Checksum))
-                    .Where(i => i.Batch.TransferStatus != BatchTransferStatus.Pending &&
-                                i.Batch.TransferStatus != BatchTransferStatus.Scanning)
+                    .Where(i => i.Batch.TransferStatus != BatchTransferStatus.InProgress &&
+                                i.Batch.TransferStatus != BatchTransferStatus.InProgress)
                     .Where(i => i.CiId != null)
                     .OrderBy(i => i.CreatedOn)
                     .Take(batchSize)

@@ -1,5 +1,4 @@
 using Application.Common.Interfaces;
-using Application.Jobs;
 using Application.Services;
 using Application.Users;
 using Domain.Enums;
@@ -17,7 +16,7 @@ public class FileVerificationWorker(
     IServiceScopeFactory scopeFactory,
     ICurrentUser currentUser,
     IAppConfig appConfig,
-    ILogger<FileVerificationWorker> logger) : WorkerBase<FileVerificationWorker>
+    ILogger<FileVerificationWorker> logger) : WorkerBase<FileVerificationWorker>(currentUser, logger)
 {
     private readonly int _cpuCoreCount = Environment.ProcessorCount;
     protected override async Task ProcessJobAsync(CancellationToken stoppingToken)
@@ -34,14 +33,14 @@ public class FileVerificationWorker(
         var verifiedQuery = context.BatchItems
             .Where(item => item.CreatedById == currentUser.GetUserId() &&
                            // batch must be neither pending nor rejected
-                           item.Batch.TransferStatus != TransferStatus.Pending &&
-                           item.Batch.TransferStatus != TransferStatus.Rejected &&
+                           item.Batch.TransferStatus != BatchTransferStatus.InProgress &&
+                           item.Batch.TransferStatus != BatchTransferStatus.Failed &&
                            // must belong to an uploadable batch
-                           item.Type == BatchType.Destination &&
+                           item.Type == BatchItemType.Asset &&
                            // item must be downloaded from the batch
-                           item.TransferStatus == ItemTransferStatus.Downloaded &&
+                           item.TransferStatus == TransferStatus.Completed &&
                            // has not been verified
-                           (item.VerificationStatus == VerificationStatus.Pending || item.VerificationStatus == VerificationStatus.InProgress) &&
+                           (item.VerificationStatus == VerificationStatus.Pending || item.VerificationStatus == VerificationStatus.Verifying) &&
                            // local & CI checksum are present
                            !string.IsNullOrWhiteSpace(item.CiMd5Checksum) &&
                            !string.IsNullOrWhiteSpace(item.LocalMd5Checksum) &&
@@ -58,7 +57,7 @@ public class FileVerificationWorker(
         // The count and the update are separate statements, so rows changed between them can make
         // the logged count differ from the rows actually written.
         await verifiedQuery.ExecuteUpdateAsync(calls => calls
-         .SetProperty(item => item.VerificationStatus, VerificationStatus.Completed), stoppingToken);
+         .SetProperty(item => item.VerificationStatus, VerificationStatus.Verified), stoppingToken);
         #endregion 
 
         #region Handle Verification Failed Files
@@ -70,12 +69,12 @@ public class FileVerificationWorker(
                 // created by current user
                 item.CreatedById == currentUser.GetUserId() &&
                 // must belong to a batch that's in progress or completed
-                (item.Batch.TransferStatus == TransferStatus.InProgress || item.Batch.TransferStatus == TransferStatus.Completed) &&
-                item.Type == BatchType.Destination && // must belong to an uploadable batch
+                (item.Batch.TransferStatus == BatchTransferStatus.InProgress || item.Batch.TransferStatus == BatchTransferStatus.Completed) &&
+                item.Type == BatchItemType.Asset && // must belong to an uploadable batch
                 // item must be downloaded from the batch
-                item.TransferStatus == ItemTransferStatus.Downloaded &&
+                item.TransferStatus == TransferStatus.Completed &&
                 // has not been verified
-                (item.VerificationStatus == VerificationStatus.Pending || item.VerificationStatus == VerificationStatus.InProgress) &&
+                (item.VerificationStatus == VerificationStatus.Pending || item.VerificationStatus == VerificationStatus.Verifying) &&
                 // local & CI checksum are present
                 !string.IsNullOrWhiteSpace(item.CiMd5Checksum) &&
                 !string.IsNullOrWhiteSpace(item.LocalMd5Checksum) &&

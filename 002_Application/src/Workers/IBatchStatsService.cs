@@ -1,5 +1,4 @@
 using Application.Common.Interfaces;
-using CiApi.Models.Assets;
 using Domain.Entities;
 using Domain.Enums;
 

@@ -1,7 +1,5 @@
-using Application.Assets.Commands;
 using Application.Users;
 using Application.Services;
-using CiApi.Rest.Helpers;
 using FluentValidation;
 using FluentValidation.Results;
 using MediatR;

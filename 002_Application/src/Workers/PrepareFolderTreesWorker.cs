@@ -1,11 +1,8 @@
 using Application.Downloads;
 using Application.Downloads.Services;
-using Application.DownloadTrees;
-using Application.DownloadTrees.Commands;
 using Application.Services;
 using Application.Users;
 using Application.Workers;
-using CiApi.Rest.Helpers;
 using FluentValidation;
 using FluentValidation.Results;
 using MediatR;

@@ -1,9 +1,6 @@
-using Application.Assets.Commands;
 using Application.Users;
-using Application.Managers;
 using Application.Services;
 using Application.Uploads;
-using CiApi.Rest.Helpers;
 using FluentValidation;
 using FluentValidation.Results;
 using MediatR;

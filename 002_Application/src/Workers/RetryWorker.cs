@@ -17,7 +17,7 @@ public class RetryWorker(
     IServiceScopeFactory serviceScopeFactory,
     IAppConfig appConfig,
     ILogger<RetryWorker> logger,
-    ICurrentUser currentUser) : WorkerBase<RetryWorker>
+    ICurrentUser currentUser) : WorkerBase<RetryWorker>(currentUser, logger)
 {
     protected override async Task ProcessJobAsync(CancellationToken cancellationToken)
     {
@@ -32,8 +32,8 @@ public class RetryWorker(
         // download must also be downloadable. Ordering by CreatedOn retries older items first.
         var candidateItems = await context.BatchItems
             .Where(item => item.CreatedById == currentUser.GetUserId())
-            .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.Stopped || item.Batch.TransferStatus == BatchTransferStatus.Error)
-            .Where(item => item.Type == BatchTransferItemType.File)
+            .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.Paused || item.Batch.TransferStatus == BatchTransferStatus.Failed)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.TransferStatus == TransferStatus.Failed || item.VerificationStatus == VerificationStatus.Failed)
             .Where(item => item.Direction == TransferDirection.Upload || item.IsDownloadable)
             .Where(item => item.RetryCount < maxRetries && item.CanRetry)
@@ -97,9 +97,9 @@ public class RetryWorker(
                     .Where(item => itemIdsToUpdate.Contains(item.Id))
                     .Where(item => item.Direction != TransferDirection.Upload || !item.UseDirectS3Upload)
                     .ExecuteUpdateAsync(calls => calls
-                        .SetProperty(item => item.PrepareStatus, PrepareStatus.Prepared)
-                        .SetProperty(item => item.TransferStatus, TransferStatus.WaitingForTransfer)
-                        .SetProperty(item => item.VerificationStatus, VerificationStatus.Unknown)
+                        .SetProperty(item => item.PrepareStatus, PrepareStatus.Ready)
+                        .SetProperty(item => item.TransferStatus, TransferStatus.Pending)
+                        .SetProperty(item => item.VerificationStatus, VerificationStatus.Pending)
                         .SetProperty(item => item.RetryCount, item => item.RetryCount + 1)
                         .SetProperty(item => item.LocalMd5Checksum, (string?)null)
                         .SetProperty(item => item.CiMd5Checksum, item => item.Direction == TransferDirection.Upload ? null : item.CiId)
@@ -118,9 +118,9 @@ public class RetryWorker(
                     await context.BatchItems
                         .Where(item => itemIdsToResetS3State.Contains(item.Id))
                         .ExecuteUpdateAsync(calls => calls
-                            .SetProperty(item => item.PrepareStatus, PrepareStatus.Unknown)
-                            .SetProperty(item => item.TransferStatus, TransferStatus.WaitingForTransfer)
-                            .SetProperty(item => item.VerificationStatus, VerificationStatus.Unknown)
+                            .SetProperty(item => item.PrepareStatus, PrepareStatus.Pending)
+                            .SetProperty(item => item.TransferStatus, TransferStatus.Pending)
+                            .SetProperty(item => item.VerificationStatus, VerificationStatus.Pending)
                             .SetProperty(item => item.RetryCount, item => item.RetryCount + 1)
                             .SetProperty(item => item.LocalMd5Checksum, (string?)null)
                             .SetProperty(item => item.CiMd5Checksum, (string?)null)
@@ -147,7 +147,7 @@ public class RetryWorker(
                 await context.BatchTransfers
                     .Where(batch => batchIds.Contains(batch.Id))
                     .ExecuteUpdateAsync(calls => calls
-                        .SetProperty(batch => batch.TransferStatus, BatchTransferStatus.Running), cancellationToken);
+                        .SetProperty(batch => batch.TransferStatus, BatchTransferStatus.InProgress), cancellationToken);
             }
         }
     }

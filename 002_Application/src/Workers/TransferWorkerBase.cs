@@ -152,7 +152,7 @@ public abstract class TransferWorkerBase<TWorker, TCompletedPart>
     {
         try
         {
-            if (batch.TransferStatus != BatchTransferStatus.Running)
+            if (batch.TransferStatus != BatchTransferStatus.InProgress)
             {
                 return;
             }
@@ -208,13 +208,13 @@ public abstract class TransferWorkerBase<TWorker, TCompletedPart>
 
             // Only a Requeued item is run again; any other status means something else has taken
             // it over.
-            if (item is null or { TransferStatus: not TransferStatus.Requeued })
+            if (item is null or { TransferStatus: not TransferStatus.Queued })
             {
                 return;
             }
 
             var isBatchActive = await context.BatchTransfers.AsNoTracking().AnyAsync(
-                activeBatch => activeBatch.Id == item.BatchId && activeBatch.TransferStatus == BatchTransferStatus.Running,
+                activeBatch => activeBatch.Id == item.BatchId && activeBatch.TransferStatus == BatchTransferStatus.InProgress,
                 cancellationToken);
 
             if (!isBatchActive)
@@ -227,7 +227,7 @@ public abstract class TransferWorkerBase<TWorker, TCompletedPart>
         }
 
         var batch = _transferTracker.GetRunningBatch(asset.BatchId);
-        if (batch is null or { TransferStatus: not BatchTransferStatus.Running })
+        if (batch is null or { TransferStatus: not BatchTransferStatus.InProgress })
         {
             return;
         }

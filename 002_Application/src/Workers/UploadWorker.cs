@@ -20,7 +20,7 @@ public class UploadWorker(
     IServiceScopeFactory scopeFactory,
     ITransferTracker transferTracker,
     IAppConfig appConfig,
-    [FromKeyedServices(nameof(UploadTaskPool))] ITaskPool taskPool,
+    [FromKeyedServices(WorkerPoolKeys.UploadTaskPool)] ITaskPool taskPool,
     ILogger<UploadWorker> logger,
     ICurrentUser user) 
     : TransferWorkerBase<UploadWorker, CompletedUploadPart>(

@@ -22,6 +22,7 @@ public class TaskPool : ITaskPool, IDisposable
     private int _targetConnections;
     private int _totalTasks;
     private long _nextTaskSequence;
+    private TimeSpan _addTasksInterval;
 
     public TaskPool(
         int maxConnections,
@@ -156,6 +157,11 @@ public class TaskPool : ITaskPool, IDisposable
         }
     }
 
+    public void SetAddTasksInterval(TimeSpan interval)
+    {
+        _addTasksInterval = interval;
+    }
+
     public void EnsureTargetConnectionsAreMetAsync()
     {
         using (_lock.EnterScope())
@@ -192,6 +198,7 @@ public class TaskPool : ITaskPool, IDisposable
             {
                 TaskPoolSchedulingMode.FirstInFirstOut => TryDequeueOldestTask(),
                 TaskPoolSchedulingMode.Priority => TryDequeuePriorityTask(),
+                TaskPoolSchedulingMode.LargestFirst => TryDequeueLargestBatchTask(),
                 _ => TryDequeueRoundRobinTask(),
             };
 
@@ -303,6 +310,17 @@ public class TaskPool : ITaskPool, IDisposable
         }
 
         return (null, null);
+    }
+
+    private (TaskPoolBatch? Batch, TaskPoolTask? Task) TryDequeueLargestBatchTask()
+    {
+        foreach (var batch in _perFileTaskQueues.Values.Where(batch => batch.TaskCount == 0).ToList())
+        {
+            _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+        }
+
+        var largest = _perFileTaskQueues.Values.MaxBy(batch => batch.TaskCount);
+        return largest != null && largest.TryDequeue(out var task) ? (largest, task) : (null, null);
     }
 
     private (TaskPoolBatch? Batch, TaskPoolTask? Task) TryDequeueOldestTask()

@@ -9,5 +9,10 @@ public enum TaskPoolSchedulingMode
 
     FirstInFirstOut,
 
-    Priority
+    Priority,
+
+    /// <summary>
+    /// The batch with the most queued tasks is served first, from its head.
+    /// </summary>
+    LargestFirst
 } 

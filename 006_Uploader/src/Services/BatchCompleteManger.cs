@@ -80,13 +80,13 @@ internal class BatchCompleteManger
             throw new InvalidOperationException("CiAssetId is not set.");
         }
 
-        var retryPipeline = _retryProvider.GetPipeline(name: "upload-part-retry");
+        var retryPipeline = _retryProvider.GetPipeline("upload-part-retry");
 
         try
         {
             await retryPipeline.ExecuteAsync(async token =>
             {
-                await _backend.CompleteBatchAsync(ciAssetId: _ciAssetId, new CompleteBatchUploadRequest
+                await _backend.CompleteBatchAsync(uploadId: _ciAssetId, new CompleteBatchUploadRequest
                 {
                     PartNumbers = batch.PartNumbers.ToList()
                 }, token);

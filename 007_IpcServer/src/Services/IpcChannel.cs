@@ -1,6 +1,5 @@
 using Application.Services;
 using Domain.Common;
-using Domain.Entities.Gallery;
 using IpcServer.Helpers;
 using IpcServer.Models;
 

@@ -9,7 +9,7 @@ public class IpcCredentialsService(IIpcChannel channel) : ICredentialsService
     private readonly IIpcChannel _channel = channel;
     private event EventHandler<SetCredentialsRequest>? OnSetCredentials;
 
-    public async Task<string> GetAccessTokenAsync()
+    public async Task<string> GetAccessTokenAsync(CancellationToken cancellationToken = default)
     {
         // The handler is subscribed before the request goes out, so a reply that arrives
         // immediately is not missed.

@@ -7,8 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using IpcServer.Logger;
-using Infrastructure.Settings;
-using Infrastructure.Api;
 using NLog.Extensions.Logging;
 using NLog.Targets;
 using Microsoft.Extensions.Logging;

@@ -29,7 +29,7 @@ public class CancelAllBatchesCommandHandler(
         var batchIdsToCancel = await context.BatchTransfers
             .AsNoTracking()
             .Where(b => b.CreatedById == userId
-                && b.TransferStatus != BatchTransferStatus.Cancelled
+                && b.TransferStatus != BatchTransferStatus.Canceled
                 && b.TransferStatus != BatchTransferStatus.Completed
                 && b.TransferStatus != BatchTransferStatus.Failed)
             .Select(b => b.Id)
@@ -47,15 +47,15 @@ public class CancelAllBatchesCommandHandler(
         await context.BatchItems
             .Where(bi => batchIdsToCancel.Contains(bi.BatchId))
             .ExecuteUpdateAsync(bi => bi
-                .SetProperty(bt => bt.TransferStatus, TransferStatus.Cancelled),
+                .SetProperty(bt => bt.TransferStatus, TransferStatus.Canceled),
                 cancellationToken);
 
         // Bulk update all batches to cancelled status
         var count = await context.BatchTransfers
             .Where(b => b.CreatedById == userId && batchIdsToCancel.Contains(b.Id))
             .ExecuteUpdateAsync(b => b
-                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Cancelled)
-                .SetProperty(bt => bt.CleanupStatus, BatchCleanupStatus.None),
+                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Canceled)
+                .SetProperty(bt => bt.CleanupStatus, BatchCleanupStatus.Pending),
                 cancellationToken);
 
         // The count comes from the database update, so it can be lower than the set if rows

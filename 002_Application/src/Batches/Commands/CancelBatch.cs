@@ -40,9 +40,9 @@ public class CancelBatchCommandHandler(
         logger.LogInformation("Cancelling batch {BatchId} for user {UserId}", request.BatchId, userId);
 
         // Mark batch as cancelled
-        batch.TransferStatus = BatchTransferStatus.Cancelled;
+        batch.TransferStatus = BatchTransferStatus.Canceled;
         // Cancelling resets cleanup to None, whatever state it held before.
-        batch.CleanupStatus = BatchCleanupStatus.None;
+        batch.CleanupStatus = BatchCleanupStatus.Pending;
         batch.DeleteFilesOnCancel = request.DeleteTransferredFiles;
 
         // The batch row is saved before the item bulk update, which runs outside the change
@@ -53,7 +53,7 @@ public class CancelBatchCommandHandler(
         await context.BatchItems
             .Where(item => item.BatchId == request.BatchId)
             .ExecuteUpdateAsync(calls =>
-                calls.SetProperty(item => item.TransferStatus, TransferStatus.Cancelled),
+                calls.SetProperty(item => item.TransferStatus, TransferStatus.Canceled),
                 cancellationToken);
 
         // Cancel transfer tracker entries

@@ -31,9 +31,9 @@ public class ClearCompletedBatchesCommandHandler(
         var completedBatchIds = await context.BatchTransfers
             .AsNoTracking()
             .Where(b => b.CreatedById == userId
-                && (b.VerificationStatus == BatchVerificationStatus.Completed
-                    || b.VerificationStatus == BatchVerificationStatus.NotFound
-                    || b.TransferStatus == BatchTransferStatus.Cancelled))
+                && (b.VerificationStatus == VerificationStatus.Verified
+                    || b.VerificationStatus == VerificationStatus.Failed
+                    || b.TransferStatus == BatchTransferStatus.Canceled))
             .Select(b => b.Id)
             .ToListAsync(cancellationToken);
 

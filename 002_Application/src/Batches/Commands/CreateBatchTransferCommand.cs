@@ -168,7 +168,7 @@ public class CreateBatchTransferCommandHandler : IRequestHandler<CreateBatchTran
         {
             Name = batchName,
             FileCount = assets.Count,
-            TransferStatus = BatchTransferStatus.Preparing,
+            TransferStatus = BatchTransferStatus.InProgress,
             PrepareStatus = PrepareStatus.Pending,
             VerificationStatus = VerificationStatus.Pending,
             Direction = request.Direction,
@@ -288,7 +288,7 @@ public class CreateBatchTransferCommandHandler : IRequestHandler<CreateBatchTran
         if (singleItem.Type == BatchItemType.Folder)
             return BatchTransferResourceType.Folder;
 
-        return BatchTransferResourceType.Asset;
+        return BatchTransferResourceType.File;
     }
 
     private string GetItemPath(BatchItemDto itemDto, string? destinationFolder)

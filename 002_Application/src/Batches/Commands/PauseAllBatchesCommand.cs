@@ -49,7 +49,7 @@ public class PauseAllBatchesCommandHandler : IRequestHandler<PauseAllBatchesComm
         // Find active batches
         var batchIdsToPause = await _context.BatchTransfers
             .AsNoTracking()
-            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.IN_PROGRESS)
+            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.InProgress)
             .Select(b => b.Id)
             .ToHashSetAsync(cancellationToken);
 
@@ -66,16 +66,16 @@ public class PauseAllBatchesCommandHandler : IRequestHandler<PauseAllBatchesComm
         var pausedTransfers = await _context.BatchItems
             .Where(item => item.CreatedById == userId && 
                            batchIdsToPause.Contains(item.BatchId) && 
-                           item.TransferStatus == TransferStatus.IN_PROGRESS)
+                           item.TransferStatus == TransferStatus.InProgress)
             .ExecuteUpdateAsync(item => item
-                .SetProperty(bi => bi.TransferStatus, TransferStatus.PAUSED), 
+                .SetProperty(bi => bi.TransferStatus, TransferStatus.Paused), 
             cancellationToken);
 
         // Bulk Update BatchTransfers to Paused
         var pausedBatches = await _context.BatchTransfers
             .Where(b => b.CreatedById == userId && batchIdsToPause.Contains(b.Id))
             .ExecuteUpdateAsync(b => b
-                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.PAUSED), 
+                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Paused), 
             cancellationToken);
             
         if (pausedBatches > 0)

@@ -45,7 +45,7 @@ public class PauseAllUserBatchesCommandHandler(
         System.Collections.Generic.HashSet<long> batchIdsToPause = await context.BatchTransfers
             .AsNoTracking()
             .Where(b => b.CreatedById == userId
-                && b.TransferStatus == BatchTransferStatus.Ongoing
+                && b.TransferStatus == BatchTransferStatus.InProgress
                 && b.WatchFolderId == null)
             .Select(b => b.Id)
             .ToHashSetAsync(cancellationToken);
@@ -60,7 +60,7 @@ public class PauseAllUserBatchesCommandHandler(
         int pausedTransfers = await context.BatchItems
             .Where(item => item.CreatedById == userId
                 && batchIdsToPause.Contains(item.BatchId)
-                && item.TransferStatus == TransferStatus.Ongoing)
+                && item.TransferStatus == TransferStatus.InProgress)
             .ExecuteUpdateAsync(item =>
                 item.SetProperty(bi => bi.TransferStatus, TransferStatus.Paused),
                 cancellationToken);

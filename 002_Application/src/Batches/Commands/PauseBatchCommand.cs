@@ -19,7 +19,7 @@ namespace Application.Batches.Commands;
 /// </summary>
 public record PauseBatchCommand(
     long BatchId,
-    BatchPauseSource PauseSource = BatchPauseSource.User) : IRequest;
+    BatchPauseSource PauseSource = BatchPauseSource.UserInitiated) : IRequest;
 
 public class PauseBatchCommandHandler(
     IApplicationDbContext context,
@@ -71,7 +71,7 @@ public class PauseBatchCommandHandler(
 
             // Only downloads get HasAvailableDiskSpace set to false; uploads paused for disk space
             // keep their flag.
-            if (request.PauseSource == BatchPauseSource.InsufficientDiskSpace)
+            if (request.PauseSource == BatchPauseSource.InsufficientStorage)
             {
                 logger.LogInformation("Batch {BatchId} paused due to insufficient storage", request.BatchId);
 
@@ -87,7 +87,7 @@ public class PauseBatchCommandHandler(
             int pausedTransfers = await context.BatchItems
                 .Where(item => item.BatchId == request.BatchId
                     && item.CreatedById == userId
-                    && item.TransferStatus == TransferStatus.Ongoing)
+                    && item.TransferStatus == TransferStatus.InProgress)
                 .ExecuteUpdateAsync(item =>
                     item.SetProperty(bi => bi.TransferStatus, TransferStatus.Paused),
                     cancellationToken);

@@ -52,7 +52,7 @@ public class PauseWatchFolderBatchesCommandHandler(
         // Query active batches and pause those that belong to the specified watch folders
         System.Linq.IQueryable<BatchTransfer> batchesQuery = context.BatchTransfers
             .AsNoTracking()
-            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.Ongoing);
+            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.InProgress);
 
         if (request.WatchFolderIds.Count > 0)
         {
@@ -100,7 +100,7 @@ public class PauseWatchFolderBatchesCommandHandler(
         int pausedTransfers = await context.BatchItems
             .Where(item => item.CreatedById == userId
                 && batchIdsToPause.Contains(item.BatchId)
-                && item.TransferStatus == TransferStatus.Ongoing)
+                && item.TransferStatus == TransferStatus.InProgress)
             .ExecuteUpdateAsync(item
                 => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Paused), cancellationToken);
 

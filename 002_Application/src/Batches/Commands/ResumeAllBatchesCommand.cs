@@ -43,7 +43,7 @@ public class ResumeAllBatchesCommandHandler : IRequestHandler<ResumeAllBatchesCo
 
         // Find paused batches
         var batchIdsToResume = await _context.BatchTransfers
-            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.PAUSED)
+            .Where(b => b.CreatedById == userId && b.TransferStatus == BatchTransferStatus.Paused)
             .Select(b => b.Id)
             .ToHashSetAsync(cancellationToken);
 
@@ -68,7 +68,7 @@ public class ResumeAllBatchesCommandHandler : IRequestHandler<ResumeAllBatchesCo
         var resumedBatchCount = await _context.BatchTransfers
             .Where(b => b.CreatedById == userId && batchIdsToResume.Contains(b.Id))
             .ExecuteUpdateAsync(b => b
-                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.IN_PROGRESS), 
+                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.InProgress), 
             cancellationToken);
 
         // Bulk Update BatchItems to Pending (Worker will pick them up)
@@ -80,11 +80,11 @@ public class ResumeAllBatchesCommandHandler : IRequestHandler<ResumeAllBatchesCo
         var resumedTransfers = await _context.BatchItems
             .Where(item => item.CreatedById == userId && 
                            batchIdsToResume.Contains(item.BatchId) && 
-                           (item.TransferStatus == TransferStatus.PAUSED || 
-                            item.TransferStatus == TransferStatus.IN_PROGRESS || 
-                            item.TransferStatus == TransferStatus.FAILED))
+                           (item.TransferStatus == TransferStatus.Paused || 
+                            item.TransferStatus == TransferStatus.InProgress || 
+                            item.TransferStatus == TransferStatus.Failed))
             .ExecuteUpdateAsync(item => item
-                .SetProperty(bi => bi.TransferStatus, TransferStatus.PENDING), 
+                .SetProperty(bi => bi.TransferStatus, TransferStatus.Pending), 
             cancellationToken);
             
         // For example, two paused batches with three paused items and one failed item log two

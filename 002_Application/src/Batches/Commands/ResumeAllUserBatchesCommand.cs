@@ -25,7 +25,7 @@ public class ResumeAllUserBatchesCommandHandler(
 
         var batchIdsToResume = await context.BatchTransfers
             .Where(b => b.CreatedById == userId &&
-                        b.TransferStatus == BatchTransferStatus.LimitReached &&
+                        b.TransferStatus == BatchTransferStatus.Paused &&
                         b.WatchFolderId == null)
             .Select(b => b.Id)
             .ToHashSetAsync(cancellationToken);
@@ -50,7 +50,7 @@ public class ResumeAllUserBatchesCommandHandler(
         var resumedBatchCount = await context.BatchTransfers
             .Where(b => b.CreatedById == userId && batchIdsToResume.Contains(b.Id))
             .ExecuteUpdateAsync(b => b
-                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Running)
+                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.InProgress)
                 .SetProperty(bt => bt.PauseSource, (BatchPauseSource?)null)
                 .SetProperty(bt => bt.HasAvailableDiskSpace, true),
                 cancellationToken);
@@ -60,9 +60,9 @@ public class ResumeAllUserBatchesCommandHandler(
         var resumedTransferCount = await context.BatchItems
             .Where(item => item.CreatedById == userId &&
                            batchIdsToResume.Contains(item.BatchId) &&
-                           (item.TransferStatus == TransferStatus.Cancelled ||
+                           (item.TransferStatus == TransferStatus.Canceled ||
                             item.TransferStatus == TransferStatus.Failed ||
-                            item.TransferStatus == TransferStatus.LimitReached))
+                            item.TransferStatus == TransferStatus.Paused))
             .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
                 cancellationToken);
 

@@ -40,7 +40,7 @@ public class ResumeBatchCommandHandler(
         await context.BatchTransfers
             .Where(b => b.Id == request.BatchId && b.CreatedById == userId)
             .ExecuteUpdateAsync(b => b
-                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Running)
+                .SetProperty(bt => bt.TransferStatus, BatchTransferStatus.InProgress)
                 .SetProperty(bt => bt.PauseSource, (BatchPauseSource?)null)
                 .SetProperty(bt => bt.HasAvailableDiskSpace, true),
                 cancellationToken);
@@ -48,14 +48,14 @@ public class ResumeBatchCommandHandler(
         await context.BatchItems
             .Where(item => item.BatchId == request.BatchId &&
                            item.CreatedById == userId &&
-                           (item.TransferStatus == TransferStatus.Cancelled ||
+                           (item.TransferStatus == TransferStatus.Canceled ||
                             item.TransferStatus == TransferStatus.Failed ||
-                            item.TransferStatus == TransferStatus.LimitReached))
+                            item.TransferStatus == TransferStatus.Paused))
             .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
                 cancellationToken);
 
         // The loaded entity is brought in line with the bulk update before it goes to the tracker.
-        batch.TransferStatus = BatchTransferStatus.Running;
+        batch.TransferStatus = BatchTransferStatus.InProgress;
         batch.PauseSource = null;
         batch.HasAvailableDiskSpace = true;
         await context.SaveChangesAsync(cancellationToken);

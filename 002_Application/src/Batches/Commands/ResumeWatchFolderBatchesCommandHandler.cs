@@ -56,7 +56,7 @@ public class ResumeWatchFolderBatchesCommandHandler : IRequestHandler<ResumeWatc
         else
         {
             watchFolderBatchesQuery = watchFolderBatchesQuery
-                .Where(b => b.WatchFolder != null && b.WatchFolder.Status == WatchFolderStatus.Active);
+                .Where(b => b.WatchFolder != null && b.WatchFolder.Status == WatchFolderStatus.Enabled);
         }
 
         // A set, so each batch ID appears only once in the Contains filters that follow.
@@ -88,7 +88,7 @@ public class ResumeWatchFolderBatchesCommandHandler : IRequestHandler<ResumeWatc
         var resumedBatchCount = await _context.BatchTransfers
             .Where(b => b.CreatedById == userId && batchIdsToResume.Contains(b.Id))
             .ExecuteUpdateAsync(
-                b => b.SetProperty(bt => bt.TransferStatus, BatchTransferStatus.Pending),
+                b => b.SetProperty(bt => bt.TransferStatus, BatchTransferStatus.InProgress),
                 cancellationToken);
 
         // Items move to New only when they are in Error, Paused or Stopped. Items that are already
@@ -97,11 +97,11 @@ public class ResumeWatchFolderBatchesCommandHandler : IRequestHandler<ResumeWatc
         var resumedCount = await _context.BatchItems
             .Where(item => item.CreatedById == userId &&
                            batchIdsToResume.Contains(item.BatchId) &&
-                           (item.TransferStatus == TransferStatus.Error ||
+                           (item.TransferStatus == TransferStatus.Failed ||
                             item.TransferStatus == TransferStatus.Paused ||
-                            item.TransferStatus == TransferStatus.Stopped))
+                            item.TransferStatus == TransferStatus.Canceled))
             .ExecuteUpdateAsync(
-                item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.New),
+                item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
                 cancellationToken);
 
         if (resumedBatchCount > 0)

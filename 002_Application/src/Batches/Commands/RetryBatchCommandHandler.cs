@@ -56,8 +56,8 @@ public class RetryBatchCommandHandler : IRequestHandler<RetryBatchCommand>
         // Reset download items and upload items that do not use direct S3 upload
         await context.BatchItems
             .Where(item => item.BatchId == request.BatchId)
-            .Where(item => item.Type == BatchItemStatusType.Item)
-            .Where(item => item.VerificationStatus != VerificationStatus.Succeeded)
+            .Where(item => item.Type == BatchItemType.Asset)
+            .Where(item => item.VerificationStatus != VerificationStatus.Verified)
             .Where(item =>
                 item.Direction != TransferDirection.Upload ||
                 !item.UseDirectS3Upload)
@@ -81,13 +81,13 @@ public class RetryBatchCommandHandler : IRequestHandler<RetryBatchCommand>
         // to Completed instead of Pending, and the multipart upload state is cleared.
         await context.BatchItems
             .Where(item => item.BatchId == request.BatchId)
-            .Where(item => item.Type == BatchItemStatusType.Item)
-            .Where(item => item.VerificationStatus != VerificationStatus.Succeeded)
+            .Where(item => item.Type == BatchItemType.Asset)
+            .Where(item => item.VerificationStatus != VerificationStatus.Verified)
             .Where(item => item.Direction == TransferDirection.Upload)
             .Where(item => item.UseDirectS3Upload)
             .ExecuteUpdateAsync(item => item
                 .SetProperty(bi => bi.TransferStatus, TransferStatus.Pending)
-                .SetProperty(bi => bi.PrepareStatus, PrepareStatus.Completed)
+                .SetProperty(bi => bi.PrepareStatus, PrepareStatus.Ready)
                 .SetProperty(bi => bi.VerificationStatus, VerificationStatus.Pending)
                 .SetProperty(bi => bi.RetryCount, 0)
                 .SetProperty(bi => bi.LocalMd5Checksum, (string?)null)
@@ -107,7 +107,7 @@ public class RetryBatchCommandHandler : IRequestHandler<RetryBatchCommand>
         batch.TransferredSize = 0;
         batch.VerifiedCount = 0;
         batch.FailedCount = 0;
-        batch.TransferStatus = BatchTransferStatus.Pending;
+        batch.TransferStatus = BatchTransferStatus.InProgress;
         batch.VerificationStatus = VerificationStatus.Pending;
 
         // ExecuteUpdate and ExecuteDelete have already run against the database. This call saves
@@ -125,10 +125,10 @@ public class RetryBatchCommandHandler : IRequestHandler<RetryBatchCommand>
         var uploadItems = await context.BatchItems
             .AsNoTracking()
             .Where(item => item.BatchId == batchId)
-            .Where(item => item.Type == BatchItemStatusType.Item)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.Direction == TransferDirection.Upload)
             .Where(item => !item.UseDirectS3Upload)
-            .Where(item => item.VerificationStatus != VerificationStatus.Succeeded)
+            .Where(item => item.VerificationStatus != VerificationStatus.Verified)
             .Where(item => !string.IsNullOrEmpty(item.CiId))
             .OrderBy(item => item.CreatedOn)
             .Select(item => new { item.Id, item.CiId })

@@ -66,8 +66,8 @@ public class GetBatchTransferByIdQueryHandler : IRequestHandler<GetBatchTransfer
         // finished files do not add to the figure.
         batch.RunningTransfersCount = await context.BatchItems
            .Where(item => item.BatchId == batchId
-                  && item.Type == BatchItemType.File
-                  && item.TransferStatus == BatchItemStatus.Transferring)
+                  && item.Type == BatchItemType.Asset
+                  && item.TransferStatus == TransferStatus.InProgress)
            .CountAsync();
     }
 }

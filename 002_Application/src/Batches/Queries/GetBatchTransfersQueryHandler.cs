@@ -100,8 +100,8 @@ public class GetBatchTransfersQueryHandler
             {
                 BatchId = batch.Id,
                 RunningTransferCount = batch.Items.Count(item =>
-                    item.Type == BatchItemType.Transfer
-                    && item.TransferStatus == BatchTransferStatus.Running
+                    item.Type == BatchItemType.Asset
+                    && item.TransferStatus == TransferStatus.InProgress
                 ),
             })
             .ToListAsync();

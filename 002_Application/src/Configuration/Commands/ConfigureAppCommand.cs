@@ -1,5 +1,6 @@
 using Application.Common.Interfaces;
 using Application.Users;
+using Application.Batches.Commands;
 using Application.Users.Queries;
 using Ardalis.GuardClauses;
 using CiApi;

@@ -19,8 +19,8 @@ public class QueueDownloadAssetsCommandHandler(IApplicationDbContext context, IC
         var itemsToStart = await context.BatchItems
             .AsNoTracking()
             .Where(item => item.CreatedById == user.GetUserId())
-            .Where(item => item.Batch.TransferStatus == TransferStatus.Queued)
-            .Where(item => item.Type == BatchItemType.File)
+            .Where(item => item.Batch.TransferStatus == BatchTransferStatus.InProgress)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.TransferStatus == TransferStatus.Queued || (item.TransferStatus == TransferStatus.InProgress && !trackedItemIds.Contains(item.Id)))
             .Where(item => item.Direction == TransferDirection.Download)
             .Where(item => item.PrepareStatus == PrepareStatus.Ready)

@@ -8,7 +8,6 @@ using Application.Services;
 using Application.Users;
 using Ardalis.GuardClauses;
 
-using Downloader.Commands.DownloadBatch;
 
 using Domain.Entities;
 using Domain.Enums;
@@ -193,9 +192,9 @@ public class DownloadFolderService : IDownloadFolderService
         var transferredCiAssetIds = await _dbContext
             .BatchItems
             .Where(item => item.BatchId == folder.BatchId)
-            .Where(item => item.Type == BatchItemType.File)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.Direction == TransferDirection.Download)
-            .Where(item => item.TransferStatus == TransferStatus.Complete)
+            .Where(item => item.TransferStatus == TransferStatus.Completed)
             .Select(item => item.CiId)
             .ToHashSetAsync(cancellationToken);
 
@@ -209,8 +208,8 @@ public class DownloadFolderService : IDownloadFolderService
 
         // The folder is marked as prepared only after its files are inserted, so a failure before
         // this point leaves it as Running rather than Complete.
-        folder.TransferStatus = TransferStatus.Running;
-        folder.PrepareStatus = PrepareStatus.Complete;
+        folder.TransferStatus = TransferStatus.InProgress;
+        folder.PrepareStatus = PrepareStatus.Ready;
 
         await _dbContext.SaveChangesAsync(cancellationToken);
     }
@@ -231,11 +230,11 @@ public class DownloadFolderService : IDownloadFolderService
             var assets = await _dbContext
                 .BatchItems
                 .Where(item => item.CreatedById == _currentUser.GetUserId()!.Value)
-                .Where(item => item.Type == BatchItemType.File)
+                .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.Direction == TransferDirection.Download)
-                .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.Running)
-                .Where(item => item.TransferStatus != TransferStatus.Complete
-                    && item.TransferStatus != TransferStatus.Cancelled
+                .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.InProgress)
+                .Where(item => item.TransferStatus != TransferStatus.Completed
+                    && item.TransferStatus != TransferStatus.Canceled
                     && item.TransferStatus != TransferStatus.Failed)
                 .Where(item => string.IsNullOrWhiteSpace(item.DownloadUrl))
                 .OrderBy(item => item.CreatedOn)
@@ -390,7 +389,7 @@ public class DownloadFolderService : IDownloadFolderService
                 TransferDirection.Download
             ),
             FolderPath = folder.Path,
-            Type = BatchItemType.File,
+            Type = BatchItemType.Asset,
             ParentCiFolderId = folder.CiId,
             Size = item.Size,
             OverrideExistingFile = true,
@@ -403,7 +402,7 @@ public class DownloadFolderService : IDownloadFolderService
     private void AssignDownloadInfoToAsset(BatchItem asset, BulkAssetDownloadItem downloadInfo)
     {
         asset.TransferStatus = TransferStatus.Pending;
-        asset.PrepareStatus = PrepareStatus.Complete;
+        asset.PrepareStatus = PrepareStatus.Ready;
         asset.DownloadUrl = downloadInfo.Location;
         asset.IsDownloadable = downloadInfo.IsDownloadable;
         asset.IsArchiving = downloadInfo.IsArchiving;
@@ -435,7 +434,7 @@ public class DownloadFolderService : IDownloadFolderService
                 .Include(item => item.Batch)
                 .Where(item => item.CreatedById == _currentUser.GetUserId()!.Value)
                 .Where(item => item.Type == BatchItemType.Folder)
-                .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.Running)
+                .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.InProgress)
                 .Where(item => item.PrepareStatus == PrepareStatus.Pending)
                 .Where(item => item.Direction == TransferDirection.Download)
                 .FirstOrDefaultAsync(cancellationToken);
@@ -444,7 +443,7 @@ public class DownloadFolderService : IDownloadFolderService
             {
                 return null;
             }
-            folder.PrepareStatus = PrepareStatus.Running;
+            folder.PrepareStatus = PrepareStatus.Preparing;
 
             await _dbContext.SaveChangesAsync(cancellationToken);
 
@@ -552,7 +551,7 @@ public class DownloadFolderService : IDownloadFolderService
             var batch = await _dbContext
                 .BatchTransfers
                 .Where(b => b.CreatedById == _currentUser.GetUserId()!.Value)
-                .Where(b => b.TransferStatus == BatchTransferStatus.Running)
+                .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
                 .Where(b => b.Direction == TransferDirection.Download)
                 .Where(b => b.PrepareStatus == PrepareStatus.Pending)
                 .Where(b => b.ClientPath != null)
@@ -564,7 +563,7 @@ public class DownloadFolderService : IDownloadFolderService
                 return null;
             }
 
-            batch.PrepareStatus = PrepareStatus.Running;
+            batch.PrepareStatus = PrepareStatus.Preparing;
 
             await _dbContext.SaveChangesAsync(cancellationToken);
 

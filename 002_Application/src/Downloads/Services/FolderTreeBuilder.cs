@@ -49,9 +49,9 @@ public class FolderTreeBuilder
             {
                 CiId = item.Id,
                 Name = FileSanitizer.SanitizeFolderName(item.Name),
-                TransferStatus = TransferStatus.None,
-                PrepareStatus = PrepareStatus.NotPrepared,
-                VerificationStatus = VerificationStatus.NotVerified,
+                TransferStatus = TransferStatus.Pending,
+                PrepareStatus = PrepareStatus.Pending,
+                VerificationStatus = VerificationStatus.Pending,
                 BatchId = batch.Id,
                 Batch = batch,
                 CreatedById = user.GetUserId().Value,
@@ -112,7 +112,7 @@ public class FolderTreeBuilder
             child.ServerAbsolutePath = Helpers.ServerPathHelper.ResolveBatchItemServerPath(
                 child.Name,
                 root.ServerAbsolutePath,
-                TransferDirection.DOWNLOAD);
+                TransferDirection.Download);
             AssignPathsRecursive(child);
         }
     }

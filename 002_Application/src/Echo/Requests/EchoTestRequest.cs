@@ -1,6 +1,5 @@
 using Application.Common;
 using Application.Common.Interfaces;
-using Domain.Constants;
 using FluentValidation;
 
 namespace Application.Echo.Requests;

@@ -20,6 +20,6 @@ public class TransferInsufficientStorageNotificationHandler(ISender sender, ILog
         logger.LogWarning("Transfer {TransferName} (BatchId: {BatchId}, BatchItemId: {BatchItemId}) has insufficient storage. Pausing batch transfer.", 
             notification.Name, notification.BatchId, notification.BatchItemId);
         // RuntimeThreshold marks the pause as raised at runtime, not by a user.
-        await sender.Send(new PauseBatchCommand(notification.BatchId, BatchPauseSource.RuntimeThreshold), cancellationToken);
+        await sender.Send(new PauseBatchCommand(notification.BatchId, BatchPauseSource.InsufficientStorage), cancellationToken);
     }
 }

@@ -141,7 +141,7 @@ internal static class LocalTransferStatusContentLookup
         // CreateFolderStatus receives null.
         var assetStats = await context.BatchItems
             .Where(item => item.CreatedById == userId)
-            .Where(item => item.Type == BatchItemType.File)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.RootFolderId != null && rootFolderItemIds.Contains(item.RootFolderId.Value))
             .GroupBy(item => item.RootFolderId!.Value)
             .Select(group => new FolderAssetTransferStats
@@ -254,7 +254,7 @@ internal static class LocalTransferStatusContentLookup
         // once preparation is complete, Pending before that.
         if (stats is null || stats.AssetCount == 0)
         {
-            return root.PrepareStatus == PrepareStatus.Complete
+            return root.PrepareStatus == PrepareStatus.Ready
                 ? TransferStatus.Queued
                 : TransferStatus.Pending;
         }

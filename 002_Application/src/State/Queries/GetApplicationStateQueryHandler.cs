@@ -33,15 +33,15 @@ public class GetApplicationStateQueryHandler(IApplicationDbContext context, ICur
         // yields no group at all.
         var currentBatchGroups = await context.BatchTransfers
             .Where(batch => batch.CreatedById == userId)
-            .Where(batch => batch.TransferStatus == TransferStatus.Transferring || batch.TransferStatus == TransferStatus.Pending)
+            .Where(batch => batch.TransferStatus == BatchTransferStatus.InProgress || batch.TransferStatus == BatchTransferStatus.Paused)
             .Where(batch => batch.WatchFolderId == null)
             .GroupBy(batch => batch.Direction)
             .Select(g => new
             {
                 Direction = g.Key,
                 Count = g.Count(),
-                InProgressCount = g.Count(batch => batch.TransferStatus == TransferStatus.Transferring),
-                PausedCount = g.Where(batch => batch.TransferStatus == TransferStatus.Pending).LongCount(),
+                InProgressCount = g.Count(batch => batch.TransferStatus == BatchTransferStatus.InProgress),
+                PausedCount = g.Where(batch => batch.TransferStatus == BatchTransferStatus.Paused).LongCount(),
                 Speed = g.Sum(batch => batch.Speed)
             })
             .ToListAsync(cancellationToken);
@@ -51,22 +51,23 @@ public class GetApplicationStateQueryHandler(IApplicationDbContext context, ICur
         var downloadInfo = currentBatchGroups.FirstOrDefault(b => b.Direction == TransferDirection.Download);
         var uploadInfo = currentBatchGroups.FirstOrDefault(b => b.Direction == TransferDirection.Upload);
 
+        // Completion is keyed on verification status, not transfer status, so a batch counts only
+        // once verified.
+        var completedBatchCount = await context.BatchTransfers
+            .Where(batch => batch.CreatedById == userId)
+            .Where(batch => batch.VerificationStatus == VerificationStatus.Verified)
+            .Where(batch => batch.WatchFolderId == null)
+            .CountAsync(cancellationToken);
+
         var appState = new ApplicationStateDto()
         {
             InProgressDownloadBatchCount = downloadInfo?.InProgressCount ?? 0,
             InProgressUploadBatchCount = uploadInfo?.InProgressCount ?? 0,
+            CompletedBatchCount = completedBatchCount,
             DownloadSpeed = downloadInfo?.Speed ?? 0,
             UploadSpeed = uploadInfo?.Speed ?? 0,
             PausedBatchCount = (downloadInfo?.PausedCount ?? 0) + (uploadInfo?.PausedCount ?? 0),
         };
-
-        // Completion is keyed on verification status, not transfer status, so a batch counts only
-        // once verified.
-        appState.CompletedBatchCount = await context.BatchTransfers
-            .Where(batch => batch.CreatedById == userId)
-            .Where(batch => batch.VerificationStatus == VerificationStatus.Completed)
-            .Where(batch => batch.WatchFolderId == null)
-            .CountAsync(cancellationToken);
 
         return appState;
     }

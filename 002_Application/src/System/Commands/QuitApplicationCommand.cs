@@ -1,7 +1,7 @@
 using Application.Batches.Commands;
 using Microsoft.Extensions.Hosting;
 
-namespace Application.System.Commands;
+namespace Application.SystemCommands;
 
 public class QuitApplicationCommand : IRequest
 {

@@ -183,24 +183,23 @@ public class GenerateBatchReportCommandHandler(IApplicationDbContext dbContext)
                 BatchId = a.BatchId,
                 FileId = a.CiId,
                 FileName = a.Name,
+                FileSize = a.Size.ToString(),
+                TransferType = a.Direction.ToString("G"),
+                // CreatedOn is converted to local time here and again inside TryFormatDate, which has
+                // no effect on a Local value.
+                RequestDate = command.TryFormatDate(a.CreatedOn.ToLocalTime()),
+                RequestTime = command.TryFormatTime(a.CreatedOn.ToLocalTime().TimeOfDay),
+                TransferStatus = a.TransferStatus.ToString("G"),
+                TransferDate = command.TryFormatDate(a.TransferredOn?.ToLocalTime()),
+                // TransferTime is an empty string rather than null when the item has not been
+                // transferred.
+                TransferTime = a.TransferredOn.HasValue ? command.TryFormatTime(a.TransferredOn.Value.ToLocalTime().TimeOfDay) : "",
+                LocalMd5Checksum = a.LocalMd5Checksum,
+                CiMd5Checksum = a.CiMd5Checksum,
+                NetworkName = command.NetworkName,
+                SpaceName = command.SpaceName,
+                LocalPath = a.Path,
             };
-
-            record.FileSize = a.Size.ToString();
-            record.TransferType = a.Direction.ToString("G");
-            // CreatedOn is converted to local time here and again inside TryFormatDate, which has
-            // no effect on a Local value.
-            record.RequestDate = command.TryFormatDate(a.CreatedOn.ToLocalTime());
-            record.RequestTime = command.TryFormatTime(a.CreatedOn.ToLocalTime().TimeOfDay);
-            record.TransferStatus = a.TransferStatus.ToString("G");
-            record.TransferDate = command.TryFormatDate(a.TransferredOn?.ToLocalTime());
-            // TransferTime is an empty string rather than null when the item has not been
-            // transferred.
-            record.TransferTime = a.TransferredOn.HasValue ? command.TryFormatTime(a.TransferredOn.Value.ToLocalTime().TimeOfDay) : "";
-            record.LocalMd5Checksum = a.LocalMd5Checksum;
-            record.CiMd5Checksum = a.CiMd5Checksum;
-            record.NetworkName = command.NetworkName;
-            record.SpaceName = command.SpaceName;
-            record.LocalPath = a.Path;
             return record;
         }).ToList();
     }

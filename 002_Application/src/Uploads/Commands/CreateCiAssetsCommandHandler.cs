@@ -1,6 +1,4 @@
 using Application.Common.Interfaces;
-using Application.Dto;
-using Application.Extensions;
 using Application.Events.Assets;
 using Application.Events.Transfers;
 using Application.Services;
@@ -90,12 +88,12 @@ public class CreateCiAssetsCommandHandler : IRequestHandler<CreateCiAssetsComman
         var candidateItems = await _context.BatchItems
             .AsNoTracking()
             .Where(item => item.CreatedById == _user.GetUserId())
-            .Where(item => item.Batch.TransferStatus == (int)TransferStatus.Preparing)
-            .Where(item => item.Type == (int)ItemType.File)
-            .Where(item => item.PrepareStatus == (int)PrepareStatus.Pending)
+            .Where(item => item.Batch.TransferStatus == BatchTransferStatus.InProgress)
+            .Where(item => item.Type == BatchItemType.Asset)
+            .Where(item => item.PrepareStatus == PrepareStatus.Pending)
             .Where(item => item.Parent == null ||
-                           (item.Parent.PrepareStatus == (int)PrepareStatus.Completed && item.Parent.CiId != null))
-            .Where(item => item.Direction == (int)TransferDirection.Upload)
+                           (item.Parent.PrepareStatus == PrepareStatus.Ready && item.Parent.CiId != null))
+            .Where(item => item.Direction == TransferDirection.Upload)
             .OrderBy(item => item.CreatedOn)
             .Select(item => new CreateCiAssetCandidate(
                 item.Id,
@@ -459,7 +457,7 @@ public class CreateCiAssetsCommandHandler : IRequestHandler<CreateCiAssetsComman
             var correlationId = item.Id.ToString();
             // PrepareStatus is set to Completed even for errors and missing results. Fail and
             // Pause set the transfer outcome separately.
-            item.PrepareStatus = PrepareStatus.Completed;
+            item.PrepareStatus = PrepareStatus.Ready;
             state.MarkProcessed(item);
 
             if (createdItems.TryGetValue(correlationId, out var createdItem))
@@ -566,7 +564,7 @@ public class CreateCiAssetsCommandHandler : IRequestHandler<CreateCiAssetsComman
 
             if (createdItems.TryGetValue(name, out var createdItem))
             {
-                item.PrepareStatus = PrepareStatus.Completed;
+                item.PrepareStatus = PrepareStatus.Ready;
                 item.CiId = createdItem.Id;
                 state.AddCreatedAsset(item, ResolveParentFolderId(item));
                 continue;
@@ -686,7 +684,7 @@ public class CreateCiAssetsCommandHandler : IRequestHandler<CreateCiAssetsComman
             ResetDirectS3Fields(item);
             // Marked Completed so the item leaves the Pending query. Fail then records
             // InvalidFileType.
-            item.PrepareStatus = PrepareStatus.Completed;
+            item.PrepareStatus = PrepareStatus.Ready;
             item.Fail(InvalidFileTypeCode, null);
             state.MarkProcessed(item);
         }

@@ -43,7 +43,7 @@ public class CreateCiFoldersCommandHandler : IRequestHandler<CreateCiFoldersComm
             var folderToCreate = await _dbContext.BatchItems.Include(i => i.Parent)
                 .Include(i => i.Batch)
                 .Where(i => i.CreatedById == _user.GetUserId()!.Value
-                && i.Batch.TransferStatus == BatchTransferStatus.Upload
+                && i.Batch.TransferStatus == BatchTransferStatus.InProgress
                 && i.Type == BatchItemType.Folder
                 && i.Direction == TransferDirection.Upload
                 && (i.ParentCiFolderId != null || (i.Parent != null && i.Parent.CiId != null))

@@ -31,7 +31,7 @@ public class HashCompletedFilesCommandHandler(
     {
         var uploadsInProgress = await _context.BatchTransfers
             .Where(b => b.CreatedById == _user.GetUserId())
-            .AnyAsync(b => b.TransferStatus == TransferStatus.InProgress, cancellationToken);
+            .AnyAsync(b => b.TransferStatus == BatchTransferStatus.InProgress, cancellationToken);
 
         // Any in-progress batch of this user skips the whole run, so files still being written are
         // never hashed.
@@ -42,11 +42,11 @@ public class HashCompletedFilesCommandHandler(
         // checksum drop out of later queries.
         var itemsToHash = await _context.BatchItems
             .Where(item => item.CreatedById == _user.GetUserId())
-            .Where(item => item.Batch.TransferStatus != TransferStatus.Pending &&
-                           item.Batch.TransferStatus != TransferStatus.Completed &&
+            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.InProgress &&
+                           item.Batch.TransferStatus != BatchTransferStatus.Completed &&
                            item.Batch.VerificationStatus != VerificationStatus.Failed &&
                            item.Batch.VerificationStatus != VerificationStatus.Verified)
-            .Where(item => item.Type == BatchItemType.File)
+            .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.TransferStatus == TransferStatus.Completed)
             .Where(item => string.IsNullOrWhiteSpace(item.LocalMd5Checksum))
             .OrderBy(item => item.CreatedOn)

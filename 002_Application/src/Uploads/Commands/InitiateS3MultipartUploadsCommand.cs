@@ -2,8 +2,6 @@ namespace Application.Uploads.Commands;
 
 using Application.Common.Interfaces;
 using Application.Services;
-using CiApi.Services;
-using Common.Options;
 using Domain.Entities;
 using EFCore.BulkExtensions;
 using MediatR;

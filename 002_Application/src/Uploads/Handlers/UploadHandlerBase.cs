@@ -4,6 +4,7 @@ using Ardalis.GuardClauses;
 using MediatR;
 using Uploader;
 using Uploader.Exceptions;
+using CiApiException = Uploader.Exceptions.CiApiException;
 
 namespace Application.Uploads.Handlers;
 

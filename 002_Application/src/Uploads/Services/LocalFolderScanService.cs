@@ -78,10 +78,10 @@ public class LocalFolderScanService : ILocalFolderScanService
             BatchItem? folder = await _context.BatchItems
                 .Include(f => f.Batch)
                 .Where(f => f.CreatedById == _user.GetUserId().Value)
-                .Where(f => f.Batch.TransferStatus == BatchTransferStatus.Initiated)
+                .Where(f => f.Batch.TransferStatus == BatchTransferStatus.InProgress)
                 .Where(f => f.Type == BatchItemType.Folder)
-                .Where(f => f.Direction == TransferDirection.ClientToServer)
-                .Where(f => f.PrepareStatus == PrepareStatus.NotStarted)
+                .Where(f => f.Direction == TransferDirection.Upload)
+                .Where(f => f.PrepareStatus == PrepareStatus.Pending)
                 .OrderBy(f => f.CreatedOn)
                 .FirstOrDefaultAsync(cancellationToken);
 
@@ -89,7 +89,7 @@ public class LocalFolderScanService : ILocalFolderScanService
             {
                 // Marking Started and saving inside the gate is the claim; once the permit is
                 // released, the next caller's query no longer matches this row.
-                folder.PrepareStatus = PrepareStatus.Started;
+                folder.PrepareStatus = PrepareStatus.Preparing;
                 await _context.SaveChangesAsync(cancellationToken);
             }
 
@@ -135,7 +135,7 @@ public class LocalFolderScanService : ILocalFolderScanService
 
             // Completed is set only after both enumerations finish, and it is saved before the
             // empty-root check reads the batch.
-            folder.PrepareStatus = PrepareStatus.Completed;
+            folder.PrepareStatus = PrepareStatus.Ready;
             await _context.SaveChangesAsync(cancellationToken);
 
             // If this is a BatchRoot and the Batch has no file/folder items, the Folder itself is an empty folder.
@@ -144,9 +144,9 @@ public class LocalFolderScanService : ILocalFolderScanService
             {
                 // Prepare, transfer and verification are all completed together for an empty root,
                 // so no later stage waits on a batch that has nothing to move.
-                folder.Batch.PrepareStatus = PrepareStatus.Completed;
+                folder.Batch.PrepareStatus = PrepareStatus.Ready;
                 folder.Batch.TransferStatus = BatchTransferStatus.Completed;
-                folder.Batch.VerificationStatus = VerificationStatus.Completed;
+                folder.Batch.VerificationStatus = VerificationStatus.Verified;
                 await _context.SaveChangesAsync(cancellationToken);
 
                 // The event carries the batch's own counters, which are zero or unchanged here
@@ -220,7 +220,7 @@ public class LocalFolderScanService : ILocalFolderScanService
                 {
                     Name = CiNameSanitizer.SanitizeFolderName(dir.Name),
                     Path = dir.FullName,
-                    ServerAbsolutePath = ServerPathHelper.ResolveBatchItemServerPath(CiNameSanitizer.SanitizeFolderName(dir.Name), folder.ServerAbsolutePath, TransferDirection.ClientToServer),
+                    ServerAbsolutePath = ServerPathHelper.ResolveBatchItemServerPath(CiNameSanitizer.SanitizeFolderName(dir.Name), folder.ServerAbsolutePath, TransferDirection.Upload),
                     FolderPath = folder.Path,
                     ParentId = folder.Id,
                     RootFolderId = folder.RootFolderId ?? folder.Id,
@@ -230,10 +230,10 @@ public class LocalFolderScanService : ILocalFolderScanService
                     ParentCiFolderId = folder.CiId,
                     BatchId = folder.BatchId,
                     Type = BatchItemType.Folder,
-                    TransferStatus = TransferStatus.NotStarted,
-                    PrepareStatus = PrepareStatus.NotStarted,
-                    VerificationStatus = VerificationStatus.NotStarted,
-                    Direction = TransferDirection.ClientToServer,
+                    TransferStatus = TransferStatus.Pending,
+                    PrepareStatus = PrepareStatus.Pending,
+                    VerificationStatus = VerificationStatus.Pending,
+                    Direction = TransferDirection.Upload,
                     Size = 0,
                     CiMd5Checksum = null,
                     IsFromCatalog = folder.IsFromCatalog
@@ -272,7 +272,7 @@ public class LocalFolderScanService : ILocalFolderScanService
             // items.
             HashSet<string> existingPaths = await _context.BatchItems
                 .Where(i => i.BatchId == folder.BatchId
-                            && i.Type == BatchItemType.File
+                            && i.Type == BatchItemType.Asset
                             && chunkPaths.Contains(i.Path))
                 .Select(i => i.Path)
                 .ToHashSetAsync(cancellationToken);
@@ -284,7 +284,7 @@ public class LocalFolderScanService : ILocalFolderScanService
                 {
                     Name = f.Name,
                     Path = f.FullName,
-                    ServerAbsolutePath = ServerPathHelper.ResolveBatchItemServerPath(f.Name, folder.ServerAbsolutePath, TransferDirection.ClientToServer),
+                    ServerAbsolutePath = ServerPathHelper.ResolveBatchItemServerPath(f.Name, folder.ServerAbsolutePath, TransferDirection.Upload),
                     FolderPath = folder.Path,
                     Size = f.Length,
                     ParentId = folder.Id,
@@ -293,11 +293,11 @@ public class LocalFolderScanService : ILocalFolderScanService
                     CiId = null,
                     ParentCiFolderId = folder.CiId,
                     BatchId = folder.BatchId,
-                    Type = BatchItemType.File,
-                    TransferStatus = TransferStatus.NotStarted,
-                    PrepareStatus = PrepareStatus.NotStarted,
-                    VerificationStatus = VerificationStatus.NotStarted,
-                    Direction = TransferDirection.ClientToServer,
+                    Type = BatchItemType.Asset,
+                    TransferStatus = TransferStatus.Pending,
+                    PrepareStatus = PrepareStatus.Pending,
+                    VerificationStatus = VerificationStatus.Pending,
+                    Direction = TransferDirection.Upload,
                     CiSpaceId = folder.CiSpaceId,
                     IsFromCatalog = folder.IsFromCatalog,
                     CiMd5Checksum = null

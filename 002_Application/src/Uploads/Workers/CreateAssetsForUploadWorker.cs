@@ -1,3 +1,5 @@
+using Application.Uploads.Commands;
+
 namespace Application.Uploads.Workers;
 
 /// <summary>

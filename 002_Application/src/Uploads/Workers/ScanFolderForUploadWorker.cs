@@ -1,3 +1,5 @@
+using Application.Uploads.Services;
+
 namespace Application.Uploads.Workers;
 
 /// <summary>

@@ -47,7 +47,7 @@ public class DisableWatchFolderCommandHandler : IRequestHandler<DisableWatchFold
         watchFolder.Status = Domain.Enums.WatchFolderStatus.Disabled;
         await dbContext.SaveChangesAsync(cancellationToken);
         // The audit entry is written only after the status change has been saved.
-        await sender.Send(new RecordAuditEntryCommand($"Disabled watch folder {watchFolder.Id}.", watchFolder.Id, Domain.Enums.WatchAuditEventCategory.System, watchFolder.Path!), cancellationToken);
+        await sender.Send(new RecordAuditEntryCommand($"Disabled watch folder {watchFolder.Id}.", watchFolder.Id, Domain.Enums.WatchAuditEventCategory.WatchFolderManagement, watchFolder.Path!), cancellationToken);
 
         logger.LogInformation("Disabled watch folder {WatchFolderId}", request.WatchFolderId);
     }

@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 using Application.Common.Interfaces;
 using CsvHelper;
 using CsvHelper.Configuration.Attributes;
+using IndexAttribute = CsvHelper.Configuration.Attributes.IndexAttribute;
 using Domain.Enums;
 using MediatR;
 using Microsoft.EntityFrameworkCore;

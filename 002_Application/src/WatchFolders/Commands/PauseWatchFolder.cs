@@ -32,7 +32,7 @@ public class PauseWatchFolderCommandHandler(
         // Watching stops and the status is saved before batches are paused or the audit entry is
         // recorded. If either later send fails, the folder stays Unwatched in the database.
         folderWatcher.UnwatchFolder(watchFolder.Path);
-        watchFolder.Status = WatchFolderStatus.Unwatched;
+        watchFolder.Status = WatchFolderStatus.Paused;
         await dbContext.SaveChangesAsync(cancellationToken);
 
         await sender.Send(new Batches.Commands.PauseWatchFolderBatchesCommand
@@ -42,7 +42,7 @@ public class PauseWatchFolderCommandHandler(
 
         await sender.Send(new RecordAuditEntryCommand(
             $"Paused watch folder {watchFolder.Id}.", watchFolder.Id,
-            WatchAuditEventCategory.Unknown, watchFolder.Path, null, null),
+            WatchAuditEventCategory.WatchFolderManagement, watchFolder.Path, null, null),
             cancellationToken);
 
         logger.LogInformation("Paused watch folder {WatchFolderId}", request.WatchFolderId);

@@ -82,7 +82,7 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
                 await _sender.Send(new RecordAuditEntryCommand(
                     "Transfer not found - marking as failed.",
                     watchFile.WatchDirectory.WatchFolderId,
-                    WatchAuditEventCategory.Reconciliation,
+                    WatchAuditEventCategory.Execution,
                     watchFile.Path,
                     null,
                     null), cancellationToken);
@@ -114,7 +114,7 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
                     await _sender.Send(new RecordAuditEntryCommand(
                         "Transfer completed successfully.",
                         watchFile.WatchDirectory.WatchFolderId,
-                        WatchAuditEventCategory.Reconciliation,
+                        WatchAuditEventCategory.Execution,
                         watchFile.Path,
                         null,
                         null), cancellationToken);
@@ -134,7 +134,7 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
                             ? "Transfer canceled." 
                             : "Transfer failed.",
                         watchFile.WatchDirectory.WatchFolderId,
-                        WatchAuditEventCategory.Reconciliation,
+                        WatchAuditEventCategory.Execution,
                         watchFile.Path,
                         null,
                         null), cancellationToken);
@@ -178,7 +178,7 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
                 await _sender.Send(new RecordAuditEntryCommand(
                         $"Updated directory stats - {deltas.Value.CompletedCountDelta} completed, {deltas.Value.FailedCountDelta} failed.",
                         deltas.Value.WatchFolderId,
-                        WatchAuditEventCategory.Reconciliation,
+                        WatchAuditEventCategory.Execution,
                         deltas.Value.Path,
                         null,
                         null), cancellationToken);

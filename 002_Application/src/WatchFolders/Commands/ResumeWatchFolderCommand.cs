@@ -50,7 +50,7 @@ public class ResumeWatchFolderCommandHandler : IRequestHandler<ResumeWatchFolder
         // Restarts the file watch before the status change is saved. If saving fails, the folder
         // is still being watched while its stored status is unchanged.
         _folderWatcher.WatchFolder(watchFolder.Path, watchFolder.Id);
-        watchFolder.Status = WatchFolderStatus.Active;
+        watchFolder.Status = WatchFolderStatus.Enabled;
         // Marks the folder for rescan so files that arrived while it was paused are picked up by
         // the next scan pass.
         watchFolder.NeedsRescan = true;
@@ -67,7 +67,7 @@ public class ResumeWatchFolderCommandHandler : IRequestHandler<ResumeWatchFolder
         await _sender.Send(new RecordAuditEntryCommand(
             $"Resumed watch folder {watchFolder.Id}.",
             watchFolder.Id,
-            WatchAuditEventCategory.Processing,
+            WatchAuditEventCategory.WatchFolderManagement,
             ResourcePath: watchFolder.Path), cancellationToken);
 
         _logger.LogInformation("Resumed watch folder {WatchFolderId}", request.WatchFolderId);

@@ -54,7 +54,7 @@ public class ScanLocalWatchFoldersCommandHandler : IRequestHandler<ScanLocalWatc
         await _sender.Send(new RecordAuditEntryCommand(
             "Watch folder queued for rescan.",
             watchFolder.Id,
-            WatchAuditEventCategory.Scan,
+            WatchAuditEventCategory.Discovery,
             ResourcePath: watchFolder.Path), cancellationToken);
     }
 
@@ -66,7 +66,7 @@ public class ScanLocalWatchFoldersCommandHandler : IRequestHandler<ScanLocalWatc
     {
         var watchFolder = await _dbContext.WatchFolders
             .Include(wf => wf.RootDirectory)
-            .Where(wf => wf.Direction == WatchFolderDirection.Upload && wf.Status == WatchFolderStatus.Active)
+            .Where(wf => wf.Direction == WatchFolderDirection.UploadToCi && wf.Status == WatchFolderStatus.Enabled)
             .Where(wf => wf.NeedsRescan)
             .OrderBy(wf => wf.CreatedOn)
             .FirstOrDefaultAsync(cancellationToken);

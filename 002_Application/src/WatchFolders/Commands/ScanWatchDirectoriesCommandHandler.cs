@@ -49,7 +49,7 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
         await sender.Send(new RecordAuditEntryCommand(
             "Directory scan started.",
             watchDir.WatchFolderId,
-            WatchAuditEventCategory.SyncEvent,
+            WatchAuditEventCategory.Discovery,
             watchDir.Path), cancellationToken);
 
         var dirInfo = fileSystem.GetDirectoryInfo(watchDir.Path);
@@ -74,7 +74,7 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
             // The status stays unchanged if the directory holds no files at all.
             if (watchDir.FileCount > 0)
             {
-                watchDir.SyncStatus = WatchFolderSyncStatus.NeedsSync;
+                watchDir.SyncStatus = WatchFolderSyncStatus.Pending;
             }
 
             await dbContext.SaveChangesAsync(cancellationToken);
@@ -129,7 +129,7 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
         await sender.Send(new RecordAuditEntryCommand(
             $"Directory scan completed in {stopwatch.ElapsedMilliseconds}ms — {insertedFiles.Count} new file(s), {insertedSubdirs.Count} new subdirectory(ies) discovered.",
             watchDir.WatchFolderId,
-            WatchAuditEventCategory.SyncEvent,
+            WatchAuditEventCategory.Discovery,
             watchDir.Path), cancellationToken);
     }
 
@@ -137,8 +137,8 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
     {
         var watchDir = await dbContext.WatchDirectories
             .Include(wd => wd.WatchFolder)
-            .Where(wd => wd.WatchFolder.Status == WatchFolderStatus.Active)
-            .Where(wd => wd.WatchFolder.Direction == WatchDirectionType.Upload)
+            .Where(wd => wd.WatchFolder.Status == WatchFolderStatus.Enabled)
+            .Where(wd => wd.WatchFolder.Direction == WatchFolderDirection.UploadToCi)
             .Where(wd => wd.NeedsRescan)
             .OrderBy(wd => wd.CreatedOn)
             .FirstOrDefaultAsync(cancellationToken);
@@ -181,7 +181,7 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
                 CreatedOn = f.CreationTimeUtc,
                 CorrelationId = Guid.NewGuid().ToString(),
                 CreatedById = user.GetUserId()!.Value,
-                SyncStatus = WatchFolderSyncStatus.Discovering,
+                SyncStatus = WatchFolderSyncStatus.Pending,
             })
             .ToList();
 
@@ -215,7 +215,7 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
                 FolderCount = 0,
                 CreatedOn = d.CreationTimeUtc,
                 CreatedById = user.GetUserId()!.Value,
-                SyncStatus = WatchFolderSyncStatus.NeedsScan,
+                SyncStatus = WatchFolderSyncStatus.Pending,
                 WatchFolderId = parent.WatchFolderId,
                 WatchFolder = parent.WatchFolder,
                 ParentWatchDirectoryId = parent.Id,

@@ -45,7 +45,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
         // not each group. Files left over stay Pending for a later run.
         var potentialList = await _context.WatchFiles.Include(wf => wf.WatchDirectory)
             .ThenInclude(wd => wd.WatchFolder)
-                    .Where(wf => wf.WatchDirectory.WatchFolder.Status == WatchFolderStatus.Active && wf.WatchDirectory.CiFolderId != null && wf.CreatedById == _currentUser.GetUserId() && wf.SyncStatus == WatchFolderSyncStatus.Pending)
+                    .Where(wf => wf.WatchDirectory.WatchFolder.Status == WatchFolderStatus.Enabled && wf.WatchDirectory.CiFolderId != null && wf.CreatedById == _currentUser.GetUserId() && wf.SyncStatus == WatchFolderSyncStatus.Pending)
                     .Take(batchSize)
                     .GroupBy(wf => new { wf.WatchDirectory.WatchFolder.CiSpaceId, wf.WatchDirectory.WatchFolderId })
                     .ToListAsync(cancellationToken);
@@ -80,9 +80,9 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
             {
                 // Every file in a group shares one WatchFolderId, so the first file's folder gives
                 // the direction for the whole group.
-                var direction = group.First().WatchDirectory.WatchFolder.Direction == WatchFolderDirection.FromCi
-                    ? TransferDirection.FromCi
-                    : TransferDirection.ToCi;
+                var direction = group.First().WatchDirectory.WatchFolder.Direction == WatchFolderDirection.DownloadFromCi
+                    ? TransferDirection.Download
+                    : TransferDirection.Upload;
 
                 // A copy, so the filters can drop files without changing the grouping.
                 var items = group.ToList();
@@ -106,7 +106,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                     await _sender.Send(new RecordAuditEntryCommand(
                         "Transfer started.",
                         file.WatchDirectory.WatchFolderId,
-                        WatchAuditEventCategory.SyncProcessing,
+                        WatchAuditEventCategory.Planning,
                         file.Path), cancellationToken);
                 }
 
@@ -128,7 +128,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                             Path = file.Path,
                             Size = asset?.Size ?? file.Size,
                             Direction = direction,
-                            Type = BatchItemType.File,
+                            Type = BatchItemType.Asset,
                             Name = file.Name,
                             ParentFolderId = file.WatchDirectory.CiFolderId,
                             WatchFolderId = file.WatchDirectory.WatchFolderId,
@@ -147,7 +147,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                 await _sender.Send(new RecordAuditEntryCommand(
                     $"Queued {items.Count} file(s) for {direction:G} transfer.",
                     group.First().WatchDirectory.WatchFolderId,
-                    WatchAuditEventCategory.SyncProcessing,
+                    WatchAuditEventCategory.Planning,
                     group.First().WatchDirectory.WatchFolder.Path), cancellationToken);
 
                 // Saves per group, so groups done before an exception stay saved when a later one
@@ -180,7 +180,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
         CancellationToken cancellationToken)
     {
         // Downloads skip the check and get back the same list instance.
-        if (direction == TransferDirection.FromCi) return watchFiles;
+        if (direction == TransferDirection.Download) return watchFiles;
 
         var result = new List<WatchFile>();
         foreach (var file in watchFiles)
@@ -200,7 +200,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                 await _sender.Send(new RecordAuditEntryCommand(
                     $"Waiting - asset \"{file.CiAssetId}\" is still being processed in CI.",
                     file.WatchDirectory.WatchFolderId,
-                    WatchAuditEventCategory.SyncProcessing,
+                    WatchAuditEventCategory.Planning,
                     file.Path), cancellationToken);
                 continue;
             }
@@ -220,7 +220,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
         TransferDirection direction,
         CancellationToken cancellationToken)
     {
-        if (direction == TransferDirection.FromCi) return watchFiles;
+        if (direction == TransferDirection.Download) return watchFiles;
 
         var result = new List<WatchFile>();
         foreach (var file in watchFiles)
@@ -237,7 +237,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                 await _sender.Send(new RecordAuditEntryCommand(
                     $"Skipped - asset \"{file.CiAssetId}\" is in a failed state in CI.",
                     file.WatchDirectory.WatchFolderId,
-                    WatchAuditEventCategory.SyncProcessing,
+                    WatchAuditEventCategory.Planning,
                     file.Path), cancellationToken);
                 continue;
             }

@@ -27,9 +27,9 @@ namespace Application.WatchFolders.Queries
                 {
                     Status = g.Key,
                     Total = g.Count(),
-                    Failed = g.Count(wd => wd.SyncStatus == SyncStatus.ChecksumFailed),
-                    Active = g.Count(wd => wd.SyncStatus == SyncStatus.NotSynced),
-                    Completed = g.Count(wd => wd.SyncStatus == SyncStatus.Synced)
+                    Failed = g.Count(wd => wd.SyncStatus == WatchFolderSyncStatus.Failed),
+                    Active = g.Count(wd => wd.SyncStatus == WatchFolderSyncStatus.Pending),
+                    Completed = g.Count(wd => wd.SyncStatus == WatchFolderSyncStatus.Completed)
                 })
                 .FirstOrDefaultAsync(cancellationToken);
 
@@ -43,9 +43,9 @@ namespace Application.WatchFolders.Queries
                 {
                     Status = g.Key,
                     Total = g.Count(),
-                    Failed = g.Count(wf => wf.SyncStatus == SyncStatus.ChecksumFailed),
-                    Active = g.Count(wf => wf.SyncStatus == SyncStatus.NotSynced),
-                    Completed = g.Count(wf => wf.SyncStatus == SyncStatus.Synced)
+                    Failed = g.Count(wf => wf.SyncStatus == WatchFolderSyncStatus.Failed),
+                    Active = g.Count(wf => wf.SyncStatus == WatchFolderSyncStatus.Pending),
+                    Completed = g.Count(wf => wf.SyncStatus == WatchFolderSyncStatus.Completed)
                 })
                 .FirstOrDefaultAsync(cancellationToken);
 

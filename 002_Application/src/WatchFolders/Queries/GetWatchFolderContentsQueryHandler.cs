@@ -82,7 +82,7 @@ public class GetWatchFolderContentsQueryHandler : IRequestHandler<GetWatchFolder
         // produced.
         materializedItems.ForEach(i =>
         {
-            if (i.Type == ContentItemType.Directory && watchDirectorySpeeds.TryGetValue(i.Id, out var speedStats))
+            if (i.Type == ContentItemType.Folder && watchDirectorySpeeds.TryGetValue(i.Id, out var speedStats))
             {
                 i.Speed = speedStats.Speed;
                 i.SecondsRemaining = speedStats.SecondsRemaining;
@@ -104,7 +104,7 @@ public class GetWatchFolderContentsQueryHandler : IRequestHandler<GetWatchFolder
         var transferStats = await _context.BatchItems
             .AsNoTracking()
             .Where(bt =>
-                bt.TransferStatus == BatchTransferStatus.InProgress &&
+                bt.TransferStatus == TransferStatus.InProgress &&
                 bt.WatchFileId != null &&
                 watchFileIds.Contains(bt.WatchFileId.Value))
             .GroupBy(bt => bt.WatchFileId!.Value)

@@ -36,10 +36,10 @@ public class GetWatchFolderCountsQueryHandler
             .Select(g => new
             {
                 Total = g.Count(),
-                Uploads = g.Count(f => f.Direction == WatchFolderDirection.Upload),
-                Downloads = g.Count(f => f.Direction == WatchFolderDirection.Download),
-                Active = g.Count(f => f.Status == WatchFolderStatus.Active),
-                UpToDate = g.Count(f => f.Status == WatchFolderStatus.Active
+                Uploads = g.Count(f => f.Direction == WatchFolderDirection.UploadToCi),
+                Downloads = g.Count(f => f.Direction == WatchFolderDirection.DownloadFromCi),
+                Active = g.Count(f => f.Status == WatchFolderStatus.Enabled),
+                UpToDate = g.Count(f => f.Status == WatchFolderStatus.Enabled
                     && (f.RootDirectory == null || f.RootDirectory.FailedCount == 0)),
                 Paused = g.Count(f => f.Status == WatchFolderStatus.Paused),
                 Disabled = g.Count(f => f.Status == WatchFolderStatus.Disabled),

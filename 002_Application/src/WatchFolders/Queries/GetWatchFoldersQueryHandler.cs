@@ -109,7 +109,7 @@ public class GetWatchFoldersQueryHandler : IRequestHandler<GetWatchFoldersQuery,
         // The page's folder ids are sent to the database as a list, so only this page's transfers
         // are read and grouped.
         var transferStats = await this.context.BatchTransfers.AsNoTracking()
-            .Where(bt => bt.TransferStatus == TransferStatus.InProgress && bt.WatchFolderId != null && watchFolders.Select(wf => wf.Id).Contains(bt.WatchFolderId!.Value))
+            .Where(bt => bt.TransferStatus == BatchTransferStatus.InProgress && bt.WatchFolderId != null && watchFolders.Select(wf => wf.Id).Contains(bt.WatchFolderId!.Value))
             .GroupBy(bt => bt.WatchFolderId!.Value)
             .Select(g => new
             {

@@ -129,7 +129,7 @@ public class FileSystemEventBuffer : IFileSystemEventBuffer, IAsyncDisposable
         {
             LocalFileCreated or LocalFolderCreated => LocalFsEventType.Created,
             LocalFileDeleted or LocalFolderDeleted => LocalFsEventType.Deleted,
-            LocalFileChanged or LocalFolderChanged => LocalFsEventType.Changed,
+            LocalFileChanged or LocalFolderChanged => LocalFsEventType.Modified,
             LocalFileRenamed or LocalFolderRenamed => LocalFsEventType.Renamed,
             LocalFileMoved or LocalFolderMoved => LocalFsEventType.Moved,
             _ => UnknownEventType(e)

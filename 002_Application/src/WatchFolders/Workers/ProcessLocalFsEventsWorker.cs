@@ -10,7 +10,7 @@ namespace Application.WatchFolders.Workers;
 public class ProcessLocalFsEventsWorker : WorkerBase<ProcessLocalFsEventsWorker>
 {
     public ProcessLocalFsEventsWorker(IServiceScopeFactory scopeFactory, ICurrentUser user, ILogger<ProcessLocalFsEventsWorker> logger)
-        : base(user, logger, isRunAlwaysOn: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

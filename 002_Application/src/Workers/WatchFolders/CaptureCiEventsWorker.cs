@@ -21,7 +21,7 @@ public class CaptureCiEventsWorker : WorkerBase<CaptureCiEventsWorker>
         ICurrentUser user,
         IServiceScopeFactory scopeFactory,
         ILogger<CaptureCiEventsWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -19,7 +19,7 @@ public class CreateWatchCiFoldersWorker : WorkerBase<CreateWatchCiFoldersWorker>
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<CreateWatchCiFoldersWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -19,7 +19,7 @@ public class ProcessCiEventsWorker : WorkerBase<ProcessCiEventsWorker>
         ICurrentUser user,
         IServiceScopeFactory scopeFactory,
         ILogger<ProcessCiEventsWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

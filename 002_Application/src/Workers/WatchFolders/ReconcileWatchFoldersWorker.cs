@@ -19,7 +19,7 @@ public class ReconcileWatchFoldersWorker : WorkerBase<ReconcileWatchFoldersWorke
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<ReconcileWatchFoldersWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

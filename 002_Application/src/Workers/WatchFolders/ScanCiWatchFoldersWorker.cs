@@ -19,7 +19,7 @@ public class ScanCiWatchFoldersWorker : WorkerBase<ScanCiWatchFoldersWorker>
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<ScanCiWatchFoldersWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -19,7 +19,7 @@ public class ScanLocalWatchFoldersWorker : WorkerBase<ScanLocalWatchFoldersWorke
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<ScanLocalWatchFoldersWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -19,7 +19,7 @@ public class ScanWatchDirectoriesWorker : WorkerBase<ScanWatchDirectoriesWorker>
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<ScanWatchDirectoriesWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -19,7 +19,7 @@ public class SyncWatchFoldersWorker : WorkerBase<SyncWatchFoldersWorker>
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
         ILogger<SyncWatchFoldersWorker> logger)
-        : base(user, logger, logOnSuccess: true)
+        : base(user, logger, addJitter: true)
     {
         _scopeFactory = scopeFactory;
     }

@@ -52,8 +52,8 @@ public class CreateDownloadWatchFolderCommandHandler : IRequestHandler<CreateDow
             CreatedById = _user.GetUserId()!.Value,
             CiSpaceId = request.CiSpaceId,
             CiRootFolderId = request.CiFolderId,
-            Direction = WatchFolderDirection.Download,
-            Status = WatchFolderStatus.ActiveWatching,
+            Direction = WatchFolderDirection.DownloadFromCi,
+            Status = WatchFolderStatus.Enabled,
             NeedsRescan = true // Initial scan to sync with CI
         };
 
@@ -66,7 +66,7 @@ public class CreateDownloadWatchFolderCommandHandler : IRequestHandler<CreateDow
             FileCount = 0L,
             FolderCount = 0L,
             CiFolderId = request.CiFolderId,
-            SyncStatus = WatchFolderSyncStatus.NotScanned,
+            SyncStatus = WatchFolderSyncStatus.Pending,
             NeedsRescan = true // Initial scan to sync with CI
         };
 
@@ -93,7 +93,7 @@ public class CreateDownloadWatchFolderCommandHandler : IRequestHandler<CreateDow
             _fileSystem.CreateDirectory(request.Path);
         }
 
-        await _sender.Send(new RecordAuditEntryCommand($"Created download watch folder with ID {watchFolder.Id} for path {request.Path} and CI folder ID {request.CiFolderId}.", watchFolder.Id, WatchAuditEventCategory.Success, Path: request.Path), cancellationToken);
+        await _sender.Send(new RecordAuditEntryCommand($"Created download watch folder with ID {watchFolder.Id} for path {request.Path} and CI folder ID {request.CiFolderId}.", watchFolder.Id, WatchAuditEventCategory.Materialization, Path: request.Path), cancellationToken);
 
         // Published last so handlers see committed rows and an existing local directory.
         await _publisher.Publish(new WatchFolderCreated

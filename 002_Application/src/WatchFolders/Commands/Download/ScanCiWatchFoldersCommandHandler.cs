@@ -1,4 +1,5 @@
 using Application.Downloads.Services;
+using CiApi.Models;
 using EFCore.BulkExtensions;
 
 namespace Application.WatchFolders.Commands.Download;
@@ -39,7 +40,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
         await _sender.Send(new RecordAuditEntryCommand(
             "CI directory scan started.",
             watchDir.WatchFolderId,
-            WatchAuditEventCategory.Scan,
+            WatchAuditEventCategory.Discovery,
             watchDir.Path), cancellationToken);
 
         // Failures are logged and swallowed so the completion audit entry is always written,
@@ -57,7 +58,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
         await _sender.Send(new RecordAuditEntryCommand(
             "CI directory scan completed.",
             watchDir.WatchFolderId,
-            WatchAuditEventCategory.Scan,
+            WatchAuditEventCategory.Discovery,
             watchDir.Path), cancellationToken);
     }
 
@@ -66,7 +67,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
         var watchDir = await _dbContext.WatchDirectories
             .Include(wd => wd.WatchFolder)
             .Where(wd => wd.WatchFolder.Status == WatchFolderStatus.Enabled)
-            .Where(wd => wd.WatchFolder.Direction == WatchFolderDirection.Download)
+            .Where(wd => wd.WatchFolder.Direction == WatchFolderDirection.DownloadFromCi)
             .Where(wd => wd.NeedsRescan)
             .Where(wd => wd.CiFolderId != null)
             .OrderBy(wd => wd.CreatedOn)
@@ -258,7 +259,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
                 .ToHashSetAsync(cancellationToken);
 
             const int assetPageSize = 100;
-            long assetOffset = 0;
+            int assetOffset = 0;
             GetDownloadableAssetsByFolderIdResponse response;
 
             do
@@ -298,7 +299,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
                             CiAssetId = item.Id,
                             CiFolderId = dir.CiFolderId,
                             Size = item.Size,
-                            SyncStatus = WatchFolderSyncStatus.Todo,
+                            SyncStatus = WatchFolderSyncStatus.Pending,
                             CreatedById = dir.CreatedById,
                             CorrelationId = Guid.NewGuid().ToString(),
                             CreatedOn = DateTime.UtcNow

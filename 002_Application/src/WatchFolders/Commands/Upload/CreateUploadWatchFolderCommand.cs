@@ -97,8 +97,8 @@ public class CreateUploadWatchFolderCommandHandler : IRequestHandler<CreateUploa
             CiRootFolderId = rootCiFolderId,
 
             // state
-            Direction = WatchFolderDirection.Upload,
-            Status = WatchFolderStatus.Active,
+            Direction = WatchFolderDirection.UploadToCi,
+            Status = WatchFolderStatus.Enabled,
             NeedsRescan = true
         };
 
@@ -158,7 +158,7 @@ public class CreateUploadWatchFolderCommandHandler : IRequestHandler<CreateUploa
         await _sender.Send(new RecordAuditEntryCommand(
             $"Created upload watch folder with ID {watchFolder.Id} for path {watchFolder.Path} and CI folder ID {watchFolder.CiRootFolderId}.",
             watchFolder.Id,
-            WatchAuditEventCategory.System,
+            WatchAuditEventCategory.WatchFolderManagement,
             watchFolder.Path,
             null,
             null

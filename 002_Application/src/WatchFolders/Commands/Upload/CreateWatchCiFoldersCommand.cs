@@ -42,7 +42,7 @@ public class CreateWatchCiFoldersCommandHandler : IRequestHandler<CreateWatchCiF
             .Include(wd => wd.ParentWatchDirectory)
             .Include(wd => wd.WatchFolder)
                 .ThenInclude(wf => wf.RootDirectory)
-            .Where(wd => wd.CreatedById == _user.GetUserId()!.Value && wd.WatchFolder.Direction == WatchFolderDirection.Upload && wd.CiFolderId == null && (wd.ParentWatchDirectory == null || wd.ParentWatchDirectory.CiFolderId != null))
+            .Where(wd => wd.CreatedById == _user.GetUserId()!.Value && wd.WatchFolder.Direction == WatchFolderDirection.UploadToCi && wd.CiFolderId == null && (wd.ParentWatchDirectory == null || wd.ParentWatchDirectory.CiFolderId != null))
             .FirstOrDefaultAsync(cancellationToken);
 
         // The query is repeated after every creation, so children become eligible once their
@@ -75,7 +75,7 @@ public class CreateWatchCiFoldersCommandHandler : IRequestHandler<CreateWatchCiF
             await _sender.Send(new RecordAuditEntryCommand(
                 $"Created CI folder with ID {newCiFolder.FolderId} for watch directory with ID {folderToCreate.Id} at path {folderToCreate.Path}.",
                 folderToCreate.WatchFolderId,
-                WatchAuditEventCategory.Remote,
+                WatchAuditEventCategory.Materialization,
                 folderToCreate.Path,
                 null,
                 newCiFolder.FolderId
@@ -87,7 +87,7 @@ public class CreateWatchCiFoldersCommandHandler : IRequestHandler<CreateWatchCiF
                 .Include(wd => wd.ParentWatchDirectory)
                 .Include(wd => wd.WatchFolder)
                     .ThenInclude(wf => wf.RootDirectory)
-                .Where(wd => wd.CreatedById == _user.GetUserId()!.Value && wd.WatchFolder.Direction == WatchFolderDirection.Upload && wd.CiFolderId == null && (wd.ParentWatchDirectory == null || wd.ParentWatchDirectory.CiFolderId != null))
+                .Where(wd => wd.CreatedById == _user.GetUserId()!.Value && wd.WatchFolder.Direction == WatchFolderDirection.UploadToCi && wd.CiFolderId == null && (wd.ParentWatchDirectory == null || wd.ParentWatchDirectory.CiFolderId != null))
             .FirstOrDefaultAsync(cancellationToken);
         }
     }

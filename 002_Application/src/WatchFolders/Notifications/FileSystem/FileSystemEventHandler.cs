@@ -1,8 +1,5 @@
-using Application.Assets.Commands;
-using Application.Assets.Queries;
 using Application.Common.Interfaces;
 using Application.WatchFolders.Commands;
-using Application.WatchFolders.Notifications.FileSystem.Local;
 using Application.WatchFolders.Services;
 using Domain.Common;
 using Domain.Enums;
@@ -40,7 +37,7 @@ public class FileSystemEventHandler<TNotification> : INotificationHandler<TNotif
 
         // A missing WatchFolderId is recorded as 0. The audit entry is awaited before buffering,
         // so a failing audit send stops the event from being queued.
-        await sender.Send(new RecordAuditEntryCommand($"Captured File System Event: {notification.EventType:G} for path {notification.ResourcePath}", notification.WatchFolderId.GetValueOrDefault(), WatchAuditEventCategory.File, notification.ResourcePath, notification.PreviousResourcePath), cancellationToken);
+        await sender.Send(new RecordAuditEntryCommand($"Captured File System Event: {notification.EventType:G} for path {notification.ResourcePath}", notification.WatchFolderId.GetValueOrDefault(), WatchAuditEventCategory.Discovery, notification.ResourcePath, notification.PreviousResourcePath), cancellationToken);
 
         // The event is buffered rather than acted on directly. Handling is deferred to whatever
         // drains the buffer.

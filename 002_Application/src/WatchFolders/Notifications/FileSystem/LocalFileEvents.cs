@@ -9,7 +9,7 @@ namespace Application.WatchFolders.Notifications.FileSystem;
 public class LocalFileChanged : FileSystemEvent
 {
     public LocalFileChanged(string name, string fullPath, long watchFolderId) : 
-        base(name, fullPath, watchFolderId, LocalFsEventType.Changed, null, null)
+        base(name, fullPath, watchFolderId, LocalFsEventType.Modified, null, null)
     {
     }
 }

@@ -9,7 +9,7 @@ namespace Application.WatchFolders.Notifications.FileSystem;
 public class LocalFolderChanged : FileSystemEvent
 {
     public LocalFolderChanged(string name, string fullPath, long watchFolderId) : 
-        base(name, fullPath, watchFolderId, LocalFsEventType.Changed, null, null)
+        base(name, fullPath, watchFolderId, LocalFsEventType.Modified, null, null)
     {
     }
 }

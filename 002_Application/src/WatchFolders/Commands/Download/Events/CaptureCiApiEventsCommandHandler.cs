@@ -71,8 +71,8 @@ public class CaptureCiApiEventsCommandHandler(
     {
         var lockedSpaceIds = await dbContext.WatchFolders
             .Where(folder => folder.CreatedById == user.GetUserId())
-            .Where(folder => folder.Direction == WatchFolderDirection.To)
-            .Where(folder => folder.Status == WatchFolderStatus.Ok)
+            .Where(folder => folder.Direction == WatchFolderDirection.DownloadFromCi)
+            .Where(folder => folder.Status == WatchFolderStatus.Enabled)
             .ToListAsync(cancellationToken);
 
         if (lockedSpaceIds.Count == 0)
@@ -397,7 +397,7 @@ public class CaptureCiApiEventsCommandHandler(
             await writeSender.Send(new RecordAuditEntryCommand(
                 Reason: $"CI {ciEvent.Type} event captured.",
                 WatchFolderId: ciEvent.WatchDirectory.WatchFolderId,
-                Category: WatchAuditEventCategory.Event,
+                Category: WatchAuditEventCategory.Discovery,
                 Path: ciEvent.WatchFile?.Path ?? ciEvent.WatchDirectory.Path,
                 CorrelationId: ciEvent.CiEventId), cancellationToken);
         }

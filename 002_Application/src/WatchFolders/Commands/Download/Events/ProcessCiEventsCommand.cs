@@ -41,10 +41,10 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
             .Include(e => e.WatchDirectory)
             .Include(e => e.TargetWatchDirectory)
             .Include(e => e.WatchFile)
-            .Where(e => e.WatchDirectory.WatchFolder.Status == WatchFolderStatus.Ready)
+            .Where(e => e.WatchDirectory.WatchFolder.Status == WatchFolderStatus.Enabled)
             .Where(e => e.CreatedById == user.GetUserId())
-            .Where(e => e.Status == CiEventStatus.None)
-            .Where(e => e.WatchDirectory.SyncStatus != SyncStatus.PendingDelete)
+            .Where(e => e.Status == CiEventStatus.Pending)
+            .Where(e => e.WatchDirectory.SyncStatus != WatchFolderSyncStatus.PendingDelete)
             .OrderBy(e => e.CreatedOn)
             .Take(500)
             .ToListAsync(cancellationToken);
@@ -109,7 +109,7 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
                 await sender.Send(new RecordAuditEntryCommand(
                     $"Skipped - CI event type '{ciEvent.Type}' is not yet supported.",
                     ciEvent.WatchDirectoryId,
-                    WatchAuditEventCategory.Engine,
+                    WatchAuditEventCategory.Health,
                     ciEvent.WatchFile?.Path ?? ciEvent.WatchDirectory.Path,
                     CiEventId: ciEvent.CiEventId), cancellationToken);
                 break;

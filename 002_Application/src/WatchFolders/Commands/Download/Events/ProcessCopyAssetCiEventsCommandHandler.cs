@@ -39,7 +39,7 @@ public class ProcessCopyAssetCiEventsCommandHandler(IApplicationDbContext dbCont
             CreatedById = asset.CreatedById,
             CiAssetId = asset.CiAssetId,
             CiFolderId = destWatchDirectory.CiFolderId,
-            SyncStatus = WatchFolderSyncStatus.Idle,
+            SyncStatus = WatchFolderSyncStatus.Completed,
             CorrelationId = Guid.NewGuid().ToString(),
             Size = asset.Size
         };

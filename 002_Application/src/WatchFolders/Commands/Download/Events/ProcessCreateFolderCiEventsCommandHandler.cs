@@ -59,7 +59,7 @@ public class ProcessCreateFolderCiEventsCommandHandler
             Path = targetPath,
             ParentWatchDirectoryId = parentFolder.Id,
             CreatedById = parentFolder.CreatedById,
-            SyncStatus = WatchFolderSyncStatus.Off,
+            SyncStatus = WatchFolderSyncStatus.Completed,
             FileCount = 0,
             FolderCount = 0,
             Size = 0,
@@ -83,7 +83,7 @@ public class ProcessCreateFolderCiEventsCommandHandler
             new RecordAuditEntryCommand(
                 $"Folder \"{newFolder.Name}\" created from CI event.",
                 newFolder.WatchFolderId,
-                WatchAuditEventCategory.CiEventProcessing,
+                WatchAuditEventCategory.Materialization,
                 newFolder.Path,
                 CiEventId: request.CreateFolderEvent.CiEventId),
             cancellationToken);

@@ -104,7 +104,7 @@ public class ProcessUploadAssetCiEventsCommandHandler : IRequestHandler<ProcessC
 		await _sender.Send(new RecordAuditEntryCommand(
 			$"File \"{newAsset.Name}\" queued for download from CI.",
 			request.CreateAssetEvent.WatchDirectory.WatchFolderId,
-			WatchAuditEventCategory.FileEvent,
+			WatchAuditEventCategory.Planning,
 			newAsset.Path,
 			null,
 			request.CreateAssetEvent.CiEventId

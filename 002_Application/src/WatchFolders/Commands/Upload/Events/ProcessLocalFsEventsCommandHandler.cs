@@ -28,8 +28,8 @@ public class ProcessLocalFsEventsCommandHandler(
         var eventGroups = await _dbContext.LocalFsEvents
             .Include(e => e.WatchFolder)
                 .ThenInclude(e => e.RootDirectory)
-            .Where(e => e.WatchFolder.Status == WatchFolderStatus.Active)
-            .Where(e => e.ProcessStatus == LocalFsEventProcessStatus.Queued)
+            .Where(e => e.WatchFolder.Status == WatchFolderStatus.Enabled)
+            .Where(e => e.ProcessStatus == LocalFsEventProcessStatus.Pending)
             .OrderBy(e => e.Id)
             .Take(100)
             .GroupBy(e => new { e.ResourcePath, e.PreviousResourcePath, e.Kind })
@@ -85,7 +85,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - no matching watch folder found for this path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -106,7 +106,7 @@ public class ProcessLocalFsEventsCommandHandler(
         {
             // Only Move events get a second chance through the previous path; every other kind
             // with no resolvable parent is skipped.
-            if (fsEvent.Kind == LocalFsEventType.Move && fsEvent.PreviousResourcePath != null)
+            if (fsEvent.Kind == LocalFsEventType.Moved && fsEvent.PreviousResourcePath != null)
             {
                 var previousFilePath = Path.GetDirectoryName(fsEvent.PreviousResourcePath);
                 // This may resolve the old parent, so the move handlers can end up re-parenting
@@ -121,7 +121,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped - no matching watch directory found for this path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Success,
+                        EventCategory: WatchAuditEventCategory.Materialization,
                         Path: fsEvent.ResourcePath,
                         PreviousPath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
@@ -133,7 +133,7 @@ public class ProcessLocalFsEventsCommandHandler(
         // counts as existing anywhere in the watch folder.
         var exists = await ItemExistsAsync(fsEvent, matchingWatchDirectory, cancellationToken);
 
-        if (fsEvent.Kind == LocalFsEventType.Create && exists == false)
+        if (fsEvent.Kind == LocalFsEventType.Created && exists == false)
         {
             if (fsEvent.IsDirectory)
             {
@@ -171,7 +171,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Folder queued for upload.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Information,
+                        EventCategory: WatchAuditEventCategory.Planning,
                         Path: watchDirectory.Path
                     ), cancellationToken);
             }
@@ -190,7 +190,7 @@ public class ProcessLocalFsEventsCommandHandler(
                     CreatedById = matchingWatchDirectory.CreatedById,
                     Size = info.Length,
                     CorrelationId = fsEvent.CorrelationId,
-                    SyncStatus = WatchFolderSyncStatus.Queued
+                    SyncStatus = WatchFolderSyncStatus.Pending
                 }).Entity;
 
 
@@ -207,7 +207,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "File queued for upload.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Information,
+                        EventCategory: WatchAuditEventCategory.Planning,
                         Path: watchFile.Path
                     ), cancellationToken);
             }
@@ -215,18 +215,18 @@ public class ProcessLocalFsEventsCommandHandler(
             fsEvent.ProcessStatus = LocalFsEventProcessStatus.Processed;
             return;
         }
-        else if (fsEvent.Kind == LocalFsEventType.Create && exists)
+        else if (fsEvent.Kind == LocalFsEventType.Created && exists)
         {
             fsEvent.ProcessStatus = LocalFsEventProcessStatus.Skipped;
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - already tracked.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
         }
-        else if (fsEvent.Kind == LocalFsEventType.Delete)
+        else if (fsEvent.Kind == LocalFsEventType.Deleted)
         {
             // Delete, Rename and Move set ProcessStatus inside their handlers. Every branch of
             // those handlers sets a status before returning.
@@ -239,15 +239,15 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - modify events are not yet supported.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath
                 ), cancellationToken);
         }
-        else if (fsEvent.Kind == LocalFsEventType.Rename)
+        else if (fsEvent.Kind == LocalFsEventType.Renamed)
         {
             await HandleRenameEventAsync(fsEvent, matchingWatchDirectory, cancellationToken);
         }
-        else if (fsEvent.Kind == LocalFsEventType.Move)
+        else if (fsEvent.Kind == LocalFsEventType.Moved)
         {
             await HandleMoveEventAsync(fsEvent, matchingWatchDirectory, cancellationToken);
         }
@@ -258,7 +258,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"Skipped - unknown event type '{fsEvent.Kind:G}'.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -285,7 +285,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped rename handling - no matching watch directory found for previous path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Success,
+                        EventCategory: WatchAuditEventCategory.Materialization,
                         Path: fsEvent.ResourcePath,
                         PreviousPath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
@@ -301,7 +301,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"Folder renamed: \"{fsEvent.PreviousResourcePath}\" -> \"{fsEvent.ResourcePath}\".",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: existingWatchDirectory.Path,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -324,7 +324,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped rename handling - no matching watch file found for previous path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Success,
+                        EventCategory: WatchAuditEventCategory.Materialization,
                         Path: fsEvent.ResourcePath,
                         PreviousPath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
@@ -338,7 +338,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"File renamed: \"{fsEvent.PreviousResourcePath}\" -> \"{fsEvent.ResourcePath}\".",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: existingWatchFile.Path,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -375,7 +375,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Folder deleted.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
@@ -394,7 +394,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "File deleted.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
@@ -404,7 +404,7 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped delete handling - no matching file or directory found for this path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath
                 ), cancellationToken);
     }
@@ -418,7 +418,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Move event treated as delete - target path is outside of watch folder.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -458,7 +458,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped move handling - no matching watch directory found for previous path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -485,7 +485,7 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                 $"Folder moved to new location within watch folder. Duration: {stopwatch.Elapsed.TotalSeconds:F2} seconds.",
                 fsEvent.WatchFolderId,
-                EventCategory: WatchAuditEventCategory.Success,
+                EventCategory: WatchAuditEventCategory.Materialization,
                 Path: existingWatchDirectory.Path,
                 PreviousPath: fsEvent.PreviousResourcePath
             ), cancellationToken);
@@ -505,7 +505,7 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped move handling - no matching watch file found for previous path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Success,
+                    EventCategory: WatchAuditEventCategory.Materialization,
                     Path: fsEvent.ResourcePath,
                     PreviousPath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
@@ -523,7 +523,7 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                 "File moved to new location within watch folder.",
                 fsEvent.WatchFolderId,
-                EventCategory: WatchAuditEventCategory.Success,
+                EventCategory: WatchAuditEventCategory.Materialization,
                 Path: existingWatchFile.Path,
                 PreviousPath: fsEvent.PreviousResourcePath
             ), cancellationToken);
@@ -664,7 +664,7 @@ public class ProcessLocalFsEventsCommandHandler(
         // before later events in the same batch look them up.
         return [.. eventGroups
             .Select(g => g.OrderByDescending(e => e.CreatedOn).First())
-            .OrderBy(e => e.Kind != LocalFsEventType.Rename) // Rename events first
+            .OrderBy(e => e.Kind != LocalFsEventType.Renamed) // Rename events first
             .ThenBy(e => e.CreatedOn)
             ];
     }

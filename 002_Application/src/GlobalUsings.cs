@@ -1,0 +1,17 @@
+global using Application.Common.Extensions;
+global using Application.Common.Interfaces;
+global using Application.Common.Mappings;
+global using Application.Common.Models;
+global using Application.Services;
+global using Application.Users;
+global using Application.Workers;
+global using AutoMapper;
+global using CiApi;
+global using Domain.Entities;
+global using Domain.Enums;
+global using EFCore.BulkExtensions;
+global using MediatR;
+global using Microsoft.EntityFrameworkCore;
+global using Microsoft.Extensions.DependencyInjection;
+global using Microsoft.Extensions.Logging;
+global using System.IO.Abstractions;

@@ -1,0 +1,8 @@
+using IpcServer.Models;
+
+namespace IpcServer.Services;
+
+public interface IIpcRequestHandler
+{
+    Task<IpcResponseMessage> HandleAsync(IpcRequestMessage request, CancellationToken cancellationToken);
+}
