@@ -205,6 +205,7 @@ public static class DependencyInjection
         services.AddHostedService<CalculateBatchStatsWorker>();
         services.AddHostedService<SaveTransfersStateWorker>();
         services.AddHostedService<BatchCleanupWorker>();
+        services.AddHostedService<PreventSystemSleepWorker>();
 
         return services;
     }

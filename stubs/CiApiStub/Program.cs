@@ -26,7 +26,8 @@ app.Use(async (context, next) =>
     var path = context.Request.Path.Value ?? "";
     var authorization = context.Request.Headers.Authorization.ToString();
     if (!path.StartsWith("/parts/") && !path.StartsWith("/download/") && !path.StartsWith("/admin/")
-        && (!authorization.StartsWith("Bearer ") || authorization.Length <= "Bearer ".Length))
+        && (!authorization.StartsWith("Bearer ") || authorization.Length <= "Bearer ".Length
+            || store.Run(() => store.RevokedTokens.Contains(authorization["Bearer ".Length..]))))
     {
         await Error("Unauthorized", "A bearer token is required.", 401).ExecuteAsync(context);
         return;
@@ -423,6 +424,9 @@ app.MapPost("/admin/untrash", (AdminBody body) => store.Run(() => store.Find(bod
 app.MapPost("/admin/delete", (AdminBody body) => store.Run(() => store.Find(body.Id!, includeRemoved: true) is { } node
     ? Ok(store.Change(node, node.IsFolder ? "DeleteFolder" : "DeleteAsset", n => n.Deleted = true))
     : NotFound(body.Id)));
+
+// A revoked token gets 401 from then on, as an expired one does.
+app.MapPost("/admin/revoke", (AdminBody body) => store.Run(() => Results.Json(store.RevokedTokens.Add(body.Name!))));
 
 app.MapGet("/admin/store", () => store.Run(() => Results.Json(new
 {

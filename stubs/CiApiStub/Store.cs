@@ -33,6 +33,8 @@ public class Store
 
     public List<Event> Events { get; } = [];
 
+    public HashSet<string> RevokedTokens { get; } = [];
+
     public static string NewId(string prefix) => $"{prefix}-{Guid.NewGuid():N}";
 
     public static bool IsExecutable(string name) =>

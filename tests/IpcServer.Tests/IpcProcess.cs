@@ -172,7 +172,7 @@ public sealed class IpcProcess : IAsyncDisposable
         return Encoding.UTF8.GetString(aes.DecryptCbc(bytes[16..], bytes[..16]));
     }
 
-    private static string ServerPath()
+    public static string RepoRoot()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(directory!.FullName, "CiTransfer.sln")))
@@ -180,8 +180,13 @@ public sealed class IpcProcess : IAsyncDisposable
             directory = directory.Parent;
         }
 
+        return directory.FullName;
+    }
+
+    private static string ServerPath()
+    {
         // The test runs from tests/IpcServer.Tests/bin/<Configuration>/<framework>/.
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        return Path.Combine(directory.FullName, "007_IpcServer", "bin", configuration, "net10.0", "IpcServer.dll");
+        return Path.Combine(RepoRoot(), "007_IpcServer", "bin", configuration, "net10.0", "IpcServer.dll");
     }
 }

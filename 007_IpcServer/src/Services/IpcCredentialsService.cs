@@ -38,10 +38,9 @@ public class IpcCredentialsService(IIpcChannel channel) : ICredentialsService
             var timeout = Task.Delay(30000);
             if (await Task.WhenAny(tcs.Task, timeout) == timeout)
             {
-                tcs.SetException(new Exception("Failed to get access token. Timeout."));
-                return tcs.Task.Result;
+                tcs.TrySetException(new Exception("Failed to get access token. Timeout."));
             }
-            return tcs.Task.Result;
+            return await tcs.Task;
         }
         finally
         {
