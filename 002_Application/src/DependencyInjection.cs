@@ -6,6 +6,7 @@ using Application.Downloads.Services;
 using Application.Services;
 using Application.Uploads;
 using Application.Uploads.Services;
+using Application.Uploads.Workers;
 using Application.WatchFolders.Helpers;
 using Application.WatchFolders.Services;
 using Application.Workers;
@@ -193,6 +194,7 @@ public static class DependencyInjection
         services.AddSingleton<IAwsCredentialCache, AwsCredentialCache>();
         services.AddScoped<ICheckStorageAndResumeTransfersService, CheckStorageAndResumeTransfersService>();
         services.AddScoped<IBatchStatsService, BatchStatsService>();
+        services.AddScoped<IBatchStatusService, BatchStatusService>();
         services.AddScoped<IBatchCleanupService, BatchCleanupService>();
         services.AddScoped<IDownloadBatchCleanupService, DownloadBatchCleanupService>();
         services.AddScoped<IUploadBatchCleanupService, UploadBatchCleanupService>();
@@ -203,9 +205,16 @@ public static class DependencyInjection
         services.AddHostedService<DownloadWorker>();
         services.AddHostedService<SaveFilePartsWorker>();
         services.AddHostedService<CalculateBatchStatsWorker>();
+        services.AddHostedService<UpdateBatchStatusWorker>();
         services.AddHostedService<SaveTransfersStateWorker>();
         services.AddHostedService<BatchCleanupWorker>();
         services.AddHostedService<PreventSystemSleepWorker>();
+        services.AddHostedService<ScanFolderForUploadWorker>();
+        services.AddHostedService<CreateCiFoldersWorker>();
+        services.AddHostedService<CreateAssetsForUploadWorker>();
+        services.AddHostedService<PollUploadedAssetStatusWorker>();
+        services.AddHostedService<FileHashWorker>();
+        services.AddHostedService<FileVerificationWorker>();
 
         return services;
     }

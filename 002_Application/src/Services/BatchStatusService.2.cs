@@ -6,18 +6,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Application.Services;
 
-/// <summary>
-/// Fills in FailureReasonCode for batches whose import finished without one.
-/// </summary>
-public interface IBatchStatusService
-{
-    public Task BackFillMissingStatusAndReason(List<long> batchIds, CancellationToken cancellationToken);
-}
-
-public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusService
+public partial class BatchStatusService
 {
     /// <summary>
-    /// 取込完了時に更新されなかったエラー理由を DB から集計して補完する
+    /// Fills in the FailureReasonCode of batches whose verification failed.
     /// </summary>
     public async Task BackFillMissingStatusAndReason(List<long> batchIds, CancellationToken cancellationToken)
     {
@@ -25,27 +17,27 @@ public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusS
         
         // Counts are computed per batch inside one query. Ids with no matching batch are silently
         // skipped, and an empty list updates nothing.
-        var batchProjections = await dbContext.BatchTransfers.AsNoTracking()
+        var batchProjections = await context.BatchTransfers.AsNoTracking()
             .Where(batch => batchIds.Contains(batch.Id))
             .Select(batch => new
             {
                 Batch = batch,
-                FileCount = dbContext.BatchItems
+                FileCount = context.BatchItems
                     .Where(item => item.BatchId == batch.Id)
-                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Where(item => item.Type == BatchItemType.Asset)
                     .Count(),
-                FailedCount = dbContext.BatchItems
+                FailedCount = context.BatchItems
                     .Where(item => item.BatchId == batch.Id)
-                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.TransferStatus == TransferStatus.Failed && !item.CanRetry)
                     .Count(),
-                VerificationFailedCount = dbContext.BatchItems
+                VerificationFailedCount = context.BatchItems
                     .Where(item => item.BatchId == batch.Id)
-                    .Where(item => item.Type == ConstItem.TypeCsv)
+                    .Where(item => item.Type == BatchItemType.Asset)
                     .Where(item => item.TransferStatus == TransferStatus.Failed)
                     .Where(item => item.IsVerificationFailed)
                     .Count(),
-                FirstItem = dbContext.BatchItems
+                FirstItem = context.BatchItems
                     .First(item => item.BatchId == batch.Id)
             })
             .ToListAsync(cancellationToken);
@@ -68,9 +60,9 @@ public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusS
                     // the case where it is not found on the re-query.
                     if (item.FailedCount == 1)
                     {
-                        var failureItem = await dbContext.BatchItems.AsNoTracking()
+                        var failureItem = await context.BatchItems.AsNoTracking()
                             .Where(item => item.BatchId == batch.Id)
-                            .Where(item => item.Type == ConstItem.TypeCsv)
+                            .Where(item => item.Type == BatchItemType.Asset)
                             .Where(item => item.TransferStatus == TransferStatus.Failed && !item.CanRetry)
                             .FirstOrDefaultAsync(cancellationToken);
                         batch.FailureReasonCode = failureItem?.FailureReasonCode ?? TransferReasonCode.UnexpectedError;
@@ -91,7 +83,7 @@ public class BatchStatusService(IApplicationDbContext dbContext) : IBatchStatusS
 
         // Only FailureReasonCode is written, in one bulk call; the rows were read with
         // AsNoTracking, so SaveChanges would not persist these changes.
-        await dbContext.BulkUpdateEntitiesAsync(batches, new BulkConfig
+        await context.BulkUpdateEntitiesAsync(batches, new BulkConfig
         {
             PropertiesToInclude = ["FailureReasonCode"]
         }, cancellationToken: cancellationToken);

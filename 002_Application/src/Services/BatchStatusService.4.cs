@@ -6,19 +6,16 @@ using Microsoft.Extensions.Logging;
 
 namespace Application.Services;
 
-public partial class BatchStatusService(
-    IApplicationDbContext dbContext,
-    ILogger<BatchStatusService> logger,
-    ICurrentUser currentUser) : IBatchStatusService
+public partial class BatchStatusService
 {
     public async Task TransitionBatchesAsync(CancellationToken cancellationToken)
     {
         // Runs first so a batch that is Preparing here can still reach Ready in the second update
         // of the same call.
-        var preparingCount = await dbContext.BatchTransfers
-            .Where(batch => batch.CreatedById == currentUser.GetUserId())
+        var preparingCount = await context.BatchTransfers
+            .Where(batch => batch.CreatedById == user.GetUserId())
             .Where(batch => batch.PrepareStatus == PrepareStatus.Pending)
-            .Where(batch => dbContext.BatchItems
+            .Where(batch => context.BatchItems
                 .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Any(item => item.PrepareStatus == PrepareStatus.Preparing))
@@ -34,22 +31,22 @@ public partial class BatchStatusService(
 
         // Takes Pending as well as Preparing batches (assumes the enum orders Pending before
         // Preparing), so a batch whose files all finish within one run skips straight to Ready.
-        var readyCount = await dbContext.BatchTransfers
-            .Where(batch => batch.CreatedById == currentUser.GetUserId())
+        var readyCount = await context.BatchTransfers
+            .Where(batch => batch.CreatedById == user.GetUserId())
             .Where(batch => batch.PrepareStatus <= PrepareStatus.Preparing)
-            .Where(batch => dbContext.BatchItems
+            .Where(batch => context.BatchItems
                 .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Count() > 0)
-            .Where(batch => batch.FileCount == dbContext.BatchItems
+            .Where(batch => batch.FileCount == context.BatchItems
                 .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .Count())
-            .Where(batch => batch.FolderCount == dbContext.BatchItems
+            .Where(batch => batch.FolderCount == context.BatchItems
                 .Where(item => item.Type == BatchItemType.Folder)
                 .Where(item => item.BatchId == batch.Id)
                 .Count())
-            .Where(batch => dbContext.BatchItems
+            .Where(batch => context.BatchItems
                 .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .All(item => item.PrepareStatus == PrepareStatus.Ready))

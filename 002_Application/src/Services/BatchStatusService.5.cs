@@ -7,19 +7,8 @@ using Domain.Enums;
 
 namespace Application.Services;
 
-public partial class BatchStatusService : IBatchStatusService
+public partial class BatchStatusService
 {
-    private readonly IApplicationDbContext _context;
-    private readonly ICurrentUser _currentUser;
-    private readonly ILogger<BatchStatusService> _logger;
-
-    public BatchStatusService(IApplicationDbContext context, ICurrentUser currentUser, ILogger<BatchStatusService> logger)
-    {
-        _context = context;
-        _currentUser = currentUser;
-        _logger = logger;
-    }
-
     /// <summary>
     /// Transitions batches based on item upload status:
     /// 1. TransferStatus: InProgress -> Completed - when all upload items are Uploaded
@@ -30,11 +19,11 @@ public partial class BatchStatusService : IBatchStatusService
     {
         // 1. Transition TransferStatus: InProgress -> Completed
         // Get batch IDs for prepared InProgress batches whose upload items are all uploaded
-        var completedBatchIds = await _context.BatchTransfers
-            .Where(b => b.CreatedById == _currentUser.GetUserId())
+        var completedBatchIds = await context.BatchTransfers
+            .Where(b => b.CreatedById == user.GetUserId())
             .Where(b => b.PrepareStatus == PrepareStatus.Ready)
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
-            .Where(b => _context.BatchItems
+            .Where(b => context.BatchItems
                 .Where(i => i.Type == BatchItemType.Asset)
                 .Where(i => i.BatchId == b.Id)
                 .All(i => i.TransferStatus == TransferStatus.Completed))
@@ -46,11 +35,11 @@ public partial class BatchStatusService : IBatchStatusService
         // UPDATE round trip when nothing matched.
         if (completedBatchIds.Count > 0)
         {
-            _logger.LogInformation("✅ Batch Transition: TransferStatus InProgress -> Completed for {Count} batches", completedBatchIds.Count);
+            logger.LogInformation("✅ Batch Transition: TransferStatus InProgress -> Completed for {Count} batches", completedBatchIds.Count);
             // ExecuteUpdateAsync writes straight to the database without SaveChanges and without
             // the change tracker, so BatchTransfer entities already loaded in this context keep
             // their old TransferStatus.
-            await _context.BatchTransfers
+            await context.BatchTransfers
                 .Where(batch => completedBatchIds.Contains(batch.Id))
                 .ExecuteUpdateAsync(setters => setters
                     .SetProperty(batch => batch.TransferStatus, batch => BatchTransferStatus.Completed),
@@ -60,14 +49,14 @@ public partial class BatchStatusService : IBatchStatusService
         // 2. Transition TransferStatus: InProgress -> Failed
         // Get batch IDs for InProgress batches with a failed upload item that cannot retry,
         // where all other upload items are uploaded or failed without retry
-        var failedBatchIds = await _context.BatchTransfers
-            .Where(b => b.CreatedById == _currentUser.GetUserId())
+        var failedBatchIds = await context.BatchTransfers
+            .Where(b => b.CreatedById == user.GetUserId())
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
-            .Where(b => _context.BatchItems
+            .Where(b => context.BatchItems
                     .Where(i => i.Type == BatchItemType.Asset)
                     .Where(i => i.BatchId == b.Id)
                     .Any(i => i.TransferStatus == TransferStatus.Failed && !i.CanRetry)
-                && _context.BatchItems
+                && context.BatchItems
                     .Where(i => i.Type == BatchItemType.Asset)
                     .Where(i => i.BatchId == b.Id)
                     .All(i => (i.TransferStatus == TransferStatus.Failed && !i.CanRetry)
@@ -80,10 +69,10 @@ public partial class BatchStatusService : IBatchStatusService
         // retryable failure or an unfinished upload item stays InProgress until a later run.
         if (failedBatchIds.Count > 0)
         {
-            _logger.LogInformation("❌ Batch Transition: TransferStatus InProgress -> Failed for {Count} batches", failedBatchIds.Count);
+            logger.LogInformation("❌ Batch Transition: TransferStatus InProgress -> Failed for {Count} batches", failedBatchIds.Count);
             // The update filters only by Id, so it sets every listed batch to Failed whatever
             // status it has when the statement runs.
-            await _context.BatchTransfers
+            await context.BatchTransfers
                 .Where(batch => failedBatchIds.Contains(batch.Id))
                 .ExecuteUpdateAsync(setters => setters
                     .SetProperty(batch => batch.TransferStatus, batch => BatchTransferStatus.Failed),

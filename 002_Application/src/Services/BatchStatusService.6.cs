@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Application.Common.Interfaces;
 using Application.Users;
-using Application.Features.Reconciliation.Commands.BankTransfer.BatchCompletedEvent;
-using Application.Features.Reconciliation.Commands.BankTransfer.BatchFailedEvent;
 using Domain.Entities;
 using MediatR;
 using Microsoft.Extensions.Logging;
@@ -10,12 +8,7 @@ using Application.Common.Extensions;
 
 namespace Application.Services;
 
-public partial class BatchStatusService(
-    IApplicationDbContext context,
-    ICurrentUser currentUser,
-    IMediator mediator,
-    ILogger<BatchStatusService> logger
-) : IBatchStatusService
+public partial class BatchStatusService
 {
     /// <summary>
     /// Every step only touches batches created by the current user. The steps run in a fixed order:
@@ -29,7 +22,7 @@ public partial class BatchStatusService(
         // the number of rows changed. Only Item-type items are considered. The >= test depends on
         // the enum order putting later stages above Verifying.
         var pendingCount = await context
-            .BatchTransfers.Where(batch => batch.CreatedById == currentUser.GetUserId())
+            .BatchTransfers.Where(batch => batch.CreatedById == user.GetUserId())
             .Where(batch =>
                 batch.VerificationStatus == VerificationStatus.Pending
             ) // Pending -> Verifying
@@ -60,7 +53,7 @@ public partial class BatchStatusService(
         // in the same call. All() is true on an empty set, so a Verifying batch with no Item-type
         // items counts as verified.
         var verifiedIds = await context
-            .BatchTransfers.Where(batch => batch.CreatedById == currentUser.GetUserId())
+            .BatchTransfers.Where(batch => batch.CreatedById == user.GetUserId())
             .Where(batch => batch.VerificationStatus == VerificationStatus.Verifying) // Verifying -> Verified
             .Where(batch =>
                 context
@@ -96,7 +89,7 @@ public partial class BatchStatusService(
         // This runs after the Verified update, so batches just verified are no longer Verifying
         // and are never also marked Failed.
         var verificationFailedIds = await context
-            .BatchTransfers.Where(batch => batch.CreatedById == currentUser.GetUserId())
+            .BatchTransfers.Where(batch => batch.CreatedById == user.GetUserId())
             .Where(batch =>
                 batch.VerificationStatus == VerificationStatus.Verifying
             ) // Verifying -> Failed

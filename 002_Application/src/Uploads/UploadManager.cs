@@ -275,7 +275,7 @@ public class UploadManager(
         catch (Exception ex)
         {
             logger.LogError(ex, "Error uploading asset {CiId}", asset.CiId);
-            asset.Fail(ex.Message, ex.ToString());
+            asset.Fail(ex);
             return TransferExecutionResult.Failed;
         }
         finally
@@ -573,8 +573,7 @@ public class UploadManager(
         var assets = await context.BatchItems
             .AsNoTracking()
             .Where(item => item.CreatedById == user.GetUserId()!.Value)
-            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.Failed
-                && item.Batch.TransferStatus != BatchTransferStatus.Completed)
+            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.Canceled)
             .Where(item => item.Batch.VerificationStatus == VerificationStatus.Pending
                 || item.Batch.VerificationStatus == VerificationStatus.Verifying)
             .Where(item => item.Type == BatchItemType.Asset)

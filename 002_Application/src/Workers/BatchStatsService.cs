@@ -29,7 +29,7 @@ public class BatchStatsService : IBatchStatsService
         var unfinishedBatches = _context.BatchTransfers
             .AsNoTracking()
             .Where(b => b.CreatedById == _user.GetUserId())
-            .Where(b => b.TransferStatus != BatchTransferStatus.Completed)
+            .Where(b => b.TransferStatus != BatchTransferStatus.Canceled)
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress || b.FileCount != b.TransferredCount + b.FailedCount || b.FileCount != b.VerifiedCount + b.VerificationFailedCount + b.FailedCount)
             .OrderBy(b => b.CreatedOn)
             .Take(batchesToUpdateLimit)

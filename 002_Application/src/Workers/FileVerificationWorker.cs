@@ -32,9 +32,9 @@ public class FileVerificationWorker(
         // later run.
         var verifiedQuery = context.BatchItems
             .Where(item => item.CreatedById == currentUser.GetUserId() &&
-                           // batch must be neither pending nor rejected
+                           // batch must have finished its transfer and not be canceled
                            item.Batch.TransferStatus != BatchTransferStatus.InProgress &&
-                           item.Batch.TransferStatus != BatchTransferStatus.Failed &&
+                           item.Batch.TransferStatus != BatchTransferStatus.Canceled &&
                            // must belong to an uploadable batch
                            item.Type == BatchItemType.Asset &&
                            // item must be downloaded from the batch

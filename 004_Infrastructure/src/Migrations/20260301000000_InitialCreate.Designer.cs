@@ -100,15 +100,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiMd5Checksum")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiSpaceId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("CompletedOn")
@@ -142,7 +139,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("FolderPath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("HasInsufficientDownloadRights")
@@ -185,14 +181,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("OverrideExistingFile")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ParentCiFolderId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long?>("ParentId")
@@ -202,7 +196,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("PausedOn")
@@ -230,7 +223,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ServerAbsolutePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("Size")
@@ -334,18 +326,15 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiSpaceId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("CleanupStatus")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ClientDriveName")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ClientPath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("CompletedOn")
@@ -394,7 +383,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("PauseSource")
@@ -523,22 +511,18 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiUserId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("EmailNormalized")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FirstName")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("LastName")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");

@@ -97,15 +97,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiMd5Checksum")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiSpaceId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("CompletedOn")
@@ -139,7 +136,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("FolderPath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("HasInsufficientDownloadRights")
@@ -185,14 +181,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("OverrideExistingFile")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ParentCiFolderId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long?>("ParentId")
@@ -202,7 +196,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("PausedOn")
@@ -230,7 +223,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ServerAbsolutePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("Size")
@@ -345,18 +337,15 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiSpaceId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("CleanupStatus")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ClientDriveName")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ClientPath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("CompletedOn")
@@ -417,7 +406,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("PauseSource")
@@ -520,7 +508,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiEventId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiFolderId")
@@ -554,7 +541,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Type")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("WatchDirectoryId")
@@ -638,7 +624,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CorrelationId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("CreatedById")
@@ -666,14 +651,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("PreviousResourcePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int>("ProcessStatus")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("ResourcePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("WatchFolderId")
@@ -697,22 +680,18 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiUserId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("EmailNormalized")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FirstName")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("LastName")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
@@ -733,7 +712,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("CreatedById")
@@ -743,18 +721,15 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Message")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("ModifiedOn")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("PreviousResourcePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ResourcePath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("WatchFolderId")
@@ -803,7 +778,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("NeedsRescan")
@@ -813,7 +787,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("Size")
@@ -853,7 +826,6 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CorrelationId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("CreatedById")
@@ -869,11 +841,9 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("Size")
@@ -906,11 +876,9 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("CiRootFolderId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("CiSpaceId")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long>("CreatedById")
@@ -935,14 +903,12 @@ namespace Infrastructure.src.Migrations
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("NeedsRescan")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("Path")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<long?>("RootDirectoryId")

@@ -225,11 +225,17 @@ internal class CiApiClient(
         {
             var errorBody = await response.Content.ReadFromJsonAsync<CiApiErrorBody>(cancellationToken);
 
-            return new CiApiException()
+            // The error code picks the typed exception that the callers catch.
+            CiApiException apiException = errorBody?.Code switch
             {
-                HttpStatusCode = response.StatusCode,
-                ErrorBody = errorBody
+                "DataTransferLimitExceeded" => new DataTransferLimitExceededException(),
+                "InsufficientSpaceAvailable" => new InsufficientSpaceAvailableException(),
+                "InvalidFileType" => new InvalidFileTypeException(),
+                _ => new CiApiException()
             };
+            apiException.HttpStatusCode = response.StatusCode;
+            apiException.ErrorBody = errorBody;
+            return apiException;
         }
         catch (Exception exception)
         {

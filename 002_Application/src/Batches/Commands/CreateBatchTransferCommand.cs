@@ -241,10 +241,10 @@ public class CreateBatchTransferCommandHandler : IRequestHandler<CreateBatchTran
         batch.HasAvailableDiskSpace = true;
 
         _context.BatchTransfers.Add(batch);
-
-        // The batch is tracked before it is saved, while its id may still be unset.
-        _transferTracker.TrackBatch(batch);
         await _context.SaveChangesAsync(cancellationToken);
+
+        // The batch is tracked once it is saved, so the tracker keys it by its real id.
+        _transferTracker.TrackBatch(batch);
     }
 
     /// <summary>

@@ -42,8 +42,7 @@ public class HashCompletedFilesCommandHandler(
         // checksum drop out of later queries.
         var itemsToHash = await _context.BatchItems
             .Where(item => item.CreatedById == _user.GetUserId())
-            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.InProgress &&
-                           item.Batch.TransferStatus != BatchTransferStatus.Completed &&
+            .Where(item => item.Batch.TransferStatus != BatchTransferStatus.Canceled &&
                            item.Batch.VerificationStatus != VerificationStatus.Failed &&
                            item.Batch.VerificationStatus != VerificationStatus.Verified)
             .Where(item => item.Type == BatchItemType.Asset)

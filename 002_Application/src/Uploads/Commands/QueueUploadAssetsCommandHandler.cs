@@ -36,7 +36,7 @@ public class QueueUploadAssetsCommandHandler : IRequestHandler<QueueUploadAssets
             .Where(item => item.CreatedById == _user.GetUserId())
             .Where(item => item.Batch.TransferStatus == BatchTransferStatus.InProgress)
             .Where(item => item.Type == BatchItemType.Asset)
-            .Where(item => item.TransferStatus == TransferStatus.Pending ||
+            .Where(item => item.TransferStatus == TransferStatus.Pending || item.TransferStatus == TransferStatus.Queued ||
                            (item.TransferStatus == TransferStatus.InProgress && !trackedItemIds.Contains(item.Id)))
             .Where(item => item.Direction == TransferDirection.Upload)
             .Where(item => item.Batch.TransferStatus != BatchTransferStatus.Paused)
