@@ -119,6 +119,14 @@ public sealed class IpcProcess : IAsyncDisposable
 
     public void CloseInput() => _process.StandardInput.Close();
 
+    /// <summary>
+    /// The command lines of the processes that the program started.
+    /// </summary>
+    public List<string> ChildCommandLines() => Directory.GetDirectories($"/proc/{_process.Id}/task")
+        .SelectMany(task => File.ReadAllText(Path.Combine(task, "children")).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        .Select(child => File.Exists($"/proc/{child}/cmdline") ? File.ReadAllText($"/proc/{child}/cmdline").Replace('\0', ' ').Trim() : "")
+        .ToList();
+
     public async ValueTask DisposeAsync()
     {
         if (!_process.HasExited)

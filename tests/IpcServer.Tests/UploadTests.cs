@@ -71,6 +71,40 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
             item => Assert.Equal((int)VerificationStatus.Verified, (int)item["verificationStatus"]!));
     }
 
+    [Fact]
+    public async Task SleepIsPreventedWhileABatchRunsAndAllowedAfter()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        await server.RequestAsync("UpdateUploaderConfigurationRequest", new { MaxBytesPerSecond = 100_000 });
+        var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(source, "slow.bin"), RandomNumberGenerator.GetBytes(3_500_000));
+
+        var batch = await UploadAsync(server, "workspace-io", false, await SpaceRootAsync("workspaces/workspace-io"), source, "slow.bin");
+
+        // The worker looks every 30 seconds; the throttled upload takes 35.
+        Assert.True(await WaitAsync(() => server.ChildCommandLines().Contains("sleep infinity"), 40));
+        var state = Content(await server.RequestAsync("GetApplicationStateQuery", new { }));
+        Assert.Equal(1, (int)state["InProgressUploadBatchCount"]!);
+        await WaitForBatchAsync(server, batch, b => (BatchTransferStatus)(int)b["TransferStatus"]! != BatchTransferStatus.InProgress);
+        Assert.True(await WaitAsync(() => !server.ChildCommandLines().Contains("sleep infinity"), 40));
+    }
+
+    private static async Task<bool> WaitAsync(Func<bool> condition, int seconds)
+    {
+        for (var waited = 0; waited < seconds * 2; waited++)
+        {
+            if (condition())
+            {
+                return true;
+            }
+
+            await Task.Delay(500);
+        }
+
+        return false;
+    }
+
     private async Task<string> SpaceRootAsync(string route)
     {
         using var request = new HttpRequestMessage(HttpMethod.Get, route);
