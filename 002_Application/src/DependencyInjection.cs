@@ -212,6 +212,7 @@ public static class DependencyInjection
         services.AddHostedService<ScanFolderForUploadWorker>();
         services.AddHostedService<CreateCiFoldersWorker>();
         services.AddHostedService<CreateAssetsForUploadWorker>();
+        services.AddHostedService<InitiateS3MultipartUploadWorker>();
         services.AddHostedService<PollUploadedAssetStatusWorker>();
         services.AddHostedService<FileHashWorker>();
         services.AddHostedService<FileVerificationWorker>();

@@ -72,6 +72,42 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
     }
 
     [Fact]
+    public async Task UploadSessionsPutTheFilesInS3AndAnEmptyFileFails()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload")).FullName;
+        var files = new Dictionary<string, byte[]>
+        {
+            ["Nested/Inner/big.bin"] = RandomNumberGenerator.GetBytes(6_000_000),
+            ["Nested/a.txt"] = "nested file"u8.ToArray(),
+            ["one.txt"] = "one file"u8.ToArray(),
+            ["empty.txt"] = []
+        };
+        foreach (var (path, bytes) in files)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, path))!);
+            await File.WriteAllBytesAsync(Path.Combine(source, path), bytes);
+        }
+
+        var root = await SpaceRootAsync("workspaces/workspace-s3");
+        var batch = await UploadAsync(server, "workspace-s3", false, root, source, "Nested", "one.txt", "empty.txt");
+
+        var ended = await WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
+        // Every other file is verified; the empty one can't be retried, so the batch fails with its reason.
+        Assert.Equal((3, 3), ((int)ended["TransferredCount"]!, (int)ended["VerifiedCount"]!));
+        Assert.Equal((BatchTransferStatus.Failed, TransferReasonCode.EmptyFile),
+            ((BatchTransferStatus)(int)ended["TransferStatus"]!, (TransferReasonCode)(int)ended["FailureReasonCode"]!));
+        var store = await stubs.StoreAsync();
+        foreach (var path in files.Keys.Where(path => path != "empty.txt"))
+        {
+            var node = FindByPath(store, root, path);
+            Assert.NotNull((string?)node["s3Key"]);
+            Assert.Equal(Convert.ToHexStringLower(MD5.HashData(files[path])), (string?)node["md5Checksum"]);
+        }
+    }
+
+    [Fact]
     public async Task SleepIsPreventedWhileABatchRunsAndAllowedAfter()
     {
         await using var server = await stubs.StartProgramAsync();
