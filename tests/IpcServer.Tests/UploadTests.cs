@@ -35,11 +35,13 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var toWorkspace = await UploadAsync(server, "workspace-io", false, workspace, source, "Tree", "single.txt");
         var toCatalog = await UploadAsync(server, "catalog-1", true, catalog, source, "Tree", "run.exe");
 
-        var verified = await WaitForBatchAsync(server, toWorkspace, batch => (VerificationStatus)(int)batch["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
+        var verified = await WaitForBatchAsync(server, toWorkspace, batch => (int)batch["VerifiedCount"]! == 3
+            && (VerificationStatus)(int)batch["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
         Assert.Equal((BatchTransferStatus.Completed, VerificationStatus.Verified),
             ((BatchTransferStatus)(int)verified["TransferStatus"]!, (VerificationStatus)(int)verified["VerificationStatus"]!));
         Assert.Equal((3, 3), ((int)verified["TransferredCount"]!, (int)verified["VerifiedCount"]!));
-        var withExecutable = await WaitForBatchAsync(server, toCatalog, batch => (VerificationStatus)(int)batch["VerificationStatus"]! is VerificationStatus.Failed);
+        var withExecutable = await WaitForBatchAsync(server, toCatalog, batch => (int)batch["VerifiedCount"]! == 2
+            && (VerificationStatus)(int)batch["VerificationStatus"]! is VerificationStatus.Failed);
         Assert.Equal(2, (int)withExecutable["VerifiedCount"]!);
         Assert.Equal((BatchTransferStatus.Failed, TransferReasonCode.ExecutableFile),
             ((BatchTransferStatus)(int)withExecutable["TransferStatus"]!, (TransferReasonCode)(int)withExecutable["FailureReasonCode"]!));
@@ -93,7 +95,8 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var root = await SpaceRootAsync("workspaces/workspace-s3");
         var batch = await UploadAsync(server, "workspace-s3", false, root, source, "Nested", "one.txt", "empty.txt");
 
-        var ended = await WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
+        var ended = await WaitForBatchAsync(server, batch, b => (int)b["VerifiedCount"]! == 3
+            && (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
         // Every other file is verified; the empty one can't be retried, so the batch fails with its reason.
         Assert.Equal((3, 3), ((int)ended["TransferredCount"]!, (int)ended["VerifiedCount"]!));
         Assert.Equal((BatchTransferStatus.Failed, TransferReasonCode.EmptyFile),
