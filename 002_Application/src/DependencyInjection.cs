@@ -203,6 +203,9 @@ public static class DependencyInjection
         services.AddHostedService<CheckStorageAndResumeTransfersWorker>();
         services.AddHostedService<UploadWorker>();
         services.AddHostedService<DownloadWorker>();
+        services.AddHostedService<PrepareFolderTreesWorker>();
+        services.AddHostedService<ScanFoldersWorker>();
+        services.AddHostedService<GetDownloadUrlsWorker>();
         services.AddHostedService<SaveFilePartsWorker>();
         services.AddHostedService<CalculateBatchStatsWorker>();
         services.AddHostedService<UpdateBatchStatusWorker>();

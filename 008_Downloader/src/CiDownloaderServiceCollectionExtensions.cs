@@ -83,7 +83,7 @@ public static class CiDownloaderServiceCollectionExtensions
         });
 
         // Register downloader configuration
-        services.AddSingleton(_ => new DownloaderConfiguration());
+        services.AddSingleton(provider => provider.GetRequiredService<IOptions<DownloaderConfiguration>>().Value);
 
         services.AddSingleton<IDownloadOptimizerBandit, DownloadOptimizerBandit>();
         services.AddSingleton<ICiDownloaderStatus, CiDownloaderStatus>();
@@ -104,7 +104,7 @@ public static class CiDownloaderServiceCollectionExtensions
             return new MemoryBudget(config.MaxMemoryBufferSize);
         });
 
-        services.AddTransient<ICiDownloader>(provider =>
+        services.AddSingleton<ICiDownloader>(provider =>
         {
             var configuration = provider.GetRequiredService<IOptions<DownloaderConfiguration>>().Value;
             var retryProvider = provider.GetRequiredService<ResiliencePipelineProvider<string>>();

@@ -41,7 +41,7 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
             ((BatchTransferStatus)(int)verified["TransferStatus"]!, (VerificationStatus)(int)verified["VerificationStatus"]!));
         Assert.Equal((3, 3), ((int)verified["TransferredCount"]!, (int)verified["VerifiedCount"]!));
         var withExecutable = await WaitForBatchAsync(server, toCatalog, batch => (int)batch["VerifiedCount"]! == 2
-            && (VerificationStatus)(int)batch["VerificationStatus"]! is VerificationStatus.Failed);
+            && batch["FailureReasonCode"]!.Type != JTokenType.Null);
         Assert.Equal(2, (int)withExecutable["VerifiedCount"]!);
         Assert.Equal((BatchTransferStatus.Failed, TransferReasonCode.ExecutableFile),
             ((BatchTransferStatus)(int)withExecutable["TransferStatus"]!, (TransferReasonCode)(int)withExecutable["FailureReasonCode"]!));
@@ -95,8 +95,7 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var root = await SpaceRootAsync("workspaces/workspace-s3");
         var batch = await UploadAsync(server, "workspace-s3", false, root, source, "Nested", "one.txt", "empty.txt");
 
-        var ended = await WaitForBatchAsync(server, batch, b => (int)b["VerifiedCount"]! == 3
-            && (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
+        var ended = await WaitForBatchAsync(server, batch, b => (int)b["VerifiedCount"]! == 3 && b["FailureReasonCode"]!.Type != JTokenType.Null);
         // Every other file is verified; the empty one can't be retried, so the batch fails with its reason.
         Assert.Equal((3, 3), ((int)ended["TransferredCount"]!, (int)ended["VerifiedCount"]!));
         Assert.Equal((BatchTransferStatus.Failed, TransferReasonCode.EmptyFile),

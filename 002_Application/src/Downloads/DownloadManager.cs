@@ -63,6 +63,7 @@ public class DownloadManager(ICiDownloader downloader, ISaveTransferStateBuffer 
 
         var download = downloader.CreateFileDownload(new DownloadFileRequest
         {
+            DownloadId = asset.Id.ToString(),
             Address = asset.DownloadUrl,
             FileName = asset.Name,
             FolderPath = Path.GetDirectoryName(asset.Path),

@@ -238,7 +238,6 @@ public class DownloadFolderService : IDownloadFolderService
                     && item.TransferStatus != TransferStatus.Failed)
                 .Where(item => string.IsNullOrWhiteSpace(item.DownloadUrl))
                 .OrderBy(item => item.CreatedOn)
-                .Skip((fetchedCount - 1) * totalProcessed)
                 .Take(totalProcessed)
                 .ToListAsync(cancellationToken);
 
@@ -401,7 +400,7 @@ public class DownloadFolderService : IDownloadFolderService
 
     private void AssignDownloadInfoToAsset(BatchItem asset, BulkAssetDownloadItem downloadInfo)
     {
-        asset.TransferStatus = TransferStatus.Pending;
+        asset.TransferStatus = TransferStatus.Queued;
         asset.PrepareStatus = PrepareStatus.Ready;
         asset.DownloadUrl = downloadInfo.Location;
         asset.IsDownloadable = downloadInfo.IsDownloadable;
@@ -517,10 +516,11 @@ public class DownloadFolderService : IDownloadFolderService
             .Where(f => !existingCiFolderIds.Contains(f.CiId))
             .ToList();
 
-        await _dbContext.BulkInsertEntitiesAsync(linkedFolders, cancellationToken: cancellationToken);
-
-        // The bulk insert goes around the change tracker. Detaching these entities keeps the later
-        // SaveChangesAsync from writing them again.
+        // Added through the change tracker, so each folder is inserted after its parent and gets
+        // its ParentId; detaching them afterwards keeps the later SaveChangesAsync from writing
+        // them again.
+        _dbContext.BatchItems.AddRange(linkedFolders);
+        await _dbContext.SaveChangesAsync(cancellationToken);
         _dbContext.UntrackEntities(linkedFolders);
         _dbContext.UntrackEntities([folder]);
 

@@ -54,6 +54,7 @@ public class FolderTreeBuilder
                 VerificationStatus = VerificationStatus.Pending,
                 BatchId = batch.Id,
                 Batch = batch,
+                RootFolderId = rootFolder.RootFolderId ?? rootFolder.Id,
                 CreatedById = user.GetUserId().Value,
                 Direction = direction,
                 CiMd5Checksum = null,
