@@ -219,6 +219,7 @@ public static class DependencyInjection
         services.AddHostedService<PollUploadedAssetStatusWorker>();
         services.AddHostedService<FileHashWorker>();
         services.AddHostedService<FileVerificationWorker>();
+        services.AddHostedService<RetryWorker>();
 
         return services;
     }

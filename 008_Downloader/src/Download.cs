@@ -61,16 +61,16 @@ internal class Download(
     public event EventHandler<FileCreatedEventArgs> FileCreated;
 
     public Task StartAsync(CancellationToken pauseToken, CancellationToken cancelToken)
-        => RunAsync([], pauseToken, cancelToken);
+        => RunAsync([], resume: false, pauseToken, cancelToken);
 
     public Task ResumeAsync(List<int> completedParts, CancellationToken pauseToken, CancellationToken cancelToken)
-        => RunAsync(completedParts ?? [], pauseToken, cancelToken);
+        => RunAsync(completedParts ?? [], resume: true, pauseToken, cancelToken);
 
     public void Pause() => _pauseSource.Cancel();
 
     public Task CancelAsync() => _cancelSource.CancelAsync();
 
-    private async Task RunAsync(List<int> completedParts, CancellationToken pauseToken, CancellationToken cancelToken)
+    private async Task RunAsync(List<int> completedParts, bool resume, CancellationToken pauseToken, CancellationToken cancelToken)
     {
         using var pause = CancellationTokenSource.CreateLinkedTokenSource(pauseToken, _pauseSource.Token);
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(cancelToken, _cancelSource.Token);
@@ -84,10 +84,9 @@ internal class Download(
             FileSize ??= await GetFileSizeAsync(parts.Token);
             var size = FileSize.Value;
             var totalParts = (int)((size + ChunkSize - 1) / ChunkSize);
-            var written = File.Exists(filePath)
-                ? completedParts.Where(number => number >= 1 && number <= totalParts).ToHashSet()
-                : [];
-            var resume = written.Count > 0;
+            // A resume goes on in the file on disk; without it, no part counts as written.
+            resume = resume && File.Exists(filePath);
+            var written = resume ? completedParts.Where(number => number >= 1 && number <= totalParts).ToHashSet() : [];
             _tracker = new FileProgressTracker(totalParts, ChunkSize, written.Count);
             _writer = new DownloadFileWriter(filePath, size, totalParts, [.. written], retryProvider, memoryBudget,
                 parts.Token, logger, (int)Math.Clamp(maxMemoryBufferSize / Math.Max(ChunkSize, 1), 1, 256));

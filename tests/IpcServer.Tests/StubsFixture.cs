@@ -64,6 +64,14 @@ public sealed class StubsFixture : IDisposable
 
     public async Task<JObject> StoreAsync() => JObject.Parse(await Api.GetStringAsync("/admin/store"));
 
+    public async Task<string> SpaceRootAsync(string route)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, route);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "test");
+        using var response = await Api.SendAsync(request);
+        return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["rootFolderId"]!;
+    }
+
     public void Dispose()
     {
         Run("stop-stubs.sh", _workDirectory);

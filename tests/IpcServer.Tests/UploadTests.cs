@@ -30,8 +30,8 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
             await File.WriteAllBytesAsync(Path.Combine(source, path), bytes);
         }
 
-        var workspace = await SpaceRootAsync("workspaces/workspace-io");
-        var catalog = await SpaceRootAsync("catalogs/catalog-1");
+        var workspace = await stubs.SpaceRootAsync("workspaces/workspace-io");
+        var catalog = await stubs.SpaceRootAsync("catalogs/catalog-1");
         var toWorkspace = await UploadAsync(server, "workspace-io", false, workspace, source, "Tree", "single.txt");
         var toCatalog = await UploadAsync(server, "catalog-1", true, catalog, source, "Tree", "run.exe");
 
@@ -92,7 +92,7 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
             await File.WriteAllBytesAsync(Path.Combine(source, path), bytes);
         }
 
-        var root = await SpaceRootAsync("workspaces/workspace-s3");
+        var root = await stubs.SpaceRootAsync("workspaces/workspace-s3");
         var batch = await UploadAsync(server, "workspace-s3", false, root, source, "Nested", "one.txt", "empty.txt");
 
         var ended = await WaitForBatchAsync(server, batch, b => (int)b["VerifiedCount"]! == 3 && b["FailureReasonCode"]!.Type != JTokenType.Null);
@@ -118,7 +118,7 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload")).FullName;
         await File.WriteAllBytesAsync(Path.Combine(source, "slow.bin"), RandomNumberGenerator.GetBytes(3_500_000));
 
-        var batch = await UploadAsync(server, "workspace-io", false, await SpaceRootAsync("workspaces/workspace-io"), source, "slow.bin");
+        var batch = await UploadAsync(server, "workspace-io", false, await stubs.SpaceRootAsync("workspaces/workspace-io"), source, "slow.bin");
 
         // The worker looks every 30 seconds; the throttled upload takes 35.
         Assert.True(await WaitAsync(() => server.ChildCommandLines().Contains("sleep infinity"), 40));
@@ -141,14 +141,6 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         }
 
         return false;
-    }
-
-    private async Task<string> SpaceRootAsync(string route)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Get, route);
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", "test");
-        using var response = await stubs.Api.SendAsync(request);
-        return (string)JObject.Parse(await response.Content.ReadAsStringAsync())["rootFolderId"]!;
     }
 
     private static JObject FindByPath(JObject store, string rootId, string path)

@@ -75,12 +75,14 @@ public class DownloadManager(ICiDownloader downloader, ISaveTransferStateBuffer 
         EventHandler<DownloadProgressEventArgs> progressHandler = (sender, e) => DownloadProgress(e, asset);
         download.DownloadProgress += progressHandler;
 
+        // A download that started before goes on in its own file, even with no part recorded yet.
+        var startedBefore = asset.StartedOn != null;
         asset.StartedOn = DateTime.UtcNow;
 
         try
         {
             // Any recorded parts mean a resume, so finished parts are not fetched again.
-            if (completedPartNumbers.Any())
+            if (completedPartNumbers.Any() || startedBefore)
             {
                 await download.ResumeAsync(completedPartNumbers, transferCancelToken, cancelToken);
             }

@@ -318,8 +318,8 @@ public class TransferTracker(
             _runningBatches.Count
         );
 
-        // and remove all from tracked list (retained after 5min)
-        RemoveAllBatches(cancellationToken);
+        // and remove them from tracked list (retained after 5min)
+        RemoveAllBatches(_runningBatches.Keys.ToList(), cancellationToken);
 
         return Task.CompletedTask;
     }
@@ -357,6 +357,13 @@ public class TransferTracker(
             "All running batches ({Count}) have been paused.",
             runningBatches.Count
         );
+
+        // and remove them from tracked list, as a single pause does: their cancelled token sources
+        // can't be reset, so a resume tracks a fresh instance
+        foreach (var batch in runningBatches)
+        {
+            RemoveBatch(batch.Id);
+        }
     }
 
     private async Task WaitForActiveTransfersAsync(
@@ -395,19 +402,19 @@ public class TransferTracker(
         _runningBatches.TryRemove(batchId, out _);
     }
 
-    private void RemoveAllBatches(CancellationToken cancellationToken)
+    private void RemoveAllBatches(List<long> batchIds, CancellationToken cancellationToken)
     {
-        // Fire-and-forget: after five minutes the whole dictionary is cleared, including batches
-        // tracked or resumed after this call. Cancelling the token skips the clear, and the
+        // Fire-and-forget: after five minutes the cancelled batches are removed; batches tracked
+        // or resumed after this call stay. Cancelling the token skips the removal, and the
         // resulting exception is never observed.
         _ = Task.Run(
             async () =>
             {
                 await Task.Delay(TimeSpan.FromMinutes(5), cancellationToken);
 
-                _runningBatches.Clear();
+                batchIds.ForEach(RemoveBatch);
 
-                logger.LogInformation("Removed all paused batches from tracking after timeout.");
+                logger.LogInformation("Removed all cancelled batches from tracking after timeout.");
             },
             cancellationToken
         );

@@ -27,12 +27,12 @@ public class RetryWorker(
         var context = asyncScope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
         var maxRetries = appConfig.Current.MaxTransferRetries;
 
-        // Only file items belonging to the current user count, and only in stopped or errored
-        // batches that failed transfer or verification and are still under the retry limit. A
-        // download must also be downloadable. Ordering by CreatedOn retries older items first.
+        // Only file items belonging to the current user count, and only in batches that are neither
+        // paused nor canceled, that failed transfer or verification and are still under the retry
+        // limit. A download must also be downloadable. Ordering by CreatedOn retries older items first.
         var candidateItems = await context.BatchItems
             .Where(item => item.CreatedById == currentUser.GetUserId())
-            .Where(item => item.Batch!.TransferStatus == BatchTransferStatus.Paused || item.Batch.TransferStatus == BatchTransferStatus.Failed)
+            .Where(item => item.Batch!.TransferStatus != BatchTransferStatus.Paused && item.Batch.TransferStatus != BatchTransferStatus.Canceled)
             .Where(item => item.Type == BatchItemType.Asset)
             .Where(item => item.TransferStatus == TransferStatus.Failed || item.VerificationStatus == VerificationStatus.Failed)
             .Where(item => item.Direction == TransferDirection.Upload || item.IsDownloadable)
@@ -97,12 +97,12 @@ public class RetryWorker(
                     .Where(item => itemIdsToUpdate.Contains(item.Id))
                     .Where(item => item.Direction != TransferDirection.Upload || !item.UseDirectS3Upload)
                     .ExecuteUpdateAsync(calls => calls
-                        .SetProperty(item => item.PrepareStatus, PrepareStatus.Ready)
+                        .SetProperty(item => item.PrepareStatus, item => item.Direction == TransferDirection.Upload ? PrepareStatus.Pending : PrepareStatus.Ready)
                         .SetProperty(item => item.TransferStatus, TransferStatus.Pending)
                         .SetProperty(item => item.VerificationStatus, VerificationStatus.Pending)
                         .SetProperty(item => item.RetryCount, item => item.RetryCount + 1)
                         .SetProperty(item => item.LocalMd5Checksum, (string?)null)
-                        .SetProperty(item => item.CiMd5Checksum, item => item.Direction == TransferDirection.Upload ? null : item.CiId)
+                        .SetProperty(item => item.CiMd5Checksum, item => item.Direction == TransferDirection.Upload ? null : item.CiMd5Checksum)
                         .SetProperty(item => item.DownloadUrl, (string?)null)
                         .SetProperty(item => item.PartCount, 0)
                         .SetProperty(item => item.CiId, item => item.Direction == TransferDirection.Upload ? null : item.CiId),

@@ -22,13 +22,12 @@ public class ClearBatchesByIdsCommandHandler(
         var userId = currentUser.GetUserId();
         logger.LogInformation("Clearing {Count} batches for user {UserId}", request.BatchIds.Count, userId);
 
-        // Cancel active batches first (in parallel for speed)
-        var cancelTasks = request.BatchIds.Select(batchId =>
-            sender.Send(new CancelBatchCommand(batchId, false), cancellationToken));
-
-        // Each cancel runs as its own request on the shared handlers, and all must finish before
-        // the delete so no tracked batch loses its row first.
-        await Task.WhenAll(cancelTasks);
+        // Cancel active batches first, one at a time: the cancels share this request's DbContext,
+        // and all must finish before the delete so no tracked batch loses its row first.
+        foreach (var batchId in request.BatchIds)
+        {
+            await sender.Send(new CancelBatchCommand(batchId, false), cancellationToken);
+        }
 
         // Bulk delete
         var count = await context.BatchTransfers

@@ -37,12 +37,13 @@ public class ClearCompletedBatchesCommandHandler(
             .Select(b => b.Id)
             .ToListAsync(cancellationToken);
 
-        // Cancel any that are still "active" first (in parallel for speed)
-        var cancelTasks = completedBatchIds.Select(batchId =>
-            sender.Send(new CancelBatchCommand(batchId, false), cancellationToken));
+        // Cancel any that are still "active" first, one at a time on this request's DbContext.
         // The delete reuses the ids read above, so a batch that enters one of these states after
         // the read stays.
-        await Task.WhenAll(cancelTasks);
+        foreach (var batchId in completedBatchIds)
+        {
+            await sender.Send(new CancelBatchCommand(batchId, false), cancellationToken);
+        }
 
         // Bulk delete
         var count = await context.BatchTransfers

@@ -83,7 +83,7 @@ public class PauseAllUserBatchesCommandHandler(
 
         // The tracker pause runs after the status updates, so work stopped here already finds its
         // rows marked Paused.
-        await transferTracker.PauseAllBatchesAsync(cancellationToken);
+        await transferTracker.PauseBatchesAsync(batchIdsToPause.ToList(), cancellationToken);
 
         // Ensure all pending database updates are flushed
         await partManager.FlushBufferAsync(cancellationToken);

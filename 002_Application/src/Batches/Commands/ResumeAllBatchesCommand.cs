@@ -84,7 +84,7 @@ public class ResumeAllBatchesCommandHandler : IRequestHandler<ResumeAllBatchesCo
                             item.TransferStatus == TransferStatus.InProgress || 
                             item.TransferStatus == TransferStatus.Failed))
             .ExecuteUpdateAsync(item => item
-                .SetProperty(bi => bi.TransferStatus, TransferStatus.Pending), 
+                .SetProperty(bi => bi.TransferStatus, TransferStatus.Queued), 
             cancellationToken);
             
         // For example, two paused batches with three paused items and one failed item log two

@@ -63,7 +63,7 @@ public class ResumeAllUserBatchesCommandHandler(
                            (item.TransferStatus == TransferStatus.Canceled ||
                             item.TransferStatus == TransferStatus.Failed ||
                             item.TransferStatus == TransferStatus.Paused))
-            .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
+            .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Queued),
                 cancellationToken);
 
         if (resumedBatchCount > 0)

@@ -51,7 +51,7 @@ public class ResumeBatchCommandHandler(
                            (item.TransferStatus == TransferStatus.Canceled ||
                             item.TransferStatus == TransferStatus.Failed ||
                             item.TransferStatus == TransferStatus.Paused))
-            .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
+            .ExecuteUpdateAsync(item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Queued),
                 cancellationToken);
 
         // The loaded entity is brought in line with the bulk update before it goes to the tracker.

@@ -101,7 +101,7 @@ public class ResumeWatchFolderBatchesCommandHandler : IRequestHandler<ResumeWatc
                             item.TransferStatus == TransferStatus.Paused ||
                             item.TransferStatus == TransferStatus.Canceled))
             .ExecuteUpdateAsync(
-                item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Pending),
+                item => item.SetProperty(bi => bi.TransferStatus, TransferStatus.Queued),
                 cancellationToken);
 
         if (resumedBatchCount > 0)

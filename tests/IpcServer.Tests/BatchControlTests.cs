@@ -1,0 +1,129 @@
+using System.Security.Cryptography;
+using Domain.Enums;
+using Newtonsoft.Json.Linq;
+
+namespace IpcServer.Tests;
+
+/// <summary>
+/// The requests that steer and show batches, on real uploads and downloads.
+/// </summary>
+public class BatchControlTests(StubsFixture stubs) : IClassFixture<StubsFixture>
+{
+    private static JToken Content(JObject message) => JToken.Parse((string)message["Content"]!);
+
+    private static Func<JToken, bool> Is(BatchTransferStatus status) => batch => (BatchTransferStatus)(int)batch["TransferStatus"]! == status;
+
+    [Fact]
+    public async Task PausedBatchesResumeAndFinish()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        await server.RequestAsync("UpdateUploaderConfigurationRequest", new { MaxBytesPerSecond = 400_000 });
+        await server.RequestAsync("UpdateDownloaderConfigurationRequest", new { MaxBytesPerSecond = 400_000 });
+        var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload")).FullName;
+        var bytes = RandomNumberGenerator.GetBytes(3_000_000);
+        await File.WriteAllBytesAsync(Path.Combine(source, "paused.bin"), bytes);
+        var upload = await UploadTests.UploadAsync(server, "workspace-io", false, await stubs.SpaceRootAsync("workspaces/workspace-io"), source, "paused.bin");
+        var destination = Path.Combine(server.DataPath, "downloads");
+        var download = await DownloadTests.DownloadAsync(server, destination, false, (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "large.bin"));
+
+        // Each pause and resume pair in turn, while the throttled transfers run.
+        foreach (var (pause, resume) in new[] { ("PauseBatchCommand", "ResumeBatchCommand"), ("PauseAllUserBatchesCommand", "ResumeAllUserBatchesCommand"), ("PauseAllBatchesCommand", "ResumeAllBatchesCommand") })
+        {
+            await Task.Delay(1500);
+            foreach (var id in pause == "PauseBatchCommand" ? new[] { upload, download } : [0])
+            {
+                Assert.Equal(200, (int)(await server.RequestAsync(pause, new { BatchId = id, PauseSource = BatchPauseSource.UserInitiated }))["StatusCode"]!);
+            }
+
+            Assert.True(Is(BatchTransferStatus.Paused)(await UploadTests.WaitForBatchAsync(server, upload, Is(BatchTransferStatus.Paused), 10)) || Is(BatchTransferStatus.Completed)(await UploadTests.WaitForBatchAsync(server, upload, _ => true)));
+            foreach (var id in resume == "ResumeBatchCommand" ? new[] { upload, download } : [0])
+            {
+                Assert.Equal(200, (int)(await server.RequestAsync(resume, new { BatchId = id }))["StatusCode"]!);
+            }
+        }
+
+        foreach (var batch in new[] { upload, download })
+        {
+            var ended = await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+            Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)ended["TransferStatus"]!);
+        }
+
+        Assert.Equal(MD5.HashData(await File.ReadAllBytesAsync(Path.Combine(stubs.SeedFolder, "Inner", "large.bin"))),
+            MD5.HashData(await File.ReadAllBytesAsync(Path.Combine(destination, "large.bin"))));
+    }
+
+    [Fact]
+    public async Task CancelEndsBatchesAndDeletesWhatWasTransferredWhenAsked()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var small = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "small.txt");
+        var kept = Path.Combine(server.DataPath, "kept");
+        var deleted = Path.Combine(server.DataPath, "deleted");
+        var keptBatch = await DownloadTests.DownloadAsync(server, kept, false, small);
+        var deletedBatch = await DownloadTests.DownloadAsync(server, deleted, false, small);
+        var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload", "Trashed")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(source, "up.txt"), "uploaded then trashed");
+        var uploadBatch = await UploadTests.UploadAsync(server, "workspace-io", false, await stubs.SpaceRootAsync("workspaces/workspace-io"), Path.GetDirectoryName(source)!, "Trashed");
+        foreach (var batch in new[] { keptBatch, deletedBatch, uploadBatch })
+        {
+            await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+        }
+
+        await server.RequestAsync("CancelBatchCommand", new { BatchId = keptBatch, DeleteTransferredFiles = false });
+        await server.RequestAsync("CancelBatchCommand", new { BatchId = deletedBatch, DeleteTransferredFiles = true });
+        await server.RequestAsync("CancelBatchCommand", new { BatchId = uploadBatch, DeleteTransferredFiles = true });
+
+        Assert.True(Is(BatchTransferStatus.Canceled)(await UploadTests.WaitForBatchAsync(server, keptBatch, Is(BatchTransferStatus.Canceled))));
+        for (var waited = 0; waited < 60 && File.Exists(Path.Combine(deleted, "small.txt")); waited++)
+        {
+            await Task.Delay(500);
+        }
+
+        Assert.False(File.Exists(Path.Combine(deleted, "small.txt")));
+        Assert.True(File.Exists(Path.Combine(kept, "small.txt")));
+        var trashed = false;
+        for (var waited = 0; waited < 60 && !trashed; waited++)
+        {
+            await Task.Delay(500);
+            var nodes = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>();
+            trashed = nodes.Where(n => (string?)n["name"] == "Trashed").All(n => (bool)n["trashed"]!);
+        }
+
+        Assert.True(trashed);
+
+        var another = await DownloadTests.DownloadAsync(server, Path.Combine(server.DataPath, "all"), false, small);
+        await server.RequestAsync("CancelAllBatchesCommand", new { });
+        Assert.True(Is(BatchTransferStatus.Canceled)(await UploadTests.WaitForBatchAsync(server, another, Is(BatchTransferStatus.Canceled))));
+    }
+
+    [Fact]
+    public async Task RetryRunsFailedItemsAgain()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var small = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "small.txt");
+        var destination = Directory.CreateDirectory(Path.Combine(server.DataPath, "downloads")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(destination, "small.txt"), "in the way");
+        var download = await DownloadTests.DownloadAsync(server, destination, false, small);
+        await UploadTests.WaitForBatchAsync(server, download, b => b["FailureReasonCode"]!.Type != JTokenType.Null);
+
+        // A download that can't be retried by itself runs again when asked.
+        File.Delete(Path.Combine(destination, "small.txt"));
+        await server.RequestAsync("RetryBatchCommand", new { BatchId = download });
+        var retried = await UploadTests.WaitForBatchAsync(server, download, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+        Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)retried["TransferStatus"]!);
+
+        // An upload whose file is missing fails and is retried by the worker until the file is there.
+        var source = Directory.CreateDirectory(Path.Combine(server.DataPath, "upload")).FullName;
+        var file = Path.Combine(source, "late.txt");
+        await File.WriteAllTextAsync(file, "here at first");
+        var upload = await UploadTests.UploadAsync(server, "workspace-io", false, await stubs.SpaceRootAsync("workspaces/workspace-io"), source, "late.txt");
+        File.Delete(file);
+        await Task.Delay(4000);
+        await File.WriteAllTextAsync(file, "here at last");
+        var uploaded = await UploadTests.WaitForBatchAsync(server, upload, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+        Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)uploaded["TransferStatus"]!);
+    }
+}
