@@ -126,4 +126,70 @@ public class BatchControlTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var uploaded = await UploadTests.WaitForBatchAsync(server, upload, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
         Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)uploaded["TransferStatus"]!);
     }
+
+    [Fact]
+    public async Task ClearRemovesTheBatchesItNames()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var small = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "small.txt");
+        var batches = new List<long>();
+        for (var index = 0; index < 3; index++)
+        {
+            batches.Add(await DownloadTests.DownloadAsync(server, Path.Combine(server.DataPath, $"d{index}"), false, small));
+        }
+
+        foreach (var batch in batches)
+        {
+            await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+        }
+
+        var running = await DownloadTests.DownloadAsync(server, Path.Combine(server.DataPath, "d3"), false, small);
+        await server.RequestAsync("PauseBatchCommand", new { BatchId = running, PauseSource = BatchPauseSource.UserInitiated });
+
+        async Task<List<long>> IdsAsync() => Content(await server.RequestAsync("GetBatchTransfersQuery", new { Status = Array.Empty<string>(), PageNumber = 1, PageSize = 50 }))["Items"]!
+            .Select(batch => (long)batch["Id"]!).Order().ToList();
+        await server.RequestAsync("ClearBatchesByIdsCommand", new { BatchIds = new[] { batches[0] } });
+        Assert.Equal(new[] { batches[1], batches[2], running }, await IdsAsync());
+        // Only verified (or failed, or canceled) batches count as completed.
+        await server.RequestAsync("ClearCompletedBatchesCommand", new { });
+        Assert.Equal(new[] { running }, await IdsAsync());
+        await server.RequestAsync("ClearAllBatchesCommand", new { });
+        Assert.Empty(await IdsAsync());
+    }
+
+    [Fact]
+    public async Task QueriesReportsAndServerPathsAnswer()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var store = await stubs.StoreAsync();
+        var seeded = store["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "Seeded");
+        var inner = store["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "Inner");
+        var batch = await DownloadTests.DownloadAsync(server, Path.Combine(server.DataPath, "downloads"), false, seeded);
+        await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+
+        var page = Content(await server.RequestAsync("GetBatchTransfersQuery", new { Status = new[] { BatchTransferStatus.Completed }, TransferDirection = TransferDirection.Download, PageNumber = 1, PageSize = 1 }));
+        Assert.Equal(batch, (long)page["Items"]![0]!["Id"]!);
+        Assert.Equal(batch, (long)Content(await server.RequestAsync("GetBatchByIdQuery", new { BatchId = batch }))["Id"]!);
+        Assert.Single(Content(await server.RequestAsync("GetBatchByIdsQuery", new { BatchIds = new[] { batch, 999 } })));
+        Assert.Equal(404, (int)(await server.RequestAsync("GetBatchTransferByIdQuery", new { BatchId = 999 }))["StatusCode"]!);
+        var transfers = Content(await server.RequestAsync("GetTransfersQuery", new
+        {
+            Status = Array.Empty<int>(), Types = new[] { BatchItemType.Asset }, Names = Array.Empty<string>(), BatchId = batch, PageNumber = 1, PageSize = 10
+        }));
+        Assert.Equal(2, (int)transfers["TotalCount"]!);
+
+        var report = Path.Combine(server.DataPath, "report.csv");
+        var generated = Content(await server.RequestAsync("GenerateBatchReportCommand", new
+        {
+            DestinationPath = report, BatchId = batch, NetworkName = "net", SpaceName = "Io Workspace", ReportBufferSize = 100,
+            LocalizationData = new { Headings = new { }, Formats = new { } }
+        }));
+        Assert.Equal(2, (long)generated["TotalRecords"]!);
+        Assert.Equal(3, File.ReadAllLines(report).Length);
+
+        var path = Content(await server.RequestAsync("ResolveServerPathCommand", new { CiSpaceId = "workspace-io", IsCatalog = false, CiFolderId = (string?)inner["id"] }));
+        Assert.Equal(Path.Combine("Io Workspace", "Seeded", "Inner"), (string?)path);
+    }
 }
