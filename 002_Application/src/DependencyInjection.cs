@@ -190,7 +190,7 @@ public static class DependencyInjection
         services.AddSingleton<ISaveTransferStateBuffer, SaveTransferStateBuffer>();
         services.AddSingleton<ITransferPartManager, TransferPartManager>();
         services.AddScoped<IUploadManager, UploadManager>();
-        services.AddSingleton<IDownloadManager, DownloadManager>();
+        services.AddScoped<IDownloadManager, DownloadManager>();
         services.AddSingleton<IAwsCredentialCache, AwsCredentialCache>();
         services.AddScoped<ICheckStorageAndResumeTransfersService, CheckStorageAndResumeTransfersService>();
         services.AddScoped<IBatchStatsService, BatchStatsService>();

@@ -192,4 +192,40 @@ public class BatchControlTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var path = Content(await server.RequestAsync("ResolveServerPathCommand", new { CiSpaceId = "workspace-io", IsCatalog = false, CiFolderId = (string?)inner["id"] }));
         Assert.Equal(Path.Combine("Io Workspace", "Seeded", "Inner"), (string?)path);
     }
+
+    [Fact]
+    public async Task ADownloadOutOfSpacePausesAndResumesWhenSpaceIsBack()
+    {
+        var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var disk = Directory.CreateDirectory(Path.Combine(server.DataPath, "small-disk")).FullName;
+        Run("mount", "-t", "tmpfs", "-o", "size=4m", "tmpfs", disk);
+        try
+        {
+            var blocker = Path.Combine(disk, "blocker");
+            await File.WriteAllBytesAsync(blocker, new byte[2_000_000]);
+            var large = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "large.bin");
+            var batch = await DownloadTests.DownloadAsync(server, Path.Combine(disk, "downloads"), false, large);
+
+            var paused = await UploadTests.WaitForBatchAsync(server, batch, Is(BatchTransferStatus.Paused), 30);
+            Assert.Equal(BatchPauseSource.InsufficientStorage, (BatchPauseSource)(int)paused["PauseSource"]!);
+            File.Delete(blocker);
+
+            // The storage check runs every 30 seconds.
+            var ended = await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
+            Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)ended["TransferStatus"]!);
+        }
+        finally
+        {
+            await server.DisposeAsync();
+            Run("umount", disk);
+        }
+    }
+
+    private static void Run(string command, params string[] arguments)
+    {
+        using var process = System.Diagnostics.Process.Start(command, arguments);
+        process.WaitForExit();
+        Assert.Equal(0, process.ExitCode);
+    }
 }
