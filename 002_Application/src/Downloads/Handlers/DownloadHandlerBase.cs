@@ -2,6 +2,7 @@ using System.Linq;
 using Application.Downloads.Models;
 using Application.Helpers;
 using Downloader;
+using Downloader.Exceptions;
 using Downloader.Models;
 using Downloader.Services;
 using MediatR;
@@ -27,7 +28,15 @@ public abstract class DownloadHandlerBase<TDownloadRequest> where TDownloadReque
     {
         // The request's DownloadId is passed through so later pause, cancel and resume requests
         // can look this download up by the same id.
-        var download = _ciDownloader.CreateDownload(request.Location, request.FolderPath, request.FileName, cancellationToken, request.DownloadId);
+        var download = _ciDownloader.CreateFileDownload(new Downloader.Models.DownloadFileRequest
+        {
+            Address = request.Location,
+            FolderPath = request.FolderPath,
+            FileName = request.FileName,
+            FileSize = request.FileSize,
+            OverrideExistingFile = request.OverrideExistingFile,
+            DownloadId = request.DownloadId
+        });
 
         // Handlers are attached before starting so no early progress or file-created event is
         // missed.
@@ -39,8 +48,28 @@ public abstract class DownloadHandlerBase<TDownloadRequest> where TDownloadReque
 
         // Awaits the whole transfer, so the request completes only when the download ends or
         // fails.
-        await StartDownloadAsync(download, request, cancellationToken);
-
+        try
+        {
+            await StartDownloadAsync(download, request, cancellationToken);
+            await OnDownloadCompleted(download);
+        }
+        catch (DownloadPausedException)
+        {
+            await OnDownloadPaused(download);
+        }
+        catch (DownloadCancelledException)
+        {
+            await OnDownloadCanceled(download);
+        }
+        catch (Exception ex)
+        {
+            await OnDownloadError(download, ex);
+        }
+        finally
+        {
+            // A download that has ended leaves the registry, unless another one took its id.
+            DownloadStaticMembers.RunningDownloads.TryRemove(new KeyValuePair<string, IDownload>(download.DownloadId, download));
+        }
 
         return Unit.Value;
     }

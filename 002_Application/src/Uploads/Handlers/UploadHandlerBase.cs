@@ -45,7 +45,7 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
     {
         try
         {
-            var upload = _ciUploader.CreateUpload(request.ToCreateUploadRequest());
+            var upload = _ciUploader.CreateAssetUpload(request.ToCreateUploadRequest(), cancellationToken);
 
             // Nothing has been registered yet, so this throw reaches the outer catch and is
             // reported with the request's ids.
@@ -56,8 +56,8 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
             
             // Handlers are attached before the upload starts, so no asset-created or progress
             // callback is missed.
-            upload.OnUploadAssetCreated(async (_, args) => await OnUploadAssetCreated(upload, args));
-            upload.OnUploadProgress(async (_, args) => await OnUploadProgress(upload, args));
+            upload.UploadAssetCreated += async (_, args) => await OnUploadAssetCreated(upload, args);
+            upload.UploadProgress += async (_, args) => await OnUploadProgress(upload, args);
 
             try
             {
@@ -75,7 +75,7 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
                 
                 return Unit.Value;
             }
-            catch (OperationCanceledException)
+            catch (Exception e) when (e is OperationCanceledException or UploadPausedException)
             {
                 await OnUploadStopped(upload);
                 return Unit.Value;
@@ -88,7 +88,7 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
             catch (Exception e)
             {
                 // This throw reaches the outer catch, which reports UnableToCreateUpload.
-                if (upload.UploadId.IsNullOrWhiteSpace())
+                if (string.IsNullOrWhiteSpace(upload.UploadId))
                 {
                     throw new Exception("Could not create upload");
                 }
@@ -104,7 +104,11 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
 
                 return Unit.Value;
             }
-
+            finally
+            {
+                // A transfer that has ended leaves the registry, unless another one took its id.
+                UploadStaticMembers.RunningUploads.TryRemove(new KeyValuePair<string, IUpload>(upload.UploadId, upload));
+            }
         }
         catch (Exception e)
         {
