@@ -9,7 +9,9 @@ using Application.Uploads.Services;
 using Application.Uploads.Workers;
 using Application.WatchFolders.Helpers;
 using Application.WatchFolders.Services;
+using Application.WatchFolders.Workers;
 using Application.Workers;
+using Application.Workers.WatchFolders;
 using CiApi;
 using Common;
 using Downloader;
@@ -233,6 +235,12 @@ public static class DependencyInjection
         services.AddSingleton<IWatchAuditEntryBuffer, WatchAuditEntryBuffer>();
         services.AddSingleton<IFolderWatcher, LocalFolderWatcher>();
         services.AddScoped<ILocalFolderScanService, LocalFolderScanService>();
+        services.AddHostedService<ProcessLocalFsEventsWorker>();
+        services.AddHostedService<ScanLocalWatchFoldersWorker>();
+        services.AddHostedService<ScanWatchDirectoriesWorker>();
+        services.AddHostedService<CreateWatchCiFoldersWorker>();
+        services.AddHostedService<SyncWatchFoldersWorker>();
+        services.AddHostedService<ReconcileWatchFoldersWorker>();
 
         return services;
     }

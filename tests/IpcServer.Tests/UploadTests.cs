@@ -143,7 +143,7 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         return false;
     }
 
-    private static JObject FindByPath(JObject store, string rootId, string path)
+    internal static JObject FindByPath(JObject store, string rootId, string path)
     {
         var node = new JObject { ["id"] = rootId };
         foreach (var name in path.Split('/'))

@@ -21,6 +21,7 @@ public class PauseAllBatchesCommandHandler : IRequestHandler<PauseAllBatchesComm
     private readonly ICurrentUser _currentUser;
     private readonly ITransferTracker _transferTracker;
     private readonly ITransferPartManager _partManager;
+    private readonly ISaveTransferStateBuffer _transferStateBuffer;
     private readonly ILogger<PauseAllBatchesCommandHandler> _logger;
 
     public PauseAllBatchesCommandHandler(
@@ -28,12 +29,14 @@ public class PauseAllBatchesCommandHandler : IRequestHandler<PauseAllBatchesComm
         ICurrentUser currentUser,
         ITransferTracker transferTracker,
         ITransferPartManager partManager,
+        ISaveTransferStateBuffer transferStateBuffer,
         ILogger<PauseAllBatchesCommandHandler> logger)
     {
         _context = context;
         _currentUser = currentUser;
         _transferTracker = transferTracker;
         _partManager = partManager;
+        _transferStateBuffer = transferStateBuffer;
         _logger = logger;
     }
 
@@ -94,5 +97,9 @@ public class PauseAllBatchesCommandHandler : IRequestHandler<PauseAllBatchesComm
 
         // Drain the buffer
         await _partManager.FlushBufferAsync(cancellationToken);
+
+        // Transfers stopped by the pause leave their final state buffered; it is written now, so a
+        // resume that follows finds it saved and isn't overwritten by it.
+        await _transferStateBuffer.SaveTransfersAsync(cancellationToken);
     }
 }

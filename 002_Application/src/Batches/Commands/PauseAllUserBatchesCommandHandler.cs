@@ -21,6 +21,7 @@ public class PauseAllUserBatchesCommandHandler(
     ICurrentUser currentUser,
     ITransferTracker transferTracker,
     ITransferPartManager partManager,
+    ISaveTransferStateBuffer transferStateBuffer,
     ILogger<PauseAllUserBatchesCommandHandler> logger) : IRequestHandler<PauseAllUserBatchesCommand>
 {
 
@@ -87,5 +88,9 @@ public class PauseAllUserBatchesCommandHandler(
 
         // Ensure all pending database updates are flushed
         await partManager.FlushBufferAsync(cancellationToken);
+
+        // Transfers stopped by the pause leave their final state buffered; it is written now, so a
+        // resume that follows finds it saved and isn't overwritten by it.
+        await transferStateBuffer.SaveTransfersAsync(cancellationToken);
     }
 }

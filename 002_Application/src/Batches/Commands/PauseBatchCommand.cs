@@ -26,6 +26,7 @@ public class PauseBatchCommandHandler(
     ICurrentUser currentUser,
     ITransferTracker transferTracker,
     ITransferPartManager partManager,
+    ISaveTransferStateBuffer transferStateBuffer,
     IPublisher publisher,
     ILogger<PauseBatchCommandHandler> logger) : IRequestHandler<PauseBatchCommand>
 {
@@ -111,6 +112,10 @@ public class PauseBatchCommandHandler(
         await transferTracker.PauseBatchAsync(request.BatchId, cancellationToken);
 
         await partManager.FlushBufferAsync(cancellationToken);
+
+        // Transfers stopped by the pause leave their final state buffered; it is written now, so a
+        // resume that follows finds it saved and isn't overwritten by it.
+        await transferStateBuffer.SaveTransfersAsync(cancellationToken);
 
         // The event is built from the batch loaded under the lock; the early returns mean batch is
         // never null here.

@@ -38,11 +38,11 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
 
     public async Task Handle(ReconcileWatchFoldersCommand request, CancellationToken cancellationToken)
     {
-        // Get all watch files that are in Pending sync status
+        // Get all watch files that sync has queued in a batch
         var watchFiles = await _context.WatchFiles
             .Include(wf => wf.WatchDirectory.WatchFolder)
             .Where(wf => wf.CreatedById == _user.GetUserId()!.Value 
-                     && (int)wf.SyncStatus == (int)WatchFolderSyncStatus.Pending)
+                     && wf.SyncStatus == WatchFolderSyncStatus.InProgress)
             .Take(100)
             .ToListAsync(cancellationToken);
 

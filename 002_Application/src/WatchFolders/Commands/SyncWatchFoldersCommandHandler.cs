@@ -154,10 +154,6 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                 // fails.
                 await _context.SaveChangesAsync(cancellationToken);
 
-                // All directory counters are set to zero after each queued batch.
-                await _sender.Send(new UpdateDirectoryCountsCommand(
-                    group.First().WatchDirectoryId,
-                    PendingCount: 0, DoneCount: 0, FailedCount: 0, IgnoredCount: 0, InProgressCount: 0), cancellationToken);
             }
         }
         catch (Exception ex)

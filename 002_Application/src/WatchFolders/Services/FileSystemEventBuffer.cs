@@ -39,7 +39,15 @@ public class FileSystemEventBuffer : IFileSystemEventBuffer, IAsyncDisposable
             {
                 while (await _timer.WaitForNextTickAsync())
                 {
-                    await FlushBufferAsync(CancellationToken.None);
+                    // A failed flush is logged and the loop goes on to the next tick.
+                    try
+                    {
+                        await FlushBufferAsync(CancellationToken.None);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.LogError(ex, "Error in FileSystemEventBuffer timer loop");
+                    }
                 }
             }
             catch (OperationCanceledException)
@@ -55,8 +63,6 @@ public class FileSystemEventBuffer : IFileSystemEventBuffer, IAsyncDisposable
             }
             catch (Exception ex)
             {
-                // Any flush failure other than cancellation ends the loop, and no further timed
-                // flushes happen after it.
                 _logger.LogError(ex, "Error in FileSystemEventBuffer timer loop");
             }
         });

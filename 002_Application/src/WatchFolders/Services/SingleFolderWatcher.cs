@@ -319,9 +319,8 @@ public class SingleFolderWatcher : IDisposable
             if (newName == deletedName)
             {
                 interceptableEvent.Capture();
-                // SetResult throws if a second matching creation arrives before the handler is
-                // removed.
-                tcs.SetResult(args);
+                // A second matching creation before the handler is removed is ignored.
+                tcs.TrySetResult(args);
             }
         };
 

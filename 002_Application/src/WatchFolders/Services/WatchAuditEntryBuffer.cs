@@ -39,10 +39,15 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
                 // Passing no cancellation token means background work won't die on request abort
                 while (await _timer.WaitForNextTickAsync())
                 {
-                    // Exceptions from a flush are not caught inside the loop, so one failed flush
-                    // ends the timer loop and later entries are only written by an explicit flush
-                    // or on dispose.
-                    await FlushBufferAsync(CancellationToken.None);
+                    // A failed flush is logged and the loop goes on to the next tick.
+                    try
+                    {
+                        await FlushBufferAsync(CancellationToken.None);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _logger.LogError(ex, "Error in WatchAuditEntryBuffer timer loop");
+                    }
                 }
             }
             catch (OperationCanceledException)

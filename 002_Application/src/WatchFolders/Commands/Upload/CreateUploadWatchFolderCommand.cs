@@ -112,10 +112,10 @@ public class CreateUploadWatchFolderCommandHandler : IRequestHandler<CreateUploa
             FileCount = 0,
             FolderCount = 0,
             SyncStatus = WatchFolderSyncStatus.Pending,
+            CreatedById = _user.GetUserId()!.Value
         };
 
         // Create new CI folder
-        watchDir.CreatedById = _user.GetUserId()!.Value;
 
         // The root directory's remote folder is created directly under the chosen CI folder with
         // the unsanitized local name, unlike subfolders in CreateWatchCiFoldersCommand.

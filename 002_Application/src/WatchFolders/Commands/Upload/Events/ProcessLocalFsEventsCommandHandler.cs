@@ -60,7 +60,7 @@ public class ProcessLocalFsEventsCommandHandler(
                 _dbContext.ClearChangeTracker();
 
                 // Attach a clean copy of the failed event to mark it as failed and save the changes to the database
-                _dbContext.TrackEntities(fsEvent);
+                _dbContext.TrackEntities([fsEvent]);
                 // The change tracker was just cleared, so any entities created or edited for this
                 // event before the throw are dropped; only the Failed status is written.
                 fsEvent.Fail();
@@ -85,9 +85,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - no matching watch folder found for this path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
             return;
         }
@@ -121,9 +121,9 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped - no matching watch directory found for this path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Materialization,
-                        Path: fsEvent.ResourcePath,
-                        PreviousPath: fsEvent.PreviousResourcePath
+                        Category: WatchAuditEventCategory.Materialization,
+                        ResourcePath: fsEvent.ResourcePath,
+                        PreviousResourcePath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
                 return;
             }
@@ -160,19 +160,17 @@ public class ProcessLocalFsEventsCommandHandler(
                 // was just created, that Id is the value assigned by the earlier save inside
                 // FindOrCreateParentDirectoryAsync.
                 await _sender.Send(new UpdateDirectoryCountsCommand(
-                        ParentDirectoryId: matchingWatchDirectory.Id,
-                        SizeIncrement: 0,
-                        FileCountIncrement: 0,
-                        FolderCountIncrement: 1,
-                        FileCountDecrement: 0,
-                        FolderCountDecrement: 0
+                        matchingWatchDirectory.Id,
+                        0,
+                        0,
+                        1
                     ), cancellationToken);
 
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Folder queued for upload.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Planning,
-                        Path: watchDirectory.Path
+                        Category: WatchAuditEventCategory.Planning,
+                        ResourcePath: watchDirectory.Path
                     ), cancellationToken);
             }
             else
@@ -196,19 +194,17 @@ public class ProcessLocalFsEventsCommandHandler(
 
                 // Update file and size counts on the directory
                 await _sender.Send(new UpdateDirectoryCountsCommand(
-                        ParentDirectoryId: matchingWatchDirectory.Id,
-                        SizeIncrement: info.Length,
-                        FileCountIncrement: 1,
-                        FolderCountIncrement: 0,
-                        FileCountDecrement: 0,
-                        FolderCountDecrement: 0
+                        matchingWatchDirectory.Id,
+                        info.Length,
+                        1,
+                        0
                     ), cancellationToken);
 
                 await _sender.Send(new RecordAuditEntryCommand(
                         "File queued for upload.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Planning,
-                        Path: watchFile.Path
+                        Category: WatchAuditEventCategory.Planning,
+                        ResourcePath: watchFile.Path
                     ), cancellationToken);
             }
 
@@ -221,8 +217,8 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - already tracked.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
         }
@@ -239,8 +235,8 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped - modify events are not yet supported.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath
                 ), cancellationToken);
         }
         else if (fsEvent.Kind == LocalFsEventType.Renamed)
@@ -258,9 +254,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"Skipped - unknown event type '{fsEvent.Kind:G}'.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
         }
     }
@@ -285,9 +281,9 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped rename handling - no matching watch directory found for previous path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Materialization,
-                        Path: fsEvent.ResourcePath,
-                        PreviousPath: fsEvent.PreviousResourcePath
+                        Category: WatchAuditEventCategory.Materialization,
+                        ResourcePath: fsEvent.ResourcePath,
+                        PreviousResourcePath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
                 return;
             }
@@ -301,9 +297,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"Folder renamed: \"{fsEvent.PreviousResourcePath}\" -> \"{fsEvent.ResourcePath}\".",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: existingWatchDirectory.Path,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: existingWatchDirectory.Path,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
         }
         else
@@ -324,9 +320,9 @@ public class ProcessLocalFsEventsCommandHandler(
                 await _sender.Send(new RecordAuditEntryCommand(
                         "Skipped rename handling - no matching watch file found for previous path.",
                         fsEvent.WatchFolderId,
-                        EventCategory: WatchAuditEventCategory.Materialization,
-                        Path: fsEvent.ResourcePath,
-                        PreviousPath: fsEvent.PreviousResourcePath
+                        Category: WatchAuditEventCategory.Materialization,
+                        ResourcePath: fsEvent.ResourcePath,
+                        PreviousResourcePath: fsEvent.PreviousResourcePath
                     ), cancellationToken);
                 return;
             }
@@ -338,9 +334,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     $"File renamed: \"{fsEvent.PreviousResourcePath}\" -> \"{fsEvent.ResourcePath}\".",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: existingWatchFile.Path,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: existingWatchFile.Path,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
         }
     }
@@ -375,8 +371,8 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Folder deleted.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
         }
@@ -394,8 +390,8 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "File deleted.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath
                 ), cancellationToken);
             return;
         }
@@ -404,8 +400,8 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped delete handling - no matching file or directory found for this path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath
                 ), cancellationToken);
     }
 
@@ -418,9 +414,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Move event treated as delete - target path is outside of watch folder.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
 
             // Reaching here means the new path failed the prefix test, and the caller only
@@ -458,9 +454,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped move handling - no matching watch directory found for previous path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
             return;
         }
@@ -485,9 +481,9 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                 $"Folder moved to new location within watch folder. Duration: {stopwatch.Elapsed.TotalSeconds:F2} seconds.",
                 fsEvent.WatchFolderId,
-                EventCategory: WatchAuditEventCategory.Materialization,
-                Path: existingWatchDirectory.Path,
-                PreviousPath: fsEvent.PreviousResourcePath
+                Category: WatchAuditEventCategory.Materialization,
+                ResourcePath: existingWatchDirectory.Path,
+                PreviousResourcePath: fsEvent.PreviousResourcePath
             ), cancellationToken);
     }
 
@@ -505,9 +501,9 @@ public class ProcessLocalFsEventsCommandHandler(
             await _sender.Send(new RecordAuditEntryCommand(
                     "Skipped move handling - no matching watch file found for previous path.",
                     fsEvent.WatchFolderId,
-                    EventCategory: WatchAuditEventCategory.Materialization,
-                    Path: fsEvent.ResourcePath,
-                    PreviousPath: fsEvent.PreviousResourcePath
+                    Category: WatchAuditEventCategory.Materialization,
+                    ResourcePath: fsEvent.ResourcePath,
+                    PreviousResourcePath: fsEvent.PreviousResourcePath
                 ), cancellationToken);
             return;
         }
@@ -523,9 +519,9 @@ public class ProcessLocalFsEventsCommandHandler(
         await _sender.Send(new RecordAuditEntryCommand(
                 "File moved to new location within watch folder.",
                 fsEvent.WatchFolderId,
-                EventCategory: WatchAuditEventCategory.Materialization,
-                Path: existingWatchFile.Path,
-                PreviousPath: fsEvent.PreviousResourcePath
+                Category: WatchAuditEventCategory.Materialization,
+                ResourcePath: existingWatchFile.Path,
+                PreviousResourcePath: fsEvent.PreviousResourcePath
             ), cancellationToken);
     }
 

@@ -1,0 +1,103 @@
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+
+namespace IpcServer.Tests;
+
+/// <summary>
+/// Upload watch folders: the tree already there, what appears in it later, and a restart.
+/// </summary>
+public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
+{
+    private static JToken Content(JObject message) => JToken.Parse((string)message["Content"]!);
+
+    private static List<string?> EventTypes(IpcProcess server) => server.Messages
+        .Where(m => (string?)m["Type"] == "application-event").Select(m => (string?)Content(m)["Type"]).ToList();
+
+    private async Task<string> CreateWatchFolderAsync(IpcProcess server, string path)
+    {
+        var reply = await server.RequestAsync("CreateUploadWatchFolderCommand", new { Path = path, CiSpaceId = "workspace-io", CiFolderId = await stubs.SpaceRootAsync("workspaces/workspace-io") });
+        Assert.Equal(200, (int)reply["StatusCode"]!);
+        return (string)Content(reply)["RootDirectory"]!["CiFolderId"]!;
+    }
+
+    /// <summary>
+    /// Waits until the stand-in holds the file under the mirror folder with the local bytes.
+    /// </summary>
+    private async Task MirroredAsync(string mirror, string path, string text)
+    {
+        var md5 = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
+        for (var deadline = DateTime.UtcNow.AddSeconds(60); ; await Task.Delay(500))
+        {
+            var store = await stubs.StoreAsync();
+            try
+            {
+                if ((string?)UploadTests.FindByPath(store, mirror, path)["md5Checksum"] == md5)
+                {
+                    return;
+                }
+            }
+            catch (InvalidOperationException) when (DateTime.UtcNow < deadline)
+            {
+            }
+
+            Assert.True(DateTime.UtcNow < deadline, $"{path} was not mirrored");
+        }
+    }
+
+    [Fact]
+    public async Task TheTreeAndWhatIsAddedLaterAreMirroredWithTheirCounts()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var watched = Directory.CreateDirectory(Path.Combine(server.DataPath, "Watched")).FullName;
+        Directory.CreateDirectory(Path.Combine(watched, "Sub"));
+        await File.WriteAllTextAsync(Path.Combine(watched, "a.txt"), "alpha");
+        await File.WriteAllTextAsync(Path.Combine(watched, "Sub", "b.txt"), "beta");
+
+        var mirror = await CreateWatchFolderAsync(server, watched);
+        await MirroredAsync(mirror, "a.txt", "alpha");
+        await MirroredAsync(mirror, "Sub/b.txt", "beta");
+
+        await File.WriteAllTextAsync(Path.Combine(watched, "c.txt"), "gamma");
+        Directory.CreateDirectory(Path.Combine(watched, "New"));
+        await File.WriteAllTextAsync(Path.Combine(watched, "New", "d.txt"), "delta");
+        await MirroredAsync(mirror, "c.txt", "gamma");
+        await MirroredAsync(mirror, "New/d.txt", "delta");
+        File.Move(Path.Combine(watched, "c.txt"), Path.Combine(watched, "c2.txt"));
+
+        JToken folder, audit;
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(500))
+        {
+            folder = Content(await server.RequestAsync("GetWatchFoldersQuery", new { PageNumber = 1, PageSize = 10 }))["Items"]![0]!;
+            audit = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = watched, PageNumber = 1, PageSize = 100 }))["Items"]!;
+            if ((int)folder["CompletedCount"]! == 4 && audit.Any(entry => ((string?)entry["Message"])!.StartsWith("File renamed")) || DateTime.UtcNow > deadline)
+            {
+                break;
+            }
+        }
+
+        Assert.Equal((4, 4, 2, 19L), ((int)folder["FileCount"]!, (int)folder["CompletedCount"]!, (int)folder["FolderCount"]!, (long)folder["Size"]!));
+        Assert.Equal(2, (int)folder["SyncStatus"]!);
+        Assert.Contains(audit, entry => ((string?)entry["Message"])!.StartsWith("File renamed"));
+        Assert.Subset(EventTypes(server).ToHashSet(), new HashSet<string?> { "WatchFolderCreated", "CiFolderCreated", "LocalFileCreated", "LocalFolderCreated", "LocalFileRenamed" });
+    }
+
+    [Fact]
+    public async Task AfterARestartTheWatcherIsAttachedAgain()
+    {
+        string watched, mirror;
+        await using (var first = await stubs.StartProgramAsync())
+        {
+            await StubsFixture.SignInAsync(first);
+            watched = Directory.CreateDirectory(Path.Combine(first.DataPath, "Restarted")).FullName;
+            mirror = await CreateWatchFolderAsync(first, watched);
+        }
+
+        await using var server = await IpcProcess.StartAsync(stubs.Environment, Path.GetDirectoryName(watched));
+        await StubsFixture.SignInAsync(server);
+        await Task.Delay(2000);
+        await File.WriteAllTextAsync(Path.Combine(watched, "later.txt"), "later");
+        await MirroredAsync(mirror, "later.txt", "later");
+    }
+}
