@@ -81,6 +81,22 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.Equal(2, (int)folder["SyncStatus"]!);
         Assert.Contains(audit, entry => ((string?)entry["Message"])!.StartsWith("File renamed"));
         Assert.Subset(EventTypes(server).ToHashSet(), new HashSet<string?> { "WatchFolderCreated", "CiFolderCreated", "LocalFileCreated", "LocalFolderCreated", "LocalFileRenamed" });
+
+        // The queries see the same folder by each of its keys, and an unknown id is not found.
+        var id = (long)folder["Id"]!;
+        var root = (long)folder["RootDirectoryId"]!;
+        Assert.Equal(id, (long)Content(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = id }))["Id"]!);
+        Assert.Equal(404, (int)(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 999 }))["StatusCode"]!);
+        Assert.Equal(id, (long)Content(await server.RequestAsync("GetWatchFolderByCiFolderIdQuery", new { CiFolderId = mirror }))["Id"]!);
+        Assert.Single(Content(await server.RequestAsync("GetWatchFoldersByCiFolderIdsQuery", new { CiFolderIds = new[] { mirror } })));
+        Assert.Single(Content(await server.RequestAsync("GetWatchFoldersByPathQuery", new { Path = watched })));
+        Assert.Equal((1, 1), ((int)Content(await server.RequestAsync("GetWatchFolderCountsQuery", new { }))["Uploads"]!, (int)Content(await server.RequestAsync("GetWatchFolderCountsQuery", new { }))["UpToDate"]!));
+        var contents = Content(await server.RequestAsync("GetWatchFolderContentsQuery", new { FolderId = root, PageNumber = 1, PageSize = 10 }))["Items"]!;
+        Assert.Equal(["New", "Sub", "a.txt", "c2.txt"], contents.Select(item => (string)item["Name"]!).Order(StringComparer.Ordinal));
+        Assert.Equal(4, (int)Content(await server.RequestAsync("GetWatchFolderContentCountsQuery", new { FolderId = root }))["Completed"]!);
+        Assert.Equal(4, (int)Content(await server.RequestAsync("GetWatchDirectoryByIdQuery", new { WatchDirectoryId = root }))["CompletedCount"]!);
+        var report = Content(await server.RequestAsync("GenerateAuditReportCommand", new { DestinationPath = Path.Combine(server.DataPath, "audit.csv"), Path = watched, ReportBufferSize = 10 }));
+        Assert.Equal((int)report["TotalRecords"]! + 1, (await File.ReadAllLinesAsync((string)report["FilePath"]!)).Length);
     }
 
     [Fact]
@@ -99,5 +115,33 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         await Task.Delay(2000);
         await File.WriteAllTextAsync(Path.Combine(watched, "later.txt"), "later");
         await MirroredAsync(mirror, "later.txt", "later");
+    }
+
+    [Fact]
+    public async Task PausedResumedDisabledAndDeletedFoldersWatchOnlyWhileEnabled()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var watched = Directory.CreateDirectory(Path.Combine(server.DataPath, "Managed")).FullName;
+        await CreateWatchFolderAsync(server, watched);
+        var download = await server.RequestAsync("CreateDownloadWatchFolderCommand", new { Path = Path.Combine(server.DataPath, "Mirror"), CiSpaceId = "workspace-io", CiFolderId = await stubs.SpaceRootAsync("workspaces/workspace-io") });
+        Assert.Equal(1, (int)Content(download)["Direction"]!);
+        Assert.True(Directory.Exists(Path.Combine(server.DataPath, "Mirror")));
+        async Task<int> StatusAsync() => (int)Content(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 1 }))["Status"]!;
+        async Task<bool> SeenAsync(string name)
+        {
+            await File.WriteAllTextAsync(Path.Combine(watched, name), name);
+            await Task.Delay(1500);
+            return server.Messages.Any(m => (string?)m["Type"] == "application-event" && ((string?)Content(m)["ResourcePath"])?.EndsWith(name) == true);
+        }
+
+        await server.RequestAsync("PauseWatchFolderCommand", new { WatchFolderId = 1 });
+        Assert.Equal((1, false), (await StatusAsync(), await SeenAsync("paused.txt")));
+        await server.RequestAsync("ResumeWatchFolderCommand", new { WatchFolderId = 1 });
+        Assert.Equal((0, true), (await StatusAsync(), await SeenAsync("resumed.txt")));
+        await server.RequestAsync("DisableWatchFolderCommand", new { WatchFolderId = 1 });
+        Assert.Equal((3, false), (await StatusAsync(), await SeenAsync("disabled.txt")));
+        await server.RequestAsync("DeleteWatchFolderCommand", new { WatchFolderId = 1 });
+        Assert.Equal(404, (int)(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 1 }))["StatusCode"]!);
     }
 }

@@ -12,13 +12,8 @@ namespace Application.Batches.Commands;
 
 /// <summary>
 /// Cancels every unverified batch the current user created for the listed watch folders, then the
-/// items in those batches.
+/// items in those batches. The command stands in CancelWatchFolderBatchesCommand.cs.
 /// </summary>
-public record CancelWatchFolderBatchesCommand : IRequest
-{
-    public required List<long> WatchFolderIds { get; set; }
-}
-
 public class CancelWatchFolderBatchesCommandHandler : IRequestHandler<CancelWatchFolderBatchesCommand>
 {
     private readonly IApplicationDbContext _context;

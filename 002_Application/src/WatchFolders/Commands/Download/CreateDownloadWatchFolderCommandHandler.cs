@@ -93,7 +93,7 @@ public class CreateDownloadWatchFolderCommandHandler : IRequestHandler<CreateDow
             _fileSystem.CreateDirectory(request.Path);
         }
 
-        await _sender.Send(new RecordAuditEntryCommand($"Created download watch folder with ID {watchFolder.Id} for path {request.Path} and CI folder ID {request.CiFolderId}.", watchFolder.Id, WatchAuditEventCategory.Materialization, Path: request.Path), cancellationToken);
+        await _sender.Send(new RecordAuditEntryCommand($"Created download watch folder with ID {watchFolder.Id} for path {request.Path} and CI folder ID {request.CiFolderId}.", watchFolder.Id, WatchAuditEventCategory.Materialization, ResourcePath: request.Path), cancellationToken);
 
         // Published last so handlers see committed rows and an existing local directory.
         await _publisher.Publish(new WatchFolderCreated
