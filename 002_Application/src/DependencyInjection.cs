@@ -241,6 +241,9 @@ public static class DependencyInjection
         services.AddHostedService<CreateWatchCiFoldersWorker>();
         services.AddHostedService<SyncWatchFoldersWorker>();
         services.AddHostedService<ReconcileWatchFoldersWorker>();
+        services.AddHostedService<ScanCiWatchFoldersWorker>();
+        services.AddHostedService<CaptureCiEventsWorker>();
+        services.AddHostedService<ProcessCiEventsWorker>();
 
         return services;
     }

@@ -170,7 +170,8 @@ app.MapPost("/assets/details/bulk", async (IdsBody body) =>
     await store.ReadUploadedObjectsAsync(ids);
     return store.Run(() =>
     {
-        var assets = ids.Select(id => store.Find(id)).OfType<Node>().Where(node => !node.IsFolder).ToList();
+        // Trashed assets keep their details until they are deleted.
+        var assets = ids.Select(id => store.Find(id, includeRemoved: true)).OfType<Node>().Where(node => !node.IsFolder).ToList();
         return Results.Json(new { count = assets.Count, limit = ids.Count, offset = 0, items = assets.Select(store.AssetDetails) });
     });
 });

@@ -144,4 +144,70 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         await server.RequestAsync("DeleteWatchFolderCommand", new { WatchFolderId = 1 });
         Assert.Equal(404, (int)(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 1 }))["StatusCode"]!);
     }
+
+    [Fact]
+    public async Task ADownloadWatchFolderMirrorsTheRemoteTreeAndItsChanges()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var remote = (string)(await stubs.AdminAsync("folders", new { TargetFolderId = await stubs.SpaceRootAsync("workspaces/workspace-io"), Name = "Remote" }))["id"]!;
+        var inner = (string)(await stubs.AdminAsync("folders", new { TargetFolderId = remote, Name = "Inner" }))["id"]!;
+        var ids = new Dictionary<string, string>();
+        foreach (var name in new[] { "x.txt", "y.txt", "z.txt", "w.txt", "v.txt" })
+        {
+            var file = Path.Combine(server.DataPath, name);
+            await File.WriteAllTextAsync(file, name + name);
+            ids[name] = (string)(await stubs.AdminAsync("assets", new { TargetFolderId = remote, Path = file }))["id"]!;
+        }
+
+        var local = Path.Combine(server.DataPath, "Down");
+        Assert.Equal(200, (int)(await server.RequestAsync("CreateDownloadWatchFolderCommand", new { Path = local, CiSpaceId = "workspace-io", CiFolderId = remote }))["StatusCode"]!);
+        async Task<bool> LandedAsync(string path, string text)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(500))
+            {
+                try
+                {
+                    if (File.Exists(Path.Combine(local, path)) && await File.ReadAllTextAsync(Path.Combine(local, path)) == text)
+                    {
+                        return true;
+                    }
+                }
+                catch (IOException)
+                {
+                    // Still being written.
+                }
+            }
+
+            return false;
+        }
+
+        Assert.True(await LandedAsync("v.txt", "v.txtv.txt") && await LandedAsync("x.txt", "x.txtx.txt"));
+        Assert.True(Directory.Exists(Path.Combine(local, "Inner")));
+
+        // Each remote change as another user makes it, then what each handler does locally.
+        await stubs.AdminAsync("folders", new { TargetFolderId = remote, Name = "Created" });
+        var created = Path.Combine(server.DataPath, "created.txt");
+        await File.WriteAllTextAsync(created, "created");
+        await stubs.AdminAsync("assets", new { TargetFolderId = remote, Path = created });
+        await stubs.AdminAsync("rename", new { Id = ids["x.txt"], Name = "x2.txt" });
+        await stubs.AdminAsync("move", new { Id = ids["y.txt"], TargetFolderId = inner });
+        await stubs.AdminAsync("copy", new { Id = ids["z.txt"], TargetFolderId = inner });
+        await stubs.AdminAsync("trash", new { Id = ids["w.txt"] });
+        await stubs.AdminAsync("delete", new { Id = ids["v.txt"] });
+
+        Assert.True(await LandedAsync("created.txt", "created") && await LandedAsync("x2.txt", "x.txtx.txt") && await LandedAsync("Inner/y.txt", "y.txty.txt") && await LandedAsync("Inner/z.txt", "z.txtz.txt"));
+        Assert.True(Directory.Exists(Path.Combine(local, "Created")));
+        Assert.False(File.Exists(Path.Combine(local, "y.txt")) || File.Exists(Path.Combine(local, "x.txt")));
+        for (var deadline = DateTime.UtcNow.AddSeconds(15); ; await Task.Delay(500))
+        {
+            var audit = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = local, PageNumber = 1, PageSize = 100 }))["Items"]!.Select(entry => (string?)entry["Message"]).ToList();
+            var captured = new[] { "CreateFolder", "CreateAsset", "RenameAsset", "MoveAsset", "CopyAsset", "TrashAsset", "DeleteAsset" }.All(type => audit.Contains($"CI {type} event captured."));
+            if (captured || DateTime.UtcNow > deadline)
+            {
+                Assert.True(captured, string.Join("\n", audit));
+                break;
+            }
+        }
+    }
 }

@@ -137,7 +137,7 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                         };
                     }).ToList(),
                     DestinationCiFolderId = group.First().WatchDirectory.CiFolderId,
-                    DestinationFolder = null,
+                    DestinationFolder = direction == TransferDirection.Download ? group.First().WatchDirectory.Path : null,
                     WatchFolderId = group.First().WatchDirectory.WatchFolderId,
                     WatchDirectoryId = group.First().WatchDirectoryId
                 };

@@ -153,6 +153,8 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
                 var sanitizedName = FileSanitizer.SanitizeFolderName(node.Name);
                 var path = GetUniquePath(parentWatchDir.Path, sanitizedName, isDirectory: true, seenPaths);
                 seenPaths.Add(path);
+                // The remote folder stands locally too, even before any file lands in it.
+                Directory.CreateDirectory(path);
 
                 var dir = new WatchDirectory
                 {

@@ -116,8 +116,8 @@ public class CaptureCiApiEventsCommandHandler(
             // matched against both lookups, so they are loaded last.
             await GetCiAssetsAsync(events, cancellationToken);
             await GetCiFoldersAsync(events, cancellationToken);
-            await GetFoldersAsync(watchFolderIds, cancellationToken);
-            await GetAssetsAsync(watchFolderIds, cancellationToken);
+            await GetFoldersAsync(events, watchFolderIds, cancellationToken);
+            await GetAssetsAsync(events, watchFolderIds, cancellationToken);
             
             // Local uploads are filtered after relevance, so the database is only queried for
             // asset ids that survived the first filter.
@@ -246,7 +246,7 @@ public class CaptureCiApiEventsCommandHandler(
         }
     }
 
-    private async Task GetFoldersAsync(HashSet<long> watchFolderIds, CancellationToken cancellationToken)
+    private async Task GetFoldersAsync(List<CiApiEvent> events, HashSet<long> watchFolderIds, CancellationToken cancellationToken)
     {
         // Parent ids are included so that events on a folder created inside a tracked folder can
         // be matched through the parent.
@@ -256,7 +256,9 @@ public class CaptureCiApiEventsCommandHandler(
             .Select(ciFolder => ciFolder.Value.ParentId!)
             .ToHashSet();
         
-        ciFolderIds = ciFolderIds.Concat(parentCiFolderIds).Distinct().ToHashSet();
+        // Deleted folders are no longer on the service, so they are looked up by their event ids.
+        var deletedCiFolderIds = events.Where(@event => @event.Type == "DeleteFolder").SelectMany(@event => @event.Folders).Select(folder => folder.Id);
+        ciFolderIds = ciFolderIds.Concat(parentCiFolderIds).Concat(deletedCiFolderIds).Distinct().ToHashSet();
         
         var folders = await dbContext.WatchDirectories
             .Where(folder => watchFolderIds.Contains(folder.WatchFolderId))
@@ -270,9 +272,12 @@ public class CaptureCiApiEventsCommandHandler(
             .ToDictionary(folder => folder.CiFolderId!, folder => folder);
     }
 
-    private async Task GetAssetsAsync(HashSet<long> watchFolderIds, CancellationToken cancellationToken)
+    private async Task GetAssetsAsync(List<CiApiEvent> events, HashSet<long> watchFolderIds, CancellationToken cancellationToken)
     {
-        var ciAssetIds = _relevantCiAssets.Select(ciAsset => ciAsset.Key).ToHashSet();
+        // Deleted assets are no longer on the service, so they are looked up by their event ids.
+        var ciAssetIds = _relevantCiAssets.Select(ciAsset => ciAsset.Key)
+            .Concat(events.Where(@event => @event.Type == "DeleteAsset").SelectMany(@event => @event.Assets).Select(asset => asset.Id))
+            .ToHashSet();
         
         var assets = await dbContext.WatchFiles
             .Where(asset => watchFolderIds.Contains(asset.WatchDirectory.WatchFolderId))
@@ -395,11 +400,11 @@ public class CaptureCiApiEventsCommandHandler(
             // An audit entry is sent for each event inserted above. The path comes from the file
             // when there is one, otherwise from the directory.
             await writeSender.Send(new RecordAuditEntryCommand(
-                Reason: $"CI {ciEvent.Type} event captured.",
+                Message: $"CI {ciEvent.Type} event captured.",
                 WatchFolderId: ciEvent.WatchDirectory.WatchFolderId,
                 Category: WatchAuditEventCategory.Discovery,
-                Path: ciEvent.WatchFile?.Path ?? ciEvent.WatchDirectory.Path,
-                CorrelationId: ciEvent.CiEventId), cancellationToken);
+                ResourcePath: ciEvent.WatchFile?.Path ?? ciEvent.WatchDirectory.Path,
+                CiId: ciEvent.CiEventId), cancellationToken);
         }
 
         return ciEvents;

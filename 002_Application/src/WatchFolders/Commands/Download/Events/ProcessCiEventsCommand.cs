@@ -1,5 +1,6 @@
 using Application.Common.Interfaces;
 using Application.Users;
+using CiApi.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -44,7 +45,6 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
             .Where(e => e.WatchDirectory.WatchFolder.Status == WatchFolderStatus.Enabled)
             .Where(e => e.CreatedById == user.GetUserId())
             .Where(e => e.Status == CiEventStatus.Pending)
-            .Where(e => e.WatchDirectory.SyncStatus != WatchFolderSyncStatus.PendingDelete)
             .OrderBy(e => e.CreatedOn)
             .Take(500)
             .ToListAsync(cancellationToken);
@@ -74,7 +74,7 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
                 // Discards whatever the failed handler left tracked so the save below writes only
                 // the retry state, then re-attaches this event to record it.
                 dbContext.ClearChangeTracker();
-                dbContext.TrackEntities(ciEvent);
+                dbContext.TrackEntities([ciEvent]);
                 logger.LogError(ex, "Failed to process event {CiEventId}", ciEvent.CiEventId);
                 // An event stays pending and is picked up again until its third failure, when it
                 // is marked failed and no longer selected.
@@ -96,11 +96,47 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
     {
         switch (ciEvent.Type)
         {
-            case CiEventTypes.CreateFolder:
+            case CiApiEventTypes.CreateFolder:
                 await mediator.Send(new ProcessCreateFolderCiEventsCommand(ciEvent), cancellationToken);
                 break;
-            case CiEventTypes.CreateAsset:
+            case CiApiEventTypes.CreateAsset:
                 await mediator.Send(new ProcessCreateAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.RenameAsset:
+                await mediator.Send(new ProcessRenameAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.RenameFolder:
+                await mediator.Send(new ProcessRenameFolderCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.MoveAsset:
+                await mediator.Send(new ProcessMoveAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.MoveFolder:
+                await mediator.Send(new ProcessMoveFolderCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.CopyAsset:
+                await mediator.Send(new ProcessCopyAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.CopyFolder:
+                await mediator.Send(new ProcessCopyFolderCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.TrashAsset:
+                await mediator.Send(new ProcessTrashAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.TrashFolder:
+                await mediator.Send(new ProcessTrashFolderCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.UntrashAsset:
+                await mediator.Send(new ProcessUntrashAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.UntrashFolder:
+                await mediator.Send(new ProcessUntrashFolderCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.DeleteAsset:
+                await mediator.Send(new ProcessDeleteAssetCiEventsCommand(ciEvent), cancellationToken);
+                break;
+            case CiApiEventTypes.DeleteFolder:
+                await mediator.Send(new ProcessDeleteFolderCiEventsCommand(ciEvent), cancellationToken);
                 break;
             // Unsupported types are audited but not thrown, so the caller marks them processed and
             // they are never retried.
@@ -108,10 +144,10 @@ public class ProcessCiEventsCommandHandler : IRequestHandler<ProcessCiEventsComm
                 logger.LogWarning("Unsupported event type {Type}", ciEvent.Type);
                 await sender.Send(new RecordAuditEntryCommand(
                     $"Skipped - CI event type '{ciEvent.Type}' is not yet supported.",
-                    ciEvent.WatchDirectoryId,
+                    ciEvent.WatchDirectory.WatchFolderId,
                     WatchAuditEventCategory.Health,
                     ciEvent.WatchFile?.Path ?? ciEvent.WatchDirectory.Path,
-                    CiEventId: ciEvent.CiEventId), cancellationToken);
+                    CiId: ciEvent.CiEventId), cancellationToken);
                 break;
         }
     }

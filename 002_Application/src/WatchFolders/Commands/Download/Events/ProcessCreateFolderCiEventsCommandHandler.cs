@@ -55,7 +55,7 @@ public class ProcessCreateFolderCiEventsCommandHandler
         var newFolder = new WatchDirectory
         {
             CiFolderId = request.CreateFolderEvent.CiFolderId,
-            Name = folderName,
+            Name = Path.GetFileName(targetPath),
             Path = targetPath,
             ParentWatchDirectoryId = parentFolder.Id,
             CreatedById = parentFolder.CreatedById,
@@ -85,7 +85,7 @@ public class ProcessCreateFolderCiEventsCommandHandler
                 newFolder.WatchFolderId,
                 WatchAuditEventCategory.Materialization,
                 newFolder.Path,
-                CiEventId: request.CreateFolderEvent.CiEventId),
+                CiId: request.CreateFolderEvent.CiEventId),
             cancellationToken);
     }
 
