@@ -202,9 +202,16 @@ public class BatchControlTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Run("mount", "-t", "tmpfs", "-o", "size=4m", "tmpfs", disk);
         try
         {
+            // A batch that the user paused, here all at once, is left to the user.
+            await server.RequestAsync("UpdateDownloaderConfigurationRequest", new { MaxBytesPerSecond = 400_000 });
+            var large = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "large.bin");
+            var userPaused = await DownloadTests.DownloadAsync(server, Path.Combine(server.DataPath, "downloads"), false, large);
+            await Task.Delay(1500);
+            await server.RequestAsync("PauseAllBatchesCommand", new { });
+            var pausedAt = DateTime.UtcNow;
+
             var blocker = Path.Combine(disk, "blocker");
             await File.WriteAllBytesAsync(blocker, new byte[2_000_000]);
-            var large = (await stubs.StoreAsync())["nodes"]!.Cast<JObject>().First(n => (string?)n["name"] == "large.bin");
             var batch = await DownloadTests.DownloadAsync(server, Path.Combine(disk, "downloads"), false, large);
 
             var paused = await UploadTests.WaitForBatchAsync(server, batch, Is(BatchTransferStatus.Paused), 30);
@@ -214,6 +221,9 @@ public class BatchControlTests(StubsFixture stubs) : IClassFixture<StubsFixture>
             // The storage check runs every 30 seconds.
             var ended = await UploadTests.WaitForBatchAsync(server, batch, b => (VerificationStatus)(int)b["VerificationStatus"]! == VerificationStatus.Verified);
             Assert.Equal(BatchTransferStatus.Completed, (BatchTransferStatus)(int)ended["TransferStatus"]!);
+            // Two storage passes later, the user's pause holds.
+            await Task.Delay(TimeSpan.FromSeconds(Math.Max(0, (pausedAt.AddSeconds(65) - DateTime.UtcNow).TotalSeconds)));
+            Assert.True(Is(BatchTransferStatus.Paused)(await UploadTests.WaitForBatchAsync(server, userPaused, _ => true)));
         }
         finally
         {

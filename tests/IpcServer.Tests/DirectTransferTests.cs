@@ -33,7 +33,9 @@ public class DirectTransferTests(StubsFixture stubs) : IClassFixture<StubsFixtur
         await EventAsync(server, "u-1", e => e["UploadedParts"]?.Any() == true);
         await server.RequestAsync("StopUploadRequest", new { UploadId = "u-1" });
         var stopped = await EventAsync(server, "u-1", e => (string?)e["Type"] == "upload-stopped");
-        Assert.All(Events(server, "u-1").Where(e => (string?)e["Type"] == "upload-progress"), e => Assert.Equal(1, (int)e["TargetConnections"]!));
+        var progress = Events(server, "u-1").Where(e => (string?)e["Type"] == "upload-progress").ToList();
+        Assert.All(progress, e => Assert.Equal(1, (int)e["TargetConnections"]!));
+        Assert.True(progress.Max(e => (long)e["UploadedBytes"]!) > progress.Min(e => (long)e["UploadedBytes"]!));
 
         await server.RequestAsync("ResumeUploadRequest", new { UploadId = "u-1", FilePath = file, AssetId = (string?)stopped["AssetId"], PartCount = 3,
             UploadedPartNumbers = Parts(server, "u-1", "UploadedParts") }, TimeSpan.FromSeconds(60));

@@ -70,7 +70,10 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var local = JObject.Parse(await http.GetStringAsync($"/transfers?batchId={toWorkspace}&pageSize=50"));
         Assert.Equal(5, (int)local["totalCount"]!);
         Assert.All(local["items"]!.Where(item => (int)item["type"]! == (int)BatchItemType.Asset),
-            item => Assert.Equal((int)VerificationStatus.Verified, (int)item["verificationStatus"]!));
+            item => Assert.Equal(((int)VerificationStatus.Verified, true), ((int)item["verificationStatus"]!, item["completedOn"]!.Type == JTokenType.Date)));
+        // The completed folder batch still answers by its folder id, with the time it completed.
+        var tree = JObject.Parse(await http.GetStringAsync($"/transfers/contents?folderIds={FindByPath(store, workspace, "Tree")["id"]}"));
+        Assert.Equal(JTokenType.Date, tree["items"]!.Single()["completedOn"]!.Type);
     }
 
     [Fact]
@@ -120,6 +123,8 @@ public class UploadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
 
         var batch = await UploadAsync(server, "workspace-io", false, await stubs.SpaceRootAsync("workspaces/workspace-io"), source, "slow.bin");
 
+        // The running batch shows its live speed.
+        Assert.True((long)(await WaitForBatchAsync(server, batch, b => (long)b["Speed"]! > 0, 15))["Speed"]! > 0);
         // The worker looks every 30 seconds; the throttled upload takes 35.
         Assert.True(await WaitAsync(() => server.ChildCommandLines().Contains("sleep infinity"), 40));
         var state = Content(await server.RequestAsync("GetApplicationStateQuery", new { }));

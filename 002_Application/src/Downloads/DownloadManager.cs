@@ -96,6 +96,7 @@ public class DownloadManager(ICiDownloader downloader, ISaveTransferStateBuffer 
             asset.DownloadUrl = null;
             asset.TransferredSize = asset.Size;
             asset.TransferredOn = DateTime.UtcNow;
+            asset.CompletedOn = asset.TransferredOn;
             asset.TransferStatus = TransferStatus.Completed;
             finalResult = TransferExecutionResult.Completed;
             return finalResult;

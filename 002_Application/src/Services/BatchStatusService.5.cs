@@ -42,7 +42,8 @@ public partial class BatchStatusService
             await context.BatchTransfers
                 .Where(batch => completedBatchIds.Contains(batch.Id))
                 .ExecuteUpdateAsync(setters => setters
-                    .SetProperty(batch => batch.TransferStatus, batch => BatchTransferStatus.Completed),
+                    .SetProperty(batch => batch.TransferStatus, batch => BatchTransferStatus.Completed)
+                    .SetProperty(batch => batch.CompletedOn, batch => DateTime.UtcNow),
                     cancellationToken);
         }
 

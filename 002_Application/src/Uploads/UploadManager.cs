@@ -187,6 +187,7 @@ public class UploadManager(
             // progress event left.
             asset.TransferredSize = asset.Size;
             asset.TransferredOn = DateTime.UtcNow;
+            asset.CompletedOn = asset.TransferredOn;
             asset.TransferStatus = TransferStatus.Completed;
             if (asset.UseDirectS3Upload)
             {

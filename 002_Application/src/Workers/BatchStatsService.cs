@@ -1,4 +1,5 @@
 using Application.Common.Interfaces;
+using Application.Services;
 using Application.Users;
 using Domain.Entities;
 using Domain.Enums;
@@ -13,12 +14,14 @@ public class BatchStatsService : IBatchStatsService
     private readonly IApplicationDbContext _context;
     private readonly ICurrentUser _user;
     private readonly ILogger<BatchStatsService> _logger;
+    private readonly ITransferTracker _tracker;
 
-    public BatchStatsService(IApplicationDbContext context, ICurrentUser user, ILogger<BatchStatsService> logger)
+    public BatchStatsService(IApplicationDbContext context, ICurrentUser user, ILogger<BatchStatsService> logger, ITransferTracker tracker)
     {
         _context = context;
         _user = user;
         _logger = logger;
+        _tracker = tracker;
     }
 
     public async Task CalculateBatchStatsAsync(CancellationToken cancellationToken)
@@ -93,6 +96,9 @@ public class BatchStatsService : IBatchStatsService
             b.Batch.VerifiedCount = b.VerifiedCount;
             b.Batch.VerificationFailedCount = b.VerificationFailedCount;
             b.Batch.UpdateSpeed(oldSize, now, 3d);
+            // The running batch that the tracker holds is where GetBatchTransferByIdQuery reads the speed.
+            if (_tracker.GetRunningBatch(b.Batch.Id) is { } runningBatch)
+                runningBatch.Speed = b.Batch.Speed;
         }
 
         // The batches were read with AsNoTracking, so SaveChanges would not write these edits.

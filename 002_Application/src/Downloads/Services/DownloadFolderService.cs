@@ -101,6 +101,7 @@ public class DownloadFolderService : IDownloadFolderService
         if (batch.FileCount == 0)
         {
             batch.TransferStatus = BatchTransferStatus.Completed;
+            batch.CompletedOn = DateTime.UtcNow;
         }
 
         await _dbContext.SaveChangesAsync(cancellationToken);

@@ -135,6 +135,7 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
             UploadId = upload.UploadId,
             AssetId = upload.AssetId,
             Progress = e.Progress,
+            UploadedBytes = e.UploadedBytes,
             BytesPerSecond = e.BytesPerSecond,
             AverageBytesPerSecond = e.AverageBytesPerSecond,
             ActiveConnections = e.ActiveConnections,

@@ -146,6 +146,7 @@ public class LocalFolderScanService : ILocalFolderScanService
                 // so no later stage waits on a batch that has nothing to move.
                 folder.Batch.PrepareStatus = PrepareStatus.Ready;
                 folder.Batch.TransferStatus = BatchTransferStatus.Completed;
+                folder.Batch.CompletedOn = DateTime.UtcNow;
                 folder.Batch.VerificationStatus = VerificationStatus.Verified;
                 await _context.SaveChangesAsync(cancellationToken);
 
