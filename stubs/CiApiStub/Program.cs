@@ -128,7 +128,8 @@ app.MapPost("/folders", (CreateFolderBody body) => store.Run(() =>
 
 app.MapPost("/folders/details/bulk", (IdsBody body) => store.Run(() => Results.Json(new
 {
-    items = (body.FolderIds ?? []).Select(store.FindFolder).OfType<Node>().Select(store.FolderItem)
+    // Trashed folders keep their details until they are deleted, as assets do.
+    items = (body.FolderIds ?? []).Select(id => store.Find(id, includeRemoved: true)).OfType<Node>().Where(node => node.IsFolder).Select(store.FolderItem)
 })));
 
 app.MapPost("/folders/trash", (IdsBody body) => store.Run(() =>

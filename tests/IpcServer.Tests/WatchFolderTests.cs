@@ -97,6 +97,20 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.Equal(4, (int)Content(await server.RequestAsync("GetWatchDirectoryByIdQuery", new { WatchDirectoryId = root }))["CompletedCount"]!);
         var report = Content(await server.RequestAsync("GenerateAuditReportCommand", new { DestinationPath = Path.Combine(server.DataPath, "audit.csv"), Path = watched, ReportBufferSize = 10 }));
         Assert.Equal((int)report["TotalRecords"]! + 1, (await File.ReadAllLinesAsync((string)report["FilePath"]!)).Length);
+
+        // Folders created one after another each get the files already in them uploaded.
+        var more = new List<string>();
+        for (var index = 0; index < 10; index++)
+        {
+            var path = Directory.CreateDirectory(Path.Combine(server.DataPath, $"More{index}")).FullName;
+            await File.WriteAllTextAsync(Path.Combine(path, "f.txt"), $"f{index}");
+            more.Add(await CreateWatchFolderAsync(server, path));
+        }
+
+        for (var index = 0; index < 10; index++)
+        {
+            await MirroredAsync(more[index], "f.txt", $"f{index}");
+        }
     }
 
     [Fact]
@@ -123,7 +137,7 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         await using var server = await stubs.StartProgramAsync();
         await StubsFixture.SignInAsync(server);
         var watched = Directory.CreateDirectory(Path.Combine(server.DataPath, "Managed")).FullName;
-        await CreateWatchFolderAsync(server, watched);
+        var mirror = await CreateWatchFolderAsync(server, watched);
         var download = await server.RequestAsync("CreateDownloadWatchFolderCommand", new { Path = Path.Combine(server.DataPath, "Mirror"), CiSpaceId = "workspace-io", CiFolderId = await stubs.SpaceRootAsync("workspaces/workspace-io") });
         Assert.Equal(1, (int)Content(download)["Direction"]!);
         Assert.True(Directory.Exists(Path.Combine(server.DataPath, "Mirror")));
@@ -139,10 +153,27 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.Equal((1, false), (await StatusAsync(), await SeenAsync("paused.txt")));
         await server.RequestAsync("ResumeWatchFolderCommand", new { WatchFolderId = 1 });
         Assert.Equal((0, true), (await StatusAsync(), await SeenAsync("resumed.txt")));
+        // A download folder paused and resumed leaves a local file alone, and the upload folder beside it goes on.
+        await server.RequestAsync("PauseWatchFolderCommand", new { WatchFolderId = 2 });
+        await server.RequestAsync("ResumeWatchFolderCommand", new { WatchFolderId = 2 });
+        await File.WriteAllTextAsync(Path.Combine(server.DataPath, "Mirror", "local.txt"), "local");
+        await File.WriteAllTextAsync(Path.Combine(watched, "beside.txt"), "beside");
+        await MirroredAsync(mirror, "beside.txt", "beside");
+        Assert.DoesNotContain(server.Messages, m => (string?)m["Type"] == "application-event" && ((string?)Content(m)["ResourcePath"])?.EndsWith("local.txt") == true);
         await server.RequestAsync("DisableWatchFolderCommand", new { WatchFolderId = 1 });
         Assert.Equal((3, false), (await StatusAsync(), await SeenAsync("disabled.txt")));
         await server.RequestAsync("DeleteWatchFolderCommand", new { WatchFolderId = 1 });
         Assert.Equal(404, (int)(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 1 }))["StatusCode"]!);
+
+        // A quit right after a command exits cleanly, with that command's audit entry written.
+        await server.RequestAsync("PauseWatchFolderCommand", new { WatchFolderId = 2 });
+        server.SendLine("TERMINATE");
+        Assert.Equal(0, await server.WaitForExitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Contains(server.Messages, m => (string?)m["Type"] == "SYSTEM-TERMINATED");
+        await using var restarted = await IpcProcess.StartAsync(stubs.Environment, server.DataPath);
+        await StubsFixture.SignInAsync(restarted);
+        var audit = Content(await restarted.RequestAsync("GetWatchAuditEntriesQuery", new { Path = Path.Combine(server.DataPath, "Mirror"), PageNumber = 1, PageSize = 100 }))["Items"]!;
+        Assert.Equal(2, audit.Count(entry => (string?)entry["Message"] == "Paused watch folder 2."));
     }
 
     [Fact]
@@ -199,15 +230,25 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.True(await LandedAsync("created.txt", "created") && await LandedAsync("x2.txt", "x.txtx.txt") && await LandedAsync("Inner/y.txt", "y.txty.txt") && await LandedAsync("Inner/z.txt", "z.txtz.txt"));
         Assert.True(Directory.Exists(Path.Combine(local, "Created")));
         Assert.False(File.Exists(Path.Combine(local, "y.txt")) || File.Exists(Path.Combine(local, "x.txt")));
-        for (var deadline = DateTime.UtcNow.AddSeconds(15); ; await Task.Delay(500))
+        async Task CapturedAsync(params string[] types)
         {
-            var audit = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = local, PageNumber = 1, PageSize = 100 }))["Items"]!.Select(entry => (string?)entry["Message"]).ToList();
-            var captured = new[] { "CreateFolder", "CreateAsset", "RenameAsset", "MoveAsset", "CopyAsset", "TrashAsset", "DeleteAsset" }.All(type => audit.Contains($"CI {type} event captured."));
-            if (captured || DateTime.UtcNow > deadline)
+            for (var deadline = DateTime.UtcNow.AddSeconds(15); ; await Task.Delay(500))
             {
-                Assert.True(captured, string.Join("\n", audit));
-                break;
+                var audit = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = local, PageNumber = 1, PageSize = 100 }))["Items"]!.Select(entry => (string?)entry["Message"]).ToList();
+                var captured = types.GroupBy(type => type).All(type => audit.Count(message => message == $"CI {type.Key} event captured.") >= type.Count());
+                if (captured || DateTime.UtcNow > deadline)
+                {
+                    Assert.True(captured, string.Join("\n", audit));
+                    break;
+                }
             }
         }
+
+        await CapturedAsync("CreateFolder", "CreateAsset", "RenameAsset", "MoveAsset", "CopyAsset", "TrashAsset", "DeleteAsset");
+        // A delete alone in its pass, then a folder trash.
+        await stubs.AdminAsync("delete", new { Id = ids["x.txt"] });
+        await CapturedAsync("DeleteAsset", "DeleteAsset");
+        await stubs.AdminAsync("trash", new { Id = inner });
+        await CapturedAsync("TrashFolder");
     }
 }

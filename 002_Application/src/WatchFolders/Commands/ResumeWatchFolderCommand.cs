@@ -47,9 +47,10 @@ public class ResumeWatchFolderCommandHandler : IRequestHandler<ResumeWatchFolder
             throw new NotFoundException("WatchFolder", nameof(request.WatchFolderId));
         }
 
-        // Restarts the file watch before the status change is saved. If saving fails, the folder
-        // is still being watched while its stored status is unchanged.
-        _folderWatcher.WatchFolder(watchFolder.Path, watchFolder.Id);
+        // Restarts the file watch of an upload folder before the status change is saved. If saving
+        // fails, the folder is still being watched while its stored status is unchanged.
+        if (watchFolder.Direction == WatchFolderDirection.UploadToCi)
+            _folderWatcher.WatchFolder(watchFolder.Path, watchFolder.Id);
         watchFolder.Status = WatchFolderStatus.Enabled;
         // Marks the folder for rescan so files that arrived while it was paused are picked up by
         // the next scan pass.

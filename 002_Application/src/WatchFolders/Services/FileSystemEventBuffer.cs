@@ -5,6 +5,7 @@ using Domain.Entities;
 using Domain.Enums;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Application.WatchFolders.Services;
@@ -25,11 +26,13 @@ public class FileSystemEventBuffer : IFileSystemEventBuffer, IAsyncDisposable
 
     private readonly PeriodicTimer _timer = new(TimeSpan.FromSeconds(1));
     
-    public FileSystemEventBuffer(IServiceScopeFactory scopeFactory, ICurrentUser user, ILogger<FileSystemEventBuffer> logger)
+    public FileSystemEventBuffer(IServiceScopeFactory scopeFactory, ICurrentUser user, ILogger<FileSystemEventBuffer> logger, IHostApplicationLifetime lifetime)
     {
         _scopeFactory = scopeFactory;
         _user = user;
         _logger = logger;
+        // The last events are written once the host has stopped, while its services still live.
+        lifetime.ApplicationStopped.Register(() => FlushBufferAsync(CancellationToken.None).GetAwaiter().GetResult());
         
         // Background flush loop ticking every second; disposing the timer ends
         // WaitForNextTickAsync with false, leaving the loop normally.
@@ -152,12 +155,12 @@ public class FileSystemEventBuffer : IFileSystemEventBuffer, IAsyncDisposable
     }
 
     /// <summary>
-    /// The timer is stopped before the final flush so the loop stops ticking; events added after
-    /// this flush are not written.
+    /// Stops the loop; the final flush ran when the host stopped, and events added after it are
+    /// not written.
     /// </summary>
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         _timer.Dispose();
-        await FlushBufferAsync(CancellationToken.None);
+        return ValueTask.CompletedTask;
     }
 }

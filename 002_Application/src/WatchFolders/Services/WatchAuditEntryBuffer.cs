@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Hosting;
+
 namespace Application.WatchFolders.Services;
 
 /// <summary>
@@ -24,11 +26,14 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
     public WatchAuditEntryBuffer(
         IServiceScopeFactory scopeFactory,
         ICurrentUser user,
-        ILogger<WatchAuditEntryBuffer> logger)
+        ILogger<WatchAuditEntryBuffer> logger,
+        IHostApplicationLifetime lifetime)
     {
         _scopeFactory = scopeFactory;
         _user = user;
         _logger = logger;
+        // The last entries are written once the host has stopped, while its services still live.
+        lifetime.ApplicationStopped.Register(() => FlushBufferAsync(CancellationToken.None).GetAwaiter().GetResult());
 
         // Start a background task that will periodically flush the buffer
         // This task will run for the lifetime of the service
@@ -157,9 +162,9 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
         }
     }
 
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         _timer.Dispose();
-        await FlushBufferAsync(CancellationToken.None);
+        return ValueTask.CompletedTask;
     }
 }

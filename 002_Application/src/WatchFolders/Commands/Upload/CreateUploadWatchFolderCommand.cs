@@ -98,8 +98,7 @@ public class CreateUploadWatchFolderCommandHandler : IRequestHandler<CreateUploa
 
             // state
             Direction = WatchFolderDirection.UploadToCi,
-            Status = WatchFolderStatus.Enabled,
-            NeedsRescan = true
+            Status = WatchFolderStatus.Enabled
         };
 
         // create Watch Directory entity
@@ -147,7 +146,9 @@ public class CreateUploadWatchFolderCommandHandler : IRequestHandler<CreateUploa
         await dbContext.WatchDirectories.AddAsync(watchDir, cancellationToken);
         await dbContext.SaveChangesAsync(cancellationToken);
 
+        // The rescan flag is saved with the root, so the scan never picks up a folder without one.
         watchFolder.RootDirectoryId = watchDir.Id;
+        watchFolder.NeedsRescan = true;
         await dbContext.SaveChangesAsync(cancellationToken);
 
         // Watching starts only after the rows are saved, so events for this folder can resolve its

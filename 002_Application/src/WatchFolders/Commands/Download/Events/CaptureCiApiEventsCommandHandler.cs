@@ -280,6 +280,7 @@ public class CaptureCiApiEventsCommandHandler(
             .ToHashSet();
         
         var assets = await dbContext.WatchFiles
+            .Include(asset => asset.WatchDirectory)
             .Where(asset => watchFolderIds.Contains(asset.WatchDirectory.WatchFolderId))
             .Where(asset => asset.CiAssetId != null && ciAssetIds.Contains(asset.CiAssetId))
             .ToListAsync(cancellationToken);
