@@ -1,5 +1,4 @@
 using Application.Common.Interfaces;
-using Application.Services;
 using Application.Users;
 using Domain.Entities;
 using Domain.Enums;
