@@ -21,6 +21,19 @@ public class BatchRulesTests
         var done = await SeedBatchAsync(host, TransferStatus.Completed, TransferStatus.Completed);
         var failed = await SeedBatchAsync(host, TransferStatus.Completed, TransferStatus.Failed);
         var running = await SeedBatchAsync(host, TransferStatus.Completed, TransferStatus.InProgress);
+        // A batch with a folder still to be scanned may have more files to come.
+        var preparing = await SeedBatchAsync(host, TransferStatus.Completed, TransferStatus.Failed);
+        await host.RunAsync<IApplicationDbContext>(async context =>
+        {
+            context.BatchItems.Add(new BatchItem
+            {
+                Name = "folder", Path = "/tmp/folder", ServerAbsolutePath = null, FolderPath = "/tmp", CiId = "f-2", ParentCiFolderId = "f-1", CiSpaceId = "workspace-io",
+                CiMd5Checksum = null, CreatedById = host.UserId, BatchId = preparing, IsFromCatalog = false, Size = 0, Type = BatchItemType.Folder,
+                Direction = TransferDirection.Upload, TransferStatus = TransferStatus.Pending, PrepareStatus = PrepareStatus.Pending, VerificationStatus = VerificationStatus.Pending
+            });
+            await context.BatchTransfers.Where(b => b.Id == preparing).ExecuteUpdateAsync(b => b.SetProperty(x => x.PrepareStatus, PrepareStatus.Pending).SetProperty(x => x.FolderCount, 1));
+            await context.SaveChangesAsync(CancellationToken.None);
+        });
 
         await host.RunAsync<IBatchStatusService>(service => service.UpdateBatchStatusesAsync(CancellationToken.None));
         Assert.Equal(BatchTransferStatus.Completed, (await BatchAsync(host, done)).TransferStatus);
@@ -29,12 +42,13 @@ public class BatchRulesTests
 
         // A failure that can't be retried fails the batch once every other item has ended.
         await host.RunAsync<IApplicationDbContext>(context => context.BatchItems
-            .Where(item => item.BatchId == failed).ExecuteUpdateAsync(item => item.SetProperty(i => i.CanRetry, false)));
+            .Where(item => item.BatchId == failed || item.BatchId == preparing).ExecuteUpdateAsync(item => item.SetProperty(i => i.CanRetry, false)));
         await host.RunAsync<IApplicationDbContext>(context => context.BatchItems
             .Where(item => item.BatchId == done).ExecuteUpdateAsync(item => item.SetProperty(i => i.VerificationStatus, VerificationStatus.Verified)));
         await host.RunAsync<IBatchStatusService>(service => service.UpdateBatchStatusesAsync(CancellationToken.None));
 
         Assert.Equal(BatchTransferStatus.Failed, (await BatchAsync(host, failed)).TransferStatus);
+        Assert.Equal(BatchTransferStatus.InProgress, (await BatchAsync(host, preparing)).TransferStatus);
         Assert.Equal(VerificationStatus.Verified, (await BatchAsync(host, done)).VerificationStatus);
     }
 

@@ -69,6 +69,21 @@ public class DownloadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
     }
 
     [Fact]
+    public async Task AnAssetGoneFromTheServiceFailsTheBatch()
+    {
+        await using var server = await stubs.StartProgramAsync();
+        await StubsFixture.SignInAsync(server);
+        var single = Node(await stubs.StoreAsync(), "small.txt");
+        var gone = (JObject)single.DeepClone();
+        (gone["id"], gone["name"]) = ("a-gone", "gone.txt");
+
+        var batch = await DownloadAsync(server, Path.Combine(server.DataPath, "downloads"), false, single, gone);
+
+        var ended = await UploadTests.WaitForBatchAsync(server, batch, b => (BatchTransferStatus)(int)b["TransferStatus"]! != BatchTransferStatus.InProgress, 40);
+        Assert.Equal((BatchTransferStatus.Failed, 1), ((BatchTransferStatus)(int)ended["TransferStatus"]!, (int)ended["FailedCount"]!));
+    }
+
+    [Fact]
     public async Task PartsArePlannedByChunkSizeAndAResumeSkipsTheWrittenOnes()
     {
         await using var host = await ProgramHost.CreateAsync();

@@ -50,6 +50,12 @@ public partial class BatchStatusService
                 .Where(item => item.Type == BatchItemType.Asset)
                 .Where(item => item.BatchId == batch.Id)
                 .All(item => item.PrepareStatus == PrepareStatus.Ready))
+            // An upload's counts grow while its folders are scanned, so every folder must be
+            // scanned (or have failed) first.
+            .Where(batch => context.BatchItems
+                .Where(item => item.Type == BatchItemType.Folder)
+                .Where(item => item.BatchId == batch.Id)
+                .All(item => item.PrepareStatus == PrepareStatus.Ready || item.TransferStatus == TransferStatus.Failed))
             .ExecuteUpdateAsync(
                 setters => setters.SetProperty(batch => batch.PrepareStatus, PrepareStatus.Ready),
                 cancellationToken);

@@ -12,8 +12,8 @@ public partial class BatchStatusService
     /// <summary>
     /// Transitions batches based on item upload status:
     /// 1. TransferStatus: InProgress -> Completed - when all upload items are Uploaded
-    /// 2. TransferStatus: InProgress -> Failed - when at least one upload item failed and cannot retry,
-    ///    and every other upload item is either Uploaded or failed without retry
+    /// 2. TransferStatus: InProgress -> Failed - when, once prepared, at least one upload item failed and
+    ///    cannot retry, and every other upload item is either Uploaded or failed without retry
     /// </summary>
     public async Task UpdateBatchTransitionsAsync(CancellationToken cancellationToken = default)
     {
@@ -48,10 +48,11 @@ public partial class BatchStatusService
         }
 
         // 2. Transition TransferStatus: InProgress -> Failed
-        // Get batch IDs for InProgress batches with a failed upload item that cannot retry,
+        // Get batch IDs for prepared InProgress batches with a failed upload item that cannot retry,
         // where all other upload items are uploaded or failed without retry
         var failedBatchIds = await context.BatchTransfers
             .Where(b => b.CreatedById == user.GetUserId())
+            .Where(b => b.PrepareStatus == PrepareStatus.Ready)
             .Where(b => b.TransferStatus == BatchTransferStatus.InProgress)
             .Where(b => context.BatchItems
                     .Where(i => i.Type == BatchItemType.Asset)

@@ -292,6 +292,8 @@ public class DownloadFolderService : IDownloadFolderService
             // reported for its id, or it failed because neither was returned.
             foreach (var asset in assets)
             {
+                // Ready even for errors and missing results, so the batch can still end Failed.
+                asset.PrepareStatus = PrepareStatus.Ready;
                 if (itemDownloadInfoDict.TryGetValue(asset.CiId, out var downloadInfo))
                 {
                     asset.PreparedOn = DateTime.UtcNow;
