@@ -32,6 +32,8 @@ public class BatchRulesTests
                 Direction = TransferDirection.Upload, TransferStatus = TransferStatus.Pending, PrepareStatus = PrepareStatus.Pending, VerificationStatus = VerificationStatus.Pending
             });
             await context.BatchTransfers.Where(b => b.Id == preparing).ExecuteUpdateAsync(b => b.SetProperty(x => x.PrepareStatus, PrepareStatus.Pending).SetProperty(x => x.FolderCount, 1));
+            await context.BatchItems.Where(i => i.BatchId == preparing).ExecuteUpdateAsync(i => i.SetProperty(x => x.VerificationStatus,
+                x => x.TransferStatus == TransferStatus.Failed ? VerificationStatus.Failed : VerificationStatus.Verified));
             await context.SaveChangesAsync(CancellationToken.None);
         });
 
@@ -48,7 +50,8 @@ public class BatchRulesTests
         await host.RunAsync<IBatchStatusService>(service => service.UpdateBatchStatusesAsync(CancellationToken.None));
 
         Assert.Equal(BatchTransferStatus.Failed, (await BatchAsync(host, failed)).TransferStatus);
-        Assert.Equal(BatchTransferStatus.InProgress, (await BatchAsync(host, preparing)).TransferStatus);
+        var stillPreparing = await BatchAsync(host, preparing);
+        Assert.Equal((BatchTransferStatus.InProgress, VerificationStatus.Verifying), (stillPreparing.TransferStatus, stillPreparing.VerificationStatus));
         Assert.Equal(VerificationStatus.Verified, (await BatchAsync(host, done)).VerificationStatus);
     }
 

@@ -12,7 +12,8 @@ public partial class BatchStatusService
 {
     /// <summary>
     /// Every step only touches batches created by the current user. The steps run in a fixed order:
-    /// Pending to Verifying, then Verified, then Failed.
+    /// Pending to Verifying, then Verified, then Failed; the last two wait until the batch has all
+    /// its items (PrepareStatus Ready).
     /// </summary>
     public async Task ProcessBatchStatusTransitionsAsync(
         CancellationToken cancellationToken = default
@@ -54,6 +55,7 @@ public partial class BatchStatusService
         // items counts as verified.
         var verifiedIds = await context
             .BatchTransfers.Where(batch => batch.CreatedById == user.GetUserId())
+            .Where(batch => batch.PrepareStatus == PrepareStatus.Ready)
             .Where(batch => batch.VerificationStatus == VerificationStatus.Verifying) // Verifying -> Verified
             .Where(batch =>
                 context
@@ -90,6 +92,7 @@ public partial class BatchStatusService
         // and are never also marked Failed.
         var verificationFailedIds = await context
             .BatchTransfers.Where(batch => batch.CreatedById == user.GetUserId())
+            .Where(batch => batch.PrepareStatus == PrepareStatus.Ready)
             .Where(batch =>
                 batch.VerificationStatus == VerificationStatus.Verifying
             ) // Verifying -> Failed
