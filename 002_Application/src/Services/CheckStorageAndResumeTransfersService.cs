@@ -79,8 +79,8 @@ public class CheckStorageAndResumeTransfersService(
         var userId = currentUser.GetUserId();
         return await dbContext.BatchTransfers
             .Where(b => b.CreatedById == userId)
-            .Where(b => b.TransferStatus == BatchTransferStatus.Paused && b.PauseSource == BatchPauseSource.InsufficientStorage)
-            .Where(b => b.PauseSource != BatchPauseSource.UserInitiated)
+            .Where(b => b.TransferStatus == BatchTransferStatus.Paused)
+            .Where(b => b.PauseSource == BatchPauseSource.InsufficientStorage)
             .Where(b => b.Direction == TransferDirection.Download) // Space check is only relevant for downloads until we do partial upload initiation
             .OrderBy(b => b.CreatedOn)
             .FirstOrDefaultAsync(cancellationToken);
