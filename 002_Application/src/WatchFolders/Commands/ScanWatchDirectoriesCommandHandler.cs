@@ -88,9 +88,10 @@ public class ScanWatchDirectoriesCommandHandler : IRequestHandler<ScanWatchDirec
         {
             var inserted = await InsertSubdirBatchAsync(watchDir, dirChunk, cancellationToken);
             insertedSubdirs.AddRange(inserted);
-            // Bulk inserts bypass the change tracker. Attaching the new rows lets later saves see
-            // them.
-            dbContext.TrackEntities(inserted);
+            // Bulk inserts bypass the change tracker. Attaching the new rows unchanged lets later
+            // saves see them without writing back over what another worker has set meanwhile,
+            // such as their CiFolderId.
+            dbContext.WatchDirectories.AttachRange(inserted);
 
             foreach (var subdir in inserted)
             {
