@@ -120,12 +120,24 @@ public sealed class IpcProcess : IAsyncDisposable
     public void CloseInput() => _process.StandardInput.Close();
 
     /// <summary>
-    /// The command lines of the processes that the program started.
+    /// The command lines of the processes that the program started (a thread or child that ends while they are read counts as none).
     /// </summary>
     public List<string> ChildCommandLines() => Directory.GetDirectories($"/proc/{_process.Id}/task")
-        .SelectMany(task => File.ReadAllText(Path.Combine(task, "children")).Split(' ', StringSplitOptions.RemoveEmptyEntries))
-        .Select(child => File.Exists($"/proc/{child}/cmdline") ? File.ReadAllText($"/proc/{child}/cmdline").Replace('\0', ' ').Trim() : "")
+        .SelectMany(task => ReadProcFile(Path.Combine(task, "children")).Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        .Select(child => ReadProcFile($"/proc/{child}/cmdline").Replace('\0', ' ').Trim())
         .ToList();
+
+    private static string ReadProcFile(string path)
+    {
+        try
+        {
+            return File.ReadAllText(path);
+        }
+        catch (IOException)
+        {
+            return "";
+        }
+    }
 
     public async ValueTask DisposeAsync()
     {
