@@ -24,12 +24,18 @@ public class DownloadTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var single = Node(store, "small.txt");
         var destination = Path.Combine(server.DataPath, "downloads");
 
-        var batch = await DownloadAsync(server, destination, false, seeded, single, single);
+        // small.txt lies inside Seeded too, so the two go in separate batches: a batch leaves an asset
+        // that it has already downloaded out of its folders' scans.
+        var batch = await DownloadAsync(server, destination, false, seeded);
+        var singles = await DownloadAsync(server, destination, false, single, single);
 
-        var ended = await UploadTests.WaitForBatchAsync(server, batch, b => (int)b["VerifiedCount"]! == 4
-            && (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
-        Assert.Equal((BatchTransferStatus.Completed, VerificationStatus.Verified),
-            ((BatchTransferStatus)(int)ended["TransferStatus"]!, (VerificationStatus)(int)ended["VerificationStatus"]!));
+        foreach (var id in new[] { batch, singles })
+        {
+            var ended = await UploadTests.WaitForBatchAsync(server, id, b => (int)b["VerifiedCount"]! == 2
+                && (VerificationStatus)(int)b["VerificationStatus"]! is VerificationStatus.Verified or VerificationStatus.Failed);
+            Assert.Equal((BatchTransferStatus.Completed, VerificationStatus.Verified),
+                ((BatchTransferStatus)(int)ended["TransferStatus"]!, (VerificationStatus)(int)ended["VerificationStatus"]!));
+        }
         foreach (var file in Directory.GetFiles(stubs.SeedFolder, "*", SearchOption.AllDirectories))
         {
             var local = Path.Combine(destination, "Seeded", Path.GetRelativePath(stubs.SeedFolder, file));
