@@ -54,7 +54,7 @@ public class BatchTransfer : TransferrableEntity
     /// Not persisted; Pause cancels this source so running work stops.
     /// </summary>
     [NotMapped]
-    public readonly CancellationTokenSource PauseTokenSource = new();
+    public CancellationTokenSource PauseTokenSource = new();
 
     /// <summary>
     /// Not persisted; Cancel cancels this source so running work stops.
@@ -81,14 +81,17 @@ public class BatchTransfer : TransferrableEntity
 
 
     /// <summary>
-    /// TryReset re-arms both token sources only when they have not been cancelled. If either has
-    /// already been cancelled, it stays cancelled, so fresh work can still see it as cancelled
-    /// after a resume.
+    /// TryReset re-arms both token sources only when they have not been cancelled. A cancelled pause
+    /// source is replaced with a fresh one. A cancelled cancel source stays cancelled, so fresh work
+    /// can still see it as cancelled after a resume.
     /// </summary>
     public void Resume()
     {
         TransferStatus = BatchTransferStatus.InProgress;
-        PauseTokenSource.TryReset();
+        if (!PauseTokenSource.TryReset())
+        {
+            PauseTokenSource = new CancellationTokenSource();
+        }
         CancelTokenSource.TryReset();
     }
 
