@@ -38,7 +38,7 @@ public partial class BatchStatusService
                     .Where(item => item.IsVerificationFailed)
                     .Count(),
                 FirstItem = context.BatchItems
-                    .First(item => item.BatchId == batch.Id)
+                    .First(item => item.BatchId == batch.Id && item.Type == BatchItemType.Asset)
             })
             .ToListAsync(cancellationToken);
 
@@ -47,8 +47,8 @@ public partial class BatchStatusService
             var batch = item.Batch;
             batches.Add(batch);
                 
-            // With exactly one CSV file, its reason is copied as is. The first item is not
-            // filtered by type, so it may not be that file.
+            // With exactly one asset file, its reason is copied as is. The first item is
+            // filtered by type, so it is that file.
             switch (item.FileCount)
             {
                 case 1:
