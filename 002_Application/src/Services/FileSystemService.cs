@@ -171,7 +171,13 @@ public class FileSystemService : IFileSystemService
         try
         {
             // Filter out system/hidden files
-            return directoryInfo.EnumerateFiles(searchPattern, searchOption)
+            return directoryInfo.EnumerateFiles(searchPattern, new EnumerationOptions
+                {
+                    RecurseSubdirectories = searchOption == SearchOption.AllDirectories,
+                    MatchType = MatchType.Win32,
+                    AttributesToSkip = 0,
+                    IgnoreInaccessible = true
+                })
                 .Where(f => !IsSystemFile(f.Name));
         }
         catch (SecurityException ex)
@@ -276,12 +282,29 @@ public class FileSystemService : IFileSystemService
         }
     }
 
+    private static string GetMountRoot(string fullPath)
+    {
+        var root = Path.GetPathRoot(fullPath);
+        if (OperatingSystem.IsWindows() || string.IsNullOrEmpty(root))
+            return root;
+
+        foreach (var drive in DriveInfo.GetDrives())
+        {
+            var mount = drive.Name;
+            var prefix = mount.EndsWith('/') ? mount : mount + "/";
+            if ((fullPath == mount || fullPath.StartsWith(prefix, StringComparison.Ordinal)) && mount.Length > root.Length)
+                root = mount;
+        }
+
+        return root;
+    }
+
     private async Task<DriveInfo> GetDriveInfoAsync(string path)
     {
         try
         {
             var fullPath = Path.GetFullPath(path);
-            var root = Path.GetPathRoot(fullPath);
+            var root = GetMountRoot(fullPath);
 
             // Relative paths are made absolute first, so an empty root here means the path has no
             // drive root.
