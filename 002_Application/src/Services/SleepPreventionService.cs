@@ -150,18 +150,33 @@ public class SleepPreventionServiceWindows : SleepPreventionServiceBase
     [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
     private static extern EXECUTION_STATE SetThreadExecutionState(EXECUTION_STATE esFlags);
 
+    private ManualResetEventSlim? _releaseSignal;
+
     /// <inheritdoc />
     protected override void PreventSystemSleepInternal()
     {
         // ES_CONTINUOUS keeps the setting in force until it is changed. It applies to the calling
-        // thread, so the release should run in a context where that state is seen the same way.
-        SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED);
+        // thread, so a dedicated thread sets it and later clears it when signalled.
+        var releaseSignal = new ManualResetEventSlim(false);
+        Interlocked.Exchange(ref _releaseSignal, releaseSignal);
+        var thread = new Thread(() =>
+        {
+            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS | EXECUTION_STATE.ES_SYSTEM_REQUIRED);
+            releaseSignal.Wait();
+            // ES_CONTINUOUS alone clears the earlier system-required request.
+            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS);
+            releaseSignal.Dispose();
+        })
+        {
+            IsBackground = true
+        };
+        thread.Start();
     }
 
     /// <inheritdoc />
     protected override void AllowSystemSleepInternal()
     {
-        // ES_CONTINUOUS alone clears the earlier system-required request.
-        SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS);
+        // Signals the thread that made the request to clear it on that same thread.
+        Interlocked.Exchange(ref _releaseSignal, null)?.Set();
     }
 }
