@@ -31,7 +31,9 @@ internal static class WindowsClassifier
         var full = Path.GetFullPath(rawPath);
 
         // 1) UNC: \\server\share\...
-        if (full.StartsWith(@"\\", StringComparison.Ordinal))
+        if (full.StartsWith(@"\\", StringComparison.Ordinal)
+            && !full.StartsWith(@"\\?\", StringComparison.Ordinal)
+            && !full.StartsWith(@"\\.\", StringComparison.Ordinal))
         {
             // e.g. \\server\share\path
             var root = GetUncRoot(full);
@@ -45,12 +47,13 @@ internal static class WindowsClassifier
         // 2) Drive root, e.g. C:\ or \\?\Volume{guid}\
         var driveRoot = Path.GetPathRoot(full);
         
-        // Handle extended path format (\\?\...)
-        if (driveRoot.StartsWith(@"\\?\", StringComparison.Ordinal))
+        // Handle extended and device path formats (\\?\... or \\.\...)
+        if (driveRoot.StartsWith(@"\\?\", StringComparison.Ordinal)
+            || driveRoot.StartsWith(@"\\.\", StringComparison.Ordinal))
         {
             // Strips the four-character prefix so the root passed to GetDriveTypeW is in plain
             // form.
-            driveRoot = driveRoot.Substring(4); // Remove \\?\ prefix
+            driveRoot = driveRoot.Substring(4); // Remove \\?\ or \\.\ prefix
         }
 
         var type = GetDriveTypeW(driveRoot);
