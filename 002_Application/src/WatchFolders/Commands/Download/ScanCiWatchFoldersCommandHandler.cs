@@ -53,6 +53,8 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error scanning CI watch directory {WatchDirectoryId}", watchDir.Id);
+            watchDir.NeedsRescan = true;
+            await _dbContext.SaveChangesAsync(CancellationToken.None);
         }
 
         await _sender.Send(new RecordAuditEntryCommand(
@@ -76,8 +78,8 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
         if (watchDir is null)
             return null;
 
-        // The flag is cleared and saved before scanning, so a failed scan is not retried until
-        // something sets it again.
+        // The flag is cleared and saved before scanning; a failed scan sets it again, so the scan
+        // is retried.
         watchDir.NeedsRescan = false;
         await _dbContext.SaveChangesAsync(cancellationToken);
 
@@ -107,26 +109,27 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
             return;
         }
 
-        var existingCiFolderIds = await _dbContext.WatchDirectories
+        var existingDirs = await _dbContext.WatchDirectories
             .Where(wd => wd.WatchFolderId == watchDir.WatchFolderId && wd.CiFolderId != null)
-            .Select(wd => wd.CiFolderId!)
-            .ToHashSetAsync(cancellationToken);
+            .ToListAsync(cancellationToken);
+        var existingCiFolderIds = existingDirs.Select(wd => wd.CiFolderId!).ToHashSet();
 
         var ciIdToWatchDir = new Dictionary<string, WatchDirectory>
         {
             [watchDir.CiFolderId!] = watchDir
         };
+        foreach (var existingDir in existingDirs)
+            ciIdToWatchDir.TryAdd(existingDir.CiFolderId!, existingDir);
 
-        // Nodes already mirrored for this watch folder are dropped before grouping. A new node
-        // whose parent was mirrored earlier is only reached if that parent is queued, and only the
-        // root is queued at the start, so such nodes stay unvisited in this pass.
+        // Nodes already mirrored for this watch folder are dropped before grouping. The root and
+        // every previously mirrored directory are queued at the start, so a new node whose parent
+        // was mirrored earlier is still reached in this pass.
         var nodesByParent = allNodes
             .Where(n => !existingCiFolderIds.Contains(n.Id))
             .GroupBy(n => n.ParentId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        var queue = new Queue<string>();
-        queue.Enqueue(watchDir.CiFolderId!);
+        var queue = new Queue<string>(ciIdToWatchDir.Keys);
 
         while (queue.Count > 0)
         {
