@@ -85,6 +85,7 @@ public class GenerateAuditReportCommandHandler(
                             (entry.CiId != null &&
                              entry.CiId == command.CiId))
             .OrderBy(entry => entry.CreatedOn)
+            .ThenBy(entry => entry.Id)
             .Skip(skip)
             .Take(take)
             .ToListAsync(cancellationToken);
