@@ -69,15 +69,25 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
         // Update watch files based on batch item status
         foreach (var watchFile in watchFiles)
         {
-            // A file with no batch item at all is marked Failed but adds nothing to its
-            // directory's failed count, since the directory entry is created only after this
-            // check.
+            // Track directory stats
+            if (!directoryCountDeltas.ContainsKey(watchFile.WatchDirectoryId))
+            {
+                directoryCountDeltas[watchFile.WatchDirectoryId] = new DirectoryCountDeltas
+                {
+                    Path = watchFile.WatchDirectory.Path,
+                    WatchFolderId = watchFile.WatchDirectory.WatchFolderId
+                };
+            }
+
+            // A file with no batch item at all is marked Failed and adds one to its
+            // directory's failed count.
             if (!batchItems.TryGetValue(watchFile.Id, out var batchItem))
             {
                 // No batch item found - mark as failed
                 _logger.LogWarning("No batch item found for watch file {WatchFileId}", watchFile.Id);
                 watchFile.SyncStatus = WatchFolderSyncStatus.Failed;
                 failedCount++;
+                directoryCountDeltas[watchFile.WatchDirectoryId].FailedCountDelta++;
 
                 await _sender.Send(new RecordAuditEntryCommand(
                     "Transfer not found - marking as failed.",
@@ -88,16 +98,6 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
                     null), cancellationToken);
                     
                 continue;
-            }
-
-            // Track directory stats
-            if (!directoryCountDeltas.ContainsKey(watchFile.WatchDirectoryId))
-            {
-                directoryCountDeltas[watchFile.WatchDirectoryId] = new DirectoryCountDeltas
-                {
-                    Path = watchFile.WatchDirectory.Path,
-                    WatchFolderId = watchFile.WatchDirectory.WatchFolderId
-                };
             }
 
             // Update based on batch item status
@@ -158,8 +158,8 @@ public class ReconcileWatchFoldersCommandHandler : IRequestHandler<ReconcileWatc
         // the counts unchanged.
         foreach (var deltas in directoryCountDeltas)
         {
-            // A directory gets an entry as soon as one of its files has a batch item, even if that
-            // item is still in progress; the check skips directories whose deltas both stayed
+            // A directory gets an entry as soon as one of its files is looked at, even if that
+            // file's item is still in progress; the check skips directories whose deltas both stayed
             // zero.
             if (deltas.Value.CompletedCountDelta > 0L || deltas.Value.FailedCountDelta > 0L)
             {
