@@ -94,9 +94,12 @@ public class SyncWatchFoldersCommandHandler : IRequestHandler<SyncWatchFoldersCo
                 items = await WaitForInProgressAssetsAsync(items, ciAssets, direction, cancellationToken);
 
                 // A group whose files were all failed or deferred queues no batch and skips the
-                // save and the counter reset here. Their status changes stay tracked on the
-                // context until a later group saves.
-                if (items.Count == 0) continue;
+                // counter reset here. Its status changes are saved before moving on.
+                if (items.Count == 0)
+                {
+                    await _context.SaveChangesAsync(cancellationToken);
+                    continue;
+                }
 
                 foreach (var file in items)
                 {
