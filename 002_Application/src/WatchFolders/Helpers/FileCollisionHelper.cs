@@ -94,7 +94,7 @@ public class FileCollisionHelper : IFileCollisionHelper
             {
                 bool assetExists = await dbContext.WatchDirectories
                     .AnyAsync(folder => folder.Path == candidatePath, cancellationToken);
-                if (!assetExists)
+                if (!assetExists && !fileSystem.FileExists(candidatePath) && !fileSystem.DirectoryExists(candidatePath))
                 {
                     return candidatePath;
                 }
