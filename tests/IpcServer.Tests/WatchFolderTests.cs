@@ -142,6 +142,9 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.Equal(1, (int)Content(download)["Direction"]!);
         Assert.True(Directory.Exists(Path.Combine(server.DataPath, "Mirror")));
         async Task<int> StatusAsync() => (int)Content(await server.RequestAsync("GetWatchFolderByIdQuery", new { WatchFolderId = 1 }))["Status"]!;
+        // A path inside a watch folder matches it; a sibling whose name it begins doesn't.
+        async Task<int> MatchesAsync(string path) => Content(await server.RequestAsync("GetWatchFoldersByPathQuery", new { Path = path })).Count();
+        Assert.Equal((1, 0), (await MatchesAsync(Path.Combine(watched, "Sub")), await MatchesAsync(watched[..^1])));
         async Task<bool> SeenAsync(string name)
         {
             await File.WriteAllTextAsync(Path.Combine(watched, name), name);

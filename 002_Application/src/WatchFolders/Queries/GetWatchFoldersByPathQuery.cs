@@ -27,9 +27,12 @@ public class GetWatchFoldersByPathQueryHandler : IRequestHandler<GetWatchFolders
         CancellationToken cancellationToken)
     {
         // Only folders created by the signed-in user are considered, regardless of path.
+        var separator = System.IO.Path.DirectorySeparatorChar.ToString();
         var watchDirectories = await _context.WatchFolders.AsNoTracking().Include(wf => wf.RootDirectory)
             .Where(wf => wf.CreatedById == _currentUser.GetUserId() &&
-                       (request.Path.StartsWith(wf.Path) || wf.Path.StartsWith(request.Path)))
+                       (request.Path == wf.Path ||
+                        (request.Path.StartsWith(wf.Path) && (wf.Path.EndsWith(separator) || request.Path.StartsWith(wf.Path + separator))) ||
+                        (wf.Path.StartsWith(request.Path) && (request.Path.EndsWith(separator) || wf.Path.StartsWith(request.Path + separator)))))
             .ToListAsync(cancellationToken);
 
         // Mapping runs in memory on the loaded entities, so the included root directory is
