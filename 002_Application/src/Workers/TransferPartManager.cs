@@ -56,7 +56,16 @@ public class TransferPartManager : ITransferPartManager, IAsyncDisposable
                 _logger.LogDebug("Flushing {CompletedPartCount} completed file parts", parts.Count);
                 await using var scope = _scopeFactory.CreateAsyncScope();
                 var context = scope.ServiceProvider.GetRequiredService<IApplicationDbContext>();
-                await context.BulkInsertEntitiesAsync(parts.ToList(), cancellationToken: cancellationToken);
+                try
+                {
+                    await context.BulkInsertEntitiesAsync(parts.ToList(), cancellationToken: cancellationToken);
+                }
+                catch
+                {
+                    using (_lock.EnterScope())
+                        _buffer.UnionWith(parts);
+                    throw;
+                }
             }
         }
         finally
