@@ -44,6 +44,7 @@ public class CiApiClient(
         var response = await _httpClient.GetAsync(
             requestUri: "user",
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
 
         return await response.Content.ReadFromJsonAsync<CiApiUser>(cancellationToken: cancellationToken);
     }
@@ -55,6 +56,7 @@ public class CiApiClient(
         var response = await _httpClient.GetAsync(
             requestUri: $"folders/{folderId}",
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
 
         return await response.Content.ReadFromJsonAsync<FolderContentItem>(cancellationToken: cancellationToken);
     }
@@ -116,22 +118,23 @@ public class CiApiClient(
         MoveFoldersRequest request,
         CancellationToken cancellationToken)
     {
-        // The response is discarded, so a failed move, update, trash or delete here returns
-        // normally without any error.
-        var _ = await _httpClient.PostAsJsonAsync(
+        // A failed move, update, trash or delete here throws.
+        var response = await _httpClient.PostAsJsonAsync(
             requestUri: "folders/move",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task MoveAssetsAsync(
         MoveAssetsRequest request,
         CancellationToken cancellationToken)
     {
-        var _ = await _httpClient.PostAsJsonAsync(
+        var response = await _httpClient.PostAsJsonAsync(
             requestUri: "assets/move",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task UpdateFolderAsync(
@@ -139,10 +142,11 @@ public class CiApiClient(
         UpdateFolderRequest request,
         CancellationToken cancellationToken)
     {
-        var _ = await _httpClient.PutAsJsonAsync(
+        var response = await _httpClient.PutAsJsonAsync(
             requestUri: $"folders/{folderId}",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task UpdateAssetAsync(
@@ -150,20 +154,22 @@ public class CiApiClient(
         UpdateAssetRequest request,
         CancellationToken cancellationToken)
     {
-        var _ = await _httpClient.PutAsJsonAsync(
+        var response = await _httpClient.PutAsJsonAsync(
             requestUri: $"assets/{assetId}",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task TrashFoldersAsync(
         TrashFoldersRequest request,
         CancellationToken cancellationToken)
     {
-        var _ = await _httpClient.PostAsJsonAsync(
+        var response = await _httpClient.PostAsJsonAsync(
             requestUri: "folders/trash",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task TrashAssetsAsync(
@@ -175,7 +181,7 @@ public class CiApiClient(
             value: request,
             cancellationToken: cancellationToken);
 
-        // Unlike the other mutating calls, a failed trash is surfaced as an exception. The body is
+        // Unlike the other mutating calls, a failed trash is surfaced as a CiApiException. The body is
         // read as text first so that a non-JSON error page still yields a CiApiException, with a
         // null DTO.
         if (!response.IsSuccessStatusCode)
@@ -190,10 +196,11 @@ public class CiApiClient(
         DeleteAssetsRequest request,
         CancellationToken cancellationToken)
     {
-        var _ = await _httpClient.PostAsJsonAsync(
+        var response = await _httpClient.PostAsJsonAsync(
             requestUri: "assets/delete",
             value: request,
             cancellationToken: cancellationToken);
+        response.EnsureSuccessStatusCode();
     }
 
     public async Task<CiApiListResponse<CiApiEvent>?> SearchEventsAsync(
@@ -436,6 +443,7 @@ public class CiApiClient(
             content: tokenRequestContent,
             cancellationToken: cancellationToken);
 
+        response.EnsureSuccessStatusCode();
         var tokenResponse = await response.Content.ReadFromJsonAsync<TokenResponse>(
             cancellationToken: cancellationToken);
 
