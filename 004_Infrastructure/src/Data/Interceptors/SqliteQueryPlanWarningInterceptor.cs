@@ -27,7 +27,7 @@ public sealed class SqliteQueryPlanWarningInterceptor(ILogger<SqliteQueryPlanWar
     CancellationToken cancellationToken = default)
   {
     return await ExecWithPlanAsync(command, eventData, result,
-        async () => await base.ReaderExecutingAsync(command, eventData, result, cancellationToken),
+        async () => result.HasResult ? result : InterceptionResult<DbDataReader>.SuppressWithResult(await command.ExecuteReaderAsync(cancellationToken)),
         cancellationToken);
   }
 
@@ -38,7 +38,7 @@ public sealed class SqliteQueryPlanWarningInterceptor(ILogger<SqliteQueryPlanWar
       CancellationToken cancellationToken = default)
   {
     return await ExecWithPlanAsync(command, eventData, result,
-        async () => await base.ScalarExecutingAsync(command, eventData, result, cancellationToken),
+        async () => result.HasResult ? result : InterceptionResult<object>.SuppressWithResult((await command.ExecuteScalarAsync(cancellationToken))!),
         cancellationToken);
   }
 
@@ -49,7 +49,7 @@ public sealed class SqliteQueryPlanWarningInterceptor(ILogger<SqliteQueryPlanWar
       CancellationToken cancellationToken = default)
   {
     return await ExecWithPlanAsync(command, eventData, result,
-        async () => await base.NonQueryExecutingAsync(command, eventData, result, cancellationToken),
+        async () => result.HasResult ? result : InterceptionResult<int>.SuppressWithResult(await command.ExecuteNonQueryAsync(cancellationToken)),
         cancellationToken);
   }
 
