@@ -14,7 +14,9 @@ public sealed class BatchCompletion
         _remaining = total;
         // Firing the token cancels the batch. Every outcome uses TrySet, so the first outcome
         // wins.
-        cancellationToken.Register(() => _tcs.TrySetCanceled(cancellationToken));
+        var registration = cancellationToken.Register(() => _tcs.TrySetCanceled(cancellationToken));
+        _tcs.Task.ContinueWith(_ => registration.Dispose(), CancellationToken.None,
+            TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
     }
 
     internal void OnAdditionalTask() => Interlocked.Increment(ref _remaining);
