@@ -15,6 +15,8 @@ public class TaskPool : ITaskPool, IDisposable
     /// </summary>
     private int _lastQueueIndex;
 
+    private readonly Dictionary<TaskPoolBatch, int> _runningTasksPerBatch = new();
+
     private readonly Lock _lock = new();
     private readonly TaskPoolSchedulingMode _schedulingMode;
 
@@ -212,6 +214,7 @@ public class TaskPool : ITaskPool, IDisposable
             // Counted under the lock before the task starts, so a concurrent refill cannot
             // overshoot the target.
             _currentConnections++;
+            _runningTasksPerBatch[batch] = _runningTasksPerBatch.GetValueOrDefault(batch) + 1;
 
             _ = Task.Run(async () =>
             {
@@ -278,6 +281,15 @@ public class TaskPool : ITaskPool, IDisposable
                         // Also runs for cancelled and failed tasks, so every dequeued task counts
                         // exactly once towards its batch.
                         batch.BatchCompletion.OneFinished();
+                        if (--_runningTasksPerBatch[batch] == 0)
+                        {
+                            _runningTasksPerBatch.Remove(batch);
+                            if (batch.TaskCount == 0)
+                            {
+                                _perFileTaskQueues.TryRemove(
+                                    new KeyValuePair<string, TaskPoolBatch>(batch.BatchId, batch));
+                            }
+                        }
                         // Refills the freed slot.
                         EnsureTargetConnectionsAreMetLocked();
                     }
@@ -305,8 +317,11 @@ public class TaskPool : ITaskPool, IDisposable
                 _lastQueueIndex = (index + 1) % batches.Count;
                 return (batch, task);
             }
-            // Batches found empty here are dropped from the pool.
-            _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+            // Batches found empty here with no running tasks are dropped from the pool.
+            if (!_runningTasksPerBatch.ContainsKey(batch))
+            {
+                _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+            }
         }
 
         return (null, null);
@@ -314,7 +329,7 @@ public class TaskPool : ITaskPool, IDisposable
 
     private (TaskPoolBatch? Batch, TaskPoolTask? Task) TryDequeueLargestBatchTask()
     {
-        foreach (var batch in _perFileTaskQueues.Values.Where(batch => batch.TaskCount == 0).ToList())
+        foreach (var batch in _perFileTaskQueues.Values.Where(batch => batch.TaskCount == 0 && !_runningTasksPerBatch.ContainsKey(batch)).ToList())
         {
             _perFileTaskQueues.TryRemove(batch.BatchId, out _);
         }
@@ -333,7 +348,10 @@ public class TaskPool : ITaskPool, IDisposable
         {
             if (!batch.TryPeek(out var candidateTask) || candidateTask == null)
             {
-                _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+                if (!_runningTasksPerBatch.ContainsKey(batch))
+                {
+                    _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+                }
                 continue;
             }
 
@@ -364,7 +382,10 @@ public class TaskPool : ITaskPool, IDisposable
         {
             if (!batch.TryPeekPriority(out var candidateTask) || candidateTask == null)
             {
-                _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+                if (!_runningTasksPerBatch.ContainsKey(batch))
+                {
+                    _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+                }
                 continue;
             }
 
