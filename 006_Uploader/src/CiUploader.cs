@@ -95,7 +95,7 @@ public class CiUploader : ICiUploader, IDisposable
         // with other users of it.
         SocketsHttpHandler primaryHandler = CiTransferSharedHandlers.SharedPrimaryHandler;
 
-        _uploadHttpClient = new(primaryHandler)
+        _uploadHttpClient = new(primaryHandler, disposeHandler: false)
         {
             DefaultRequestVersion = HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher,
