@@ -227,7 +227,7 @@ class UploaderMultiArmedBandit : IUploadOptimizerBandit
             .Where(cr => cr.ConcurrentConnections > 0) // has data
             .Where(cr => cr.IsSignificant()) // enough evidence
             .Where(cr => cr.FailureRate <= MaxTolerableFailureRate) // hard reliability gate
-            .Where(cr => IsDifferenceInsignificant(cr.AdjustedScore(FailureExponent, FailurePenalty), 
+            .Where(cr => IsDifferenceInsignificant(Math.Min(cr.AdjustedScore(FailureExponent, FailurePenalty), SpeedLimit),
                 maxScore)) // tie tier
             .MinBy(cr => cr.ConcurrentConnections) // prefer the lowest tied connection count
             ?.ConcurrentConnections ?? currentConnections;
