@@ -61,10 +61,11 @@ internal class BatchCompleteManger
 
     private async Task CompleteBatchAsync(FilePartBatch batch, CancellationToken cancellationToken)
     {
-        // An early return here leaves the signal unset, so WhenCompleteAsync waits on that batch
-        // unless other code resolves it.
+        // An early return here marks the signal as cancelled, so WhenCompleteAsync does not wait
+        // on that batch.
         if (cancellationToken.IsCancellationRequested)
         {
+            batch.BatchCompleteSignal.TrySetCanceled();
             return;
         }
 
