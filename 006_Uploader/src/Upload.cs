@@ -88,7 +88,7 @@ public class Upload : IUpload
         try
         {
             Status = UploadStatus.InProgress;
-            await UploadAssetInternalAsync(ciAssetId: credentials.Key, partCount: credentials.PartCount, partSize: credentials.PartSize, cancellationToken: linkedCancellation.Token);
+            await UploadAssetWithRetryAsync(ciAssetId: credentials.Key, partCount: credentials.PartCount, partSize: credentials.PartSize, cancellationToken: linkedCancellation.Token);
         }
         catch (Exception ex)
         {
