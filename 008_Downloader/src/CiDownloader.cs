@@ -135,6 +135,8 @@ public class CiDownloader : ICiDownloader
         _globalBandwidth = globalBandwidth;
         _optimizerBandit = optimizerBandit;
         _memoryBudget = memoryBudget;
+
+        SetParameters(_configuration);
     }
 
     /// <inheritdoc />
