@@ -95,10 +95,21 @@ internal sealed class DownloadFileWriter(
         ThrowIfFaulted();
 
         await _bufferSlots.WaitAsync(token).ConfigureAwait(false);
-        ThrowIfFaulted();
+        if (FileWriteCompleteSignal.Task.IsFaulted)
+        {
+            _bufferSlots.Release();
+            await part.DisposeAsync().ConfigureAwait(false);
+            ThrowIfFaulted();
+        }
 
         await _memoryBudget.AcquireAsync(part.Length, token).ConfigureAwait(false);
-        ThrowIfFaulted();
+        if (FileWriteCompleteSignal.Task.IsFaulted)
+        {
+            _memoryBudget.Release(part.Length);
+            _bufferSlots.Release();
+            await part.DisposeAsync().ConfigureAwait(false);
+            ThrowIfFaulted();
+        }
 
         bool added = false;
         try
@@ -188,14 +199,27 @@ internal sealed class DownloadFileWriter(
 
         if (_writerTask is not null)
         {
-            await _writerTask.WaitAsync(ct);
+            try
+            {
+                await _writerTask.WaitAsync(ct);
+            }
+            catch (Exception ex)
+            {
+                writerException ??= ex;
+            }
         }
 
         if (_fileStream is not null)
         {
-            await _fileStream.FlushAsync(ct);
-            await _fileStream.DisposeAsync();
-            _fileStream = null!;
+            try
+            {
+                await _fileStream.FlushAsync(ct);
+            }
+            finally
+            {
+                await _fileStream.DisposeAsync();
+                _fileStream = null!;
+            }
         }
 
         if (writerException is not null)
