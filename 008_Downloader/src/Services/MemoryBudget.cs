@@ -104,7 +104,7 @@ public sealed class MemoryBudget : IMemoryBudget
             var next = node.Next;
             _waiters.Remove(node);
 
-            req.Ctr.Dispose();
+            req.Ctr.Unregister();
             req.Tcs.TrySetResult(true);
 
             node = next;
