@@ -205,7 +205,7 @@ internal class DownloadOptimizerBandit : IDownloadOptimizerBandit
         // averages of 100 at 16 and 99.5 at 32 choose 16.
         return ConnectionRewardsMap.Values
             .Where(cr => cr.IsSignificant())
-            .Where(cr => IsDifferenceInsignificant(cr.AverageReward, maxSpeed))
+            .Where(cr => IsDifferenceInsignificant(System.Math.Min(cr.AverageReward, SpeedLimit), maxSpeed))
             .MinBy(cr => cr.ConcurrentConnections)
             ?.ConcurrentConnections ?? currentConnections;
     }
