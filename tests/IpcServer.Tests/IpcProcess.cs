@@ -207,6 +207,6 @@ public sealed class IpcProcess : IAsyncDisposable
     {
         // The test runs from tests/IpcServer.Tests/bin/<Configuration>/<framework>/.
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        return Path.Combine(RepoRoot(), "007_IpcServer", "bin", configuration, "net10.0", "IpcServer.dll");
+        return Path.Combine(RepoRoot(), "IpcServer", "bin", configuration, "net10.0", "IpcServer.dll");
     }
 }
