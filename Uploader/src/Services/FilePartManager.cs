@@ -22,7 +22,7 @@ internal class FilePartManager : IAsyncDisposable
 
     private Timer _progressTimer;
     private readonly Bandwidth _localBandwidth;
-    private readonly BatchCompleteManger _batchCompleteManger;
+    private readonly BatchCompleteManager _batchCompleteManager;
     private readonly IUploadBackend _backend;
     private readonly SafeFileHandle _fileHandle;
 
@@ -64,7 +64,7 @@ internal class FilePartManager : IAsyncDisposable
         _backend = backend;
         // Batch completion is created with the constructor's token, not with the token passed to
         // UploadFilePartsAsync.
-        _batchCompleteManger = new BatchCompleteManger(
+        _batchCompleteManager = new BatchCompleteManager(
             backend,
             retryProvider,
             uploadLogger,
@@ -154,7 +154,7 @@ internal class FilePartManager : IAsyncDisposable
 
                 // Waits for the queued batch-complete calls, so parts that finished late are
                 // confirmed before the final progress event.
-                await _batchCompleteManger.WhenCompleteAsync();
+                await _batchCompleteManager.WhenCompleteAsync();
                 OnProgress(uploadCancellationToken);
             }
             catch (Exception ex) when (ex is not (TaskCanceledException or OperationCanceledException))
@@ -265,7 +265,7 @@ internal class FilePartManager : IAsyncDisposable
         part.Progress = 100;
         part.IsComplete = true;
         part.ETag = eTag;
-        _batchCompleteManger.CompletePart(part, cancellationToken);
+        _batchCompleteManager.CompletePart(part, cancellationToken);
         ProgressTracker.AddCompletedPart(part);
     }
 

@@ -9,7 +9,7 @@ namespace Uploader.Services;
 
 [SuppressMessage("Performance", "CA1848:Use the LoggerMessage delegates", Justification = "<Pending>")]
 [SuppressMessage("Critical Bug", "S2095:Resources should be disposed", Justification = "<Pending>")]
-internal class BatchCompleteManger
+internal class BatchCompleteManager
 {
     /// <summary>
     /// Never assigned, so logs always show it as 0.
@@ -22,9 +22,9 @@ internal class BatchCompleteManger
     private readonly ConcurrentDictionary<int, FilePartBatch> _batches;
 
     /// <summary>
-    /// Initializes the batch complete manger, completes initial batches if needed.
+    /// Initializes the batch complete manager, completes initial batches if needed.
     /// </summary>
-    public BatchCompleteManger(IUploadBackend backend, ResiliencePipelineProvider<string> retryProvider, ILogger<CiUploader> uploadLogger, List<FilePartBatch> batches, string ciAssetId, CancellationToken cancellationToken)
+    public BatchCompleteManager(IUploadBackend backend, ResiliencePipelineProvider<string> retryProvider, ILogger<CiUploader> uploadLogger, List<FilePartBatch> batches, string ciAssetId, CancellationToken cancellationToken)
     {
         _backend = backend;
         _retryProvider = retryProvider;
