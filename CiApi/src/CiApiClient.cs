@@ -108,10 +108,8 @@ public class CiApiClient(
             value: createFolderApiRequest,
             cancellationToken: cancellationToken);
 
-        var createFolderResponse = await response.Content
+        return await response.Content
             .ReadFromJsonAsync<CreateFolderResponse>(cancellationToken: cancellationToken);
-
-        return createFolderResponse;
     }
 
     public async Task MoveFoldersAsync(
@@ -444,10 +442,8 @@ public class CiApiClient(
             cancellationToken: cancellationToken);
 
         response.EnsureSuccessStatusCode();
-        var tokenResponse = await response.Content.ReadFromJsonAsync<TokenResponse>(
+        return await response.Content.ReadFromJsonAsync<TokenResponse>(
             cancellationToken: cancellationToken);
-
-        return tokenResponse;
     }
 
     /// <summary>

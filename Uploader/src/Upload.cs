@@ -362,8 +362,7 @@ public class Upload : IUpload
         var filePartHelper = new UploadBatchBuilder(_backend);
         // Duplicate part numbers in the uploaded list are reduced to the first entry, because
         // ToDictionary would throw on repeated keys.
-        var filePartBatches = await filePartHelper.BuildFilePartBatchesAsync(partCount: partCount, ciAssetId: ciAssetId, partSize: partSize, fileSize: FileSize, batchSize: FilePartBatchSize, uploadedParts: uploadedParts?.GroupBy(part => part.PartNumber).ToDictionary(group => group.Key, group => group.First()), cancellationToken: cancellationToken);
-        return filePartBatches;
+        return await filePartHelper.BuildFilePartBatchesAsync(partCount: partCount, ciAssetId: ciAssetId, partSize: partSize, fileSize: FileSize, batchSize: FilePartBatchSize, uploadedParts: uploadedParts?.GroupBy(part => part.PartNumber).ToDictionary(group => group.Key, group => group.First()), cancellationToken: cancellationToken);
     }
 
     private async Task UploadPartsInParallelAsync(

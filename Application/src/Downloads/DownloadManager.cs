@@ -28,9 +28,7 @@ public class DownloadManager(ICiDownloader downloader, ISaveTransferStateBuffer 
             // download throws.
             saveTransferBuffer.AddTransfer(asset);
 
-            var result = await DownloadAssetInternalAsync(asset, completedPartNumbers, pauseToken, cancelToken);
-
-            return result;
+            return await DownloadAssetInternalAsync(asset, completedPartNumbers, pauseToken, cancelToken);
         }
         finally
         {

@@ -30,7 +30,6 @@ public class TokenRefreshService(
     {
         // This does not check or update the current user's expiry. Callers deal with the returned
         // token, which may be null.
-        var refreshedAccessToken = await credentialsService.GetAccessTokenAsync(cancellationToken);
-        return refreshedAccessToken;
+        return await credentialsService.GetAccessTokenAsync(cancellationToken);
     }
 }

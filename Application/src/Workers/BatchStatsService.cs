@@ -86,15 +86,13 @@ public class BatchStatsService : IBatchStatsService
         var now = DateTime.UtcNow;
         foreach (var b in batches)
         {
-            var oldSize = b.InFlightTransferredSize;
-
             b.Batch.TransferredSize = b.TransferredSize;
             b.Batch.InFlightTransferredSize = b.InFlightTransferredSize;
             b.Batch.TransferredCount = b.TransferredCount;
             b.Batch.FailedCount = b.FailedCount;
             b.Batch.VerifiedCount = b.VerifiedCount;
             b.Batch.VerificationFailedCount = b.VerificationFailedCount;
-            b.Batch.UpdateSpeed(oldSize, now, 3d);
+            b.Batch.UpdateSpeed(b.InFlightTransferredSize, now, 3d);
             // The running batch that the tracker holds is where GetBatchTransferByIdQuery reads the speed.
             if (_tracker.GetRunningBatch(b.Batch.Id) is { } runningBatch)
                 runningBatch.Speed = b.Batch.Speed;

@@ -65,7 +65,7 @@ public class UploadWorker(
     {
         // Parts come back ordered by part number. ETag is forced non-null because a stored
         // completed part is expected to carry one.
-        var parts = context.CompletedParts
+        return context.CompletedParts
             .AsNoTracking()
             .Where(part => part.BatchItemId == assetId)
             .OrderBy(part => part.PartNumber)
@@ -75,8 +75,6 @@ public class UploadWorker(
                 ETag = part.ETag!
             })
             .ToListAsync(cancellationToken);
-
-        return parts;
     }
 
     protected override Task<TransferExecutionResult> ExecuteTransferAsync(

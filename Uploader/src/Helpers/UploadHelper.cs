@@ -60,10 +60,8 @@ namespace Uploader.Helpers
             // Reads headers only; the ETag header is all the caller needs.
             using var res = await _httpClient.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
             res.EnsureSuccessStatusCode();
-            var uploaded = res.Content?.Headers?.ContentLength;
 
-            var eTag = res.Headers.ETag?.Tag?.Trim();
-            return eTag;
+            return res.Headers.ETag?.Tag?.Trim();
         }
 
         private int GetOptimalBufferSize()

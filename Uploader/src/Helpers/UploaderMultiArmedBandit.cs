@@ -253,9 +253,7 @@ class UploaderMultiArmedBandit : IUploadOptimizerBandit
 
         // Caps the best score at the speed limit, so every arm at or above the limit falls into
         // the same tie tier.
-        var score = Math.Min(candidate, SpeedLimit);
-
-        return (float) score;
+        return Math.Min(candidate, SpeedLimit);
     }
 
     public void RecordSample(float uploadSpeed, int connectionCount)

@@ -76,8 +76,7 @@ internal class CiApiClient(
         
         response.EnsureSuccessStatusCode();
         
-        var getBatchUploadUrlsResponse = await response.Content.ReadFromJsonAsync<GetBatchUploadUrlsResponse>(cancellationToken);
-        return getBatchUploadUrlsResponse;
+        return await response.Content.ReadFromJsonAsync<GetBatchUploadUrlsResponse>(cancellationToken);
     }
 
     public async Task<CompleteBatchUploadResponse> CompleteBatchUploadAsync(
@@ -91,8 +90,7 @@ internal class CiApiClient(
             await PostAsJsonAsync($"upload/multipart/{assetId}/batch/complete", request, cancellationToken);
         
         response.EnsureSuccessStatusCode();
-        var completeBatchUploadResponse = await response.Content.ReadFromJsonAsync<CompleteBatchUploadResponse>(cancellationToken);
-        return completeBatchUploadResponse;
+        return await response.Content.ReadFromJsonAsync<CompleteBatchUploadResponse>(cancellationToken);
     }
 
     /// <summary>
@@ -108,8 +106,7 @@ internal class CiApiClient(
         var response =
             await PostAsync($"upload/multipart/{assetId}/complete", null, cancellationToken);
         response.EnsureSuccessStatusCode();
-        var completeUploadResponse = await response.Content.ReadFromJsonAsync<CompleteUploadResponse>(cancellationToken);
-        return completeUploadResponse;
+        return await response.Content.ReadFromJsonAsync<CompleteUploadResponse>(cancellationToken);
     }
 
     /// <summary>

@@ -34,11 +34,9 @@ public class GetBatchByIdsQueryHandler : IRequestHandler<GetBatchByIdsQuery, IEn
 
         // Ids that do not exist or belong to another user are silently dropped, so the result can
         // be shorter than the request; duplicate ids still yield one row each.
-        var batchTransfers = await _context.BatchTransfers
+        return await _context.BatchTransfers
             .Where(batch => request.BatchIds.Contains(batch.Id) && batch.CreatedById == _currentUser.GetUserId())
             .ProjectTo<BatchTransferDto>(_mapper.ConfigurationProvider)
             .ToListAsync(cancellationToken);
-
-        return batchTransfers;
     }
 }

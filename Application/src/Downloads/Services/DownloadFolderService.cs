@@ -367,7 +367,7 @@ public class DownloadFolderService : IDownloadFolderService
         );
 
         // New files start out pending in every status and always overwrite an existing local file.
-        var asset = new BatchItem
+        return new BatchItem
         {
             CiId = item.Id,
             Name = Path.GetFileName(itemName),
@@ -397,8 +397,6 @@ public class DownloadFolderService : IDownloadFolderService
             OverrideExistingFile = true,
             IsFromCatalog = folder.IsFromCatalog,
         };
-
-        return asset;
     }
 
     private void AssignDownloadInfoToAsset(BatchItem asset, BulkAssetDownloadItem downloadInfo)

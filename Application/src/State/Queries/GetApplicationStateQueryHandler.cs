@@ -59,7 +59,7 @@ public class GetApplicationStateQueryHandler(IApplicationDbContext context, ICur
             .Where(batch => batch.WatchFolderId == null)
             .CountAsync(cancellationToken);
 
-        var appState = new ApplicationStateDto()
+        return new ApplicationStateDto()
         {
             InProgressDownloadBatchCount = downloadInfo?.InProgressCount ?? 0,
             InProgressUploadBatchCount = uploadInfo?.InProgressCount ?? 0,
@@ -68,7 +68,5 @@ public class GetApplicationStateQueryHandler(IApplicationDbContext context, ICur
             UploadSpeed = uploadInfo?.Speed ?? 0,
             PausedBatchCount = (downloadInfo?.PausedCount ?? 0) + (uploadInfo?.PausedCount ?? 0),
         };
-
-        return appState;
     }
 }

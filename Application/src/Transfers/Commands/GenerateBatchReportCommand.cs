@@ -178,7 +178,7 @@ public class GenerateBatchReportCommandHandler(IApplicationDbContext dbContext)
     {
         return assets.Select(a =>
         {
-            var record = new BatchReportRecord
+            return new BatchReportRecord
             {
                 BatchId = a.BatchId,
                 FileId = a.CiId,
@@ -200,7 +200,6 @@ public class GenerateBatchReportCommandHandler(IApplicationDbContext dbContext)
                 SpaceName = command.SpaceName,
                 LocalPath = a.Path,
             };
-            return record;
         }).ToList();
     }
 }

@@ -122,7 +122,6 @@ public class GetTransfersQueryHandler : IRequestHandler<GetTransfersQuery, Pagin
             )
             SELECT Id FROM Subtree
             """;
-        var ids = await context.Database.SqlQuery<long>(sql).ToListAsync(cancellationToken);
-        return ids;
+        return await context.Database.SqlQuery<long>(sql).ToListAsync(cancellationToken);
     }
 }

@@ -26,7 +26,7 @@ public class GetWatchFoldersByCiFolderIdsQueryHandler : IRequestHandler<GetWatch
 
     public async Task<List<WatchFolderDto>> Handle(GetWatchFoldersByCiFolderIdsQuery request, CancellationToken cancellationToken)
     {
-        var result = await _context.WatchDirectories
+        return await _context.WatchDirectories
             .AsNoTracking()
             .Include(wd => wd.WatchFolder)
             .ThenInclude(wf => wf.RootDirectory)
@@ -34,7 +34,5 @@ public class GetWatchFoldersByCiFolderIdsQueryHandler : IRequestHandler<GetWatch
             .Select(wd => wd.WatchFolder)
             .ProjectTo<WatchFolderDto>(_mapper.ConfigurationProvider)
             .ToListAsync(cancellationToken);
-        
-        return result;
     }
 }

@@ -37,8 +37,6 @@ public class GetWatchFoldersByPathQueryHandler : IRequestHandler<GetWatchFolders
 
         // Mapping runs in memory on the loaded entities, so the included root directory is
         // available to the mapper.
-        var result = _mapper.Map<List<WatchFolderDto>>(watchDirectories);
-
-        return result;
+        return _mapper.Map<List<WatchFolderDto>>(watchDirectories);
     }
 }

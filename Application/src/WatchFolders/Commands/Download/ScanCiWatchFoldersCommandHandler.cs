@@ -159,7 +159,7 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
                 // The remote folder stands locally too, even before any file lands in it.
                 Directory.CreateDirectory(path);
 
-                var dir = new WatchDirectory
+                return new WatchDirectory
                 {
                     Name = Path.GetFileName(path),
                     Path = path,
@@ -175,7 +175,6 @@ public class ScanCiWatchFoldersCommandHandler : IRequestHandler<ScanCiWatchFolde
                     CreatedById = _user.GetUserId()!.Value,
                     NeedsRescan = false
                 };
-                return dir;
             }).ToList();
 
             foreach (var batch in toInsert.Chunk(BulkInsertBatchSize))
