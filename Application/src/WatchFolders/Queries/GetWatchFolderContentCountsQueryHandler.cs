@@ -21,7 +21,7 @@ namespace Application.WatchFolders.Queries
             // FirstOrDefaultAsync yields null.
             var dirCounts = await _context.WatchDirectories
                 .AsNoTracking()
-                .Where(wd => wd.ParentWatchDirectoryId == (long?)request.FolderId)
+                .Where(wd => wd.ParentWatchDirectoryId == request.FolderId)
                 .GroupBy(wd => 1)
                 .Select(g => new
                 {
