@@ -30,9 +30,9 @@ public abstract class UploadHandlerBase<TUploadRequest> where TUploadRequest : U
     private readonly ICiUploader _ciUploader;
     protected readonly IMediator Mediator;
 
-    protected UploadHandlerBase(ICiUploader ciCiUploader, IMediator mediator)
+    protected UploadHandlerBase(ICiUploader ciUploader, IMediator mediator)
     {
-        _ciUploader = ciCiUploader;
+        _ciUploader = ciUploader;
         Mediator = mediator;
     }
 

@@ -14,7 +14,7 @@ public class UploadAssetRequest : UploadRequestBase, IApplicationRequest
 /// <summary>
 /// Starts a new upload into a folder or space; shared flow lives in the base class.
 /// </summary>
-public class UploadAssetRequestHandlerBaseHandlerBase(ICiUploader ciUploader, IMediator mediator)
+public class UploadAssetRequestHandler(ICiUploader ciUploader, IMediator mediator)
     : UploadHandlerBase<UploadAssetRequest>(ciUploader, mediator), IRequestHandler<UploadAssetRequest>
 {
     public Task Handle(UploadAssetRequest request, CancellationToken cancellationToken) => UploadAssetAsync(request, cancellationToken);
