@@ -18,22 +18,22 @@ public record ProcessCreateAssetCiEventsCommand(CiEvent CreateAssetEvent) : IReq
 /// <summary>
 /// Handler for processing create asset events.
 /// </summary>
-public class ProcessUploadAssetCiEventsCommandHandler : IRequestHandler<ProcessCreateAssetCiEventsCommand>
+public class ProcessCreateAssetCiEventsCommandHandler : IRequestHandler<ProcessCreateAssetCiEventsCommand>
 {
 	IApplicationDbContext _dbContext;
 	private readonly ISender _sender;
 	private readonly IFileCollisionHelper _collisionHelper;
-	ILogger<ProcessUploadAssetCiEventsCommandHandler> _logger;
+	ILogger<ProcessCreateAssetCiEventsCommandHandler> _logger;
 
 	/// <summary>
-	/// Initializes a new instance of the <see cref="ProcessUploadAssetCiEventsCommandHandler"/> class.
+	/// Initializes a new instance of the <see cref="ProcessCreateAssetCiEventsCommandHandler"/> class.
 	/// </summary>
 	/// <param name="dbContext"></param>
-	public ProcessUploadAssetCiEventsCommandHandler(
+	public ProcessCreateAssetCiEventsCommandHandler(
 		IApplicationDbContext dbContext,
 		ISender sender,
 		IFileCollisionHelper collisionHelper,
-		ILogger<ProcessUploadAssetCiEventsCommandHandler> logger
+		ILogger<ProcessCreateAssetCiEventsCommandHandler> logger
 	)
 	{
 		_dbContext = dbContext;
