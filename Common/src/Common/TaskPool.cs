@@ -164,7 +164,7 @@ public class TaskPool : ITaskPool, IDisposable
         _addTasksInterval = interval;
     }
 
-    public void EnsureTargetConnectionsAreMetAsync()
+    public void EnsureTargetConnectionsAreMet()
     {
         using (_lock.EnterScope())
         {

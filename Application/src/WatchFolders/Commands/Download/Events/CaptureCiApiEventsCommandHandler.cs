@@ -122,7 +122,7 @@ public class CaptureCiApiEventsCommandHandler(
             // Local uploads are filtered after relevance, so the database is only queried for
             // asset ids that survived the first filter.
             events = FilterNonRelevantEventsAsync(events);   
-            events = FilterLocalUploadEventsAsync(events);
+            events = FilterLocalUploadEvents(events);
             
             // Events and audit entries are written through their own scope and context, kept apart
             // from the context used for reading.
@@ -298,7 +298,7 @@ public class CaptureCiApiEventsCommandHandler(
     /// A CreateAsset event whose asset is already stored locally is treated as a local upload and
     /// removed. Only the first asset of each create event is checked.
     /// </summary>
-    private List<CiApiEvent> FilterLocalUploadEventsAsync(List<CiApiEvent> events)
+    private List<CiApiEvent> FilterLocalUploadEvents(List<CiApiEvent> events)
     {
         var createEvents = events.Where(@event => @event.Type == "CreateAsset").ToList();
 
