@@ -253,5 +253,23 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         await CapturedAsync("DeleteAsset", "DeleteAsset");
         await stubs.AdminAsync("trash", new { Id = inner });
         await CapturedAsync("TrashFolder");
+
+        // A new remote file never takes the name of a local file, even one the database doesn't know.
+        async Task CreateSameNameAsync(int copy)
+        {
+            var file = Path.Combine(Directory.CreateDirectory(Path.Combine(server.DataPath, $"copy{copy}")).FullName, "n.txt");
+            await File.WriteAllTextAsync(file, $"copy{copy}");
+            await stubs.AdminAsync("assets", new { TargetFolderId = remote, Path = file });
+        }
+
+        await CreateSameNameAsync(0);
+        Assert.True(await LandedAsync("n.txt", "copy0"));
+        await CreateSameNameAsync(1);
+        Assert.True(await LandedAsync("n (1).txt", "copy1"));
+        File.Delete(Path.Combine(local, "n (1).txt"));
+        await File.WriteAllTextAsync(Path.Combine(local, "n (2).txt"), "mine");
+        await CreateSameNameAsync(2);
+        Assert.True(await LandedAsync("n (3).txt", "copy2"));
+        Assert.Equal("mine", await File.ReadAllTextAsync(Path.Combine(local, "n (2).txt")));
     }
 }
