@@ -32,7 +32,7 @@ internal class DownloadOptimizerBandit : IDownloadOptimizerBandit
         MinFineTuneEpsilon = 0.01f;
         FineTuneEpsilonDecay = 0.0f;
 
-        _maxConnections = 300;
+        _maxConnections = CiDownloader.MaxConnections;
         ConnectionRewardsMap = InitializeRewardMap();
     }
 
