@@ -121,7 +121,7 @@ public class CaptureCiApiEventsCommandHandler(
             
             // Local uploads are filtered after relevance, so the database is only queried for
             // asset ids that survived the first filter.
-            events = FilterNonRelevantEventsAsync(events);   
+            events = FilterNonRelevantEvents(events);   
             events = FilterLocalUploadEvents(events);
             
             // Events and audit entries are written through their own scope and context, kept apart
@@ -291,7 +291,7 @@ public class CaptureCiApiEventsCommandHandler(
             .ToDictionary(asset => asset.CiAssetId!, asset => asset);
     }
 
-    private List<CiApiEvent> FilterNonRelevantEventsAsync(List<CiApiEvent> events) =>
+    private List<CiApiEvent> FilterNonRelevantEvents(List<CiApiEvent> events) =>
         events.Where(IsEventRelevant).ToList();
 
     /// <summary>
