@@ -317,11 +317,8 @@ public class TaskPool : ITaskPool, IDisposable
                 _lastQueueIndex = (index + 1) % batches.Count;
                 return (batch, task);
             }
-            // Batches found empty here with no running tasks are dropped from the pool.
-            if (!_runningTasksPerBatch.ContainsKey(batch))
-            {
-                _perFileTaskQueues.TryRemove(batch.BatchId, out _);
-            }
+            // Batches found empty here are dropped from the pool.
+            RemoveDrainedBatch(batch);
         }
 
         return (null, null);
@@ -329,9 +326,9 @@ public class TaskPool : ITaskPool, IDisposable
 
     private (TaskPoolBatch? Batch, TaskPoolTask? Task) TryDequeueLargestBatchTask()
     {
-        foreach (var batch in _perFileTaskQueues.Values.Where(batch => batch.TaskCount == 0 && !_runningTasksPerBatch.ContainsKey(batch)).ToList())
+        foreach (var batch in _perFileTaskQueues.Values.Where(batch => batch.TaskCount == 0).ToList())
         {
-            _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+            RemoveDrainedBatch(batch);
         }
 
         var largest = _perFileTaskQueues.Values.MaxBy(batch => batch.TaskCount);
@@ -348,10 +345,7 @@ public class TaskPool : ITaskPool, IDisposable
         {
             if (!batch.TryPeek(out var candidateTask) || candidateTask == null)
             {
-                if (!_runningTasksPerBatch.ContainsKey(batch))
-                {
-                    _perFileTaskQueues.TryRemove(batch.BatchId, out _);
-                }
+                RemoveDrainedBatch(batch);
                 continue;
             }
 
@@ -382,10 +376,7 @@ public class TaskPool : ITaskPool, IDisposable
         {
             if (!batch.TryPeekPriority(out var candidateTask) || candidateTask == null)
             {
-                if (!_runningTasksPerBatch.ContainsKey(batch))
-                {
-                    _perFileTaskQueues.TryRemove(batch.BatchId, out _);
-                }
+                RemoveDrainedBatch(batch);
                 continue;
             }
 
@@ -404,6 +395,18 @@ public class TaskPool : ITaskPool, IDisposable
         }
 
         return (selectedBatch, task);
+    }
+
+    /// <summary>
+    /// Drops a batch with no queued tasks from the pool, unless some of its tasks still run; the
+    /// last of those drops it when it finishes.
+    /// </summary>
+    private void RemoveDrainedBatch(TaskPoolBatch batch)
+    {
+        if (!_runningTasksPerBatch.ContainsKey(batch))
+        {
+            _perFileTaskQueues.TryRemove(batch.BatchId, out _);
+        }
     }
 
     public void Dispose()
