@@ -85,7 +85,8 @@ internal sealed class DownloadFileWriter(
     /// <summary>
     /// Waits first for a buffer slot and then for memory budget, so producers block once
     /// maxBufferedParts parts or the byte budget are in flight. The fault check after each wait
-    /// stops a producer from buffering into a writer that has already failed.
+    /// stops a producer from buffering into a writer that has already failed, and gives back the
+    /// slot and budget it took; the caller disposes the part when this throws.
     /// </summary>
     public async ValueTask AddPartToWriteAsync(FilePartData part, CancellationToken ct)
     {
@@ -98,7 +99,6 @@ internal sealed class DownloadFileWriter(
         if (FileWriteCompleteSignal.Task.IsFaulted)
         {
             _bufferSlots.Release();
-            await part.DisposeAsync().ConfigureAwait(false);
             ThrowIfFaulted();
         }
 
@@ -107,7 +107,6 @@ internal sealed class DownloadFileWriter(
         {
             _memoryBudget.Release(part.Length);
             _bufferSlots.Release();
-            await part.DisposeAsync().ConfigureAwait(false);
             ThrowIfFaulted();
         }
 
