@@ -126,6 +126,7 @@ public class DownloadFolderService : IDownloadFolderService
         var existingItemCount = await _dbContext
             .BatchItems
             .Where(item => item.ParentId == folder.Id)
+            .Where(item => item.Type == BatchItemType.Asset)
             .CountAsync(cancellationToken);
 
         if (existingItemCount > 0)
@@ -137,7 +138,7 @@ public class DownloadFolderService : IDownloadFolderService
                 existingItemCount
             );
             // Resumes after items stored by an earlier run. For example, 250 existing items with a
-            // page size of 100 gives page 3, which is offset 200.
+            // page size of 100 gives page 3, which is offset 200, and its first 50 items are skipped.
             currentPage = (existingItemCount / pageSize) + 1;
         }
 
@@ -151,7 +152,7 @@ public class DownloadFolderService : IDownloadFolderService
             cancellationToken
         );
 
-        var assetsToAdd = response.Items.Select(item => MapAsset(item, folder)).ToList();
+        var assetsToAdd = response.Items.Skip(existingItemCount % pageSize).Select(item => MapAsset(item, folder)).ToList();
 
         if (response.HasNextPage)
         {
@@ -475,11 +476,12 @@ public class DownloadFolderService : IDownloadFolderService
         var totalFiles = folderTree.TotalFiles;
         var totalSizeInBytes = folderTree.TotalFileSizeInBytes;
 
-        while (folderTree.HasNextPage)
+        var nextFolderTree = folderTree;
+        while (nextFolderTree.HasNextPage)
         {
             currentPage++;
 
-            var nextFolderTree = await _ciApi.GetFolderTreeAsync(
+            nextFolderTree = await _ciApi.GetFolderTreeAsync(
                 folderId: folder.CiId,
                 limit: pageSize,
                 offset: pageSize * (currentPage - 1),
