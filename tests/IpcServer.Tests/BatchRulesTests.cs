@@ -1,5 +1,6 @@
 using Application.Common.Interfaces;
 using Application.Services;
+using Application.Uploads.Services;
 using Application.Workers;
 using Domain.Entities;
 using Domain.Enums;
@@ -53,6 +54,11 @@ public class BatchRulesTests
         var stillPreparing = await BatchAsync(host, preparing);
         Assert.Equal((BatchTransferStatus.InProgress, VerificationStatus.Verifying), (stillPreparing.TransferStatus, stillPreparing.VerificationStatus));
         Assert.Equal(VerificationStatus.Verified, (await BatchAsync(host, done)).VerificationStatus);
+
+        // A folder gone from disk before its scan fails, so the batch's preparation can end.
+        await Assert.ThrowsAsync<Ardalis.GuardClauses.NotFoundException>(() => host.RunAsync<ILocalFolderScanService>(service => service.ScanNextFolderAsync(CancellationToken.None)));
+        await host.RunAsync<IApplicationDbContext>(async context => Assert.Equal(TransferStatus.Failed,
+            (await context.BatchItems.SingleAsync(item => item.BatchId == preparing && item.Type == BatchItemType.Folder)).TransferStatus));
     }
 
     [Fact]

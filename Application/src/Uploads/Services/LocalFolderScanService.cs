@@ -116,15 +116,14 @@ public class LocalFolderScanService : ILocalFolderScanService
         System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
         _logger.LogInformation("Scanning folder for upload: {Path}", folder.Path);
 
-        // A missing directory throws before the try block, so the folder stays in Started rather
-        // than being marked failed.
-        if (!_fileSystem.DirectoryExists(folder.Path))
-        {
-            throw new NotFoundException(folder.Path, nameof(BatchItem));
-        }
-
         try
         {
+            // A missing directory throws inside the try block, so the folder is marked failed.
+            if (!_fileSystem.DirectoryExists(folder.Path))
+            {
+                throw new NotFoundException(folder.Path, nameof(BatchItem));
+            }
+
             System.IO.Abstractions.IDirectoryInfo dirInfo = _fileSystem.GetDirectoryInfo(folder.Path);
 
             // Folders are inserted before files, and each chunk is saved as it goes. A failure
