@@ -220,7 +220,7 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         Assert.True(Directory.Exists(Path.Combine(local, "Inner")));
 
         // Each remote change as another user makes it, then what each handler does locally.
-        await stubs.AdminAsync("folders", new { TargetFolderId = remote, Name = "Created" });
+        var createdFolder = (string)(await stubs.AdminAsync("folders", new { TargetFolderId = remote, Name = "Created" }))["id"]!;
         var created = Path.Combine(server.DataPath, "created.txt");
         await File.WriteAllTextAsync(created, "created");
         await stubs.AdminAsync("assets", new { TargetFolderId = remote, Path = created });
@@ -248,6 +248,15 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         }
 
         await CapturedAsync("CreateFolder", "CreateAsset", "RenameAsset", "MoveAsset", "CopyAsset", "TrashAsset", "DeleteAsset");
+        // A renamed or moved folder takes its files' paths along, so a later rename of a file in it is made on disk.
+        await stubs.AdminAsync("rename", new { Id = inner, Name = "Inner2" });
+        Assert.True(await LandedAsync("Inner2/z.txt", "z.txtz.txt"));
+        await stubs.AdminAsync("rename", new { Id = ids["y.txt"], Name = "y2.txt" });
+        Assert.True(await LandedAsync("Inner2/y2.txt", "y.txty.txt"));
+        await stubs.AdminAsync("move", new { Id = inner, TargetFolderId = createdFolder });
+        Assert.True(await LandedAsync("Created/Inner2/z.txt", "z.txtz.txt"));
+        await stubs.AdminAsync("rename", new { Id = ids["y.txt"], Name = "y3.txt" });
+        Assert.True(await LandedAsync("Created/Inner2/y3.txt", "y.txty.txt"));
         // A delete alone in its pass, then a folder trash.
         await stubs.AdminAsync("delete", new { Id = ids["x.txt"] });
         await CapturedAsync("DeleteAsset", "DeleteAsset");

@@ -42,8 +42,8 @@ public class ProcessMoveFolderCiEventsCommandHandler(
         // missing folder only updates the record.
         if (Directory.Exists(oldPath)) Directory.Move(oldPath, newPath);
         folder.ParentWatchDirectoryId = targetWatchDirectory.Id;
-        // Only this folder's path is updated here, not the stored paths of its contents.
         folder.Path = newPath;
+        await WatchDirectoryPathHelper.MoveDescendantPathsAsync(dbContext, folder, oldPath, cancellationToken);
         await dbContext.SaveChangesAsync(cancellationToken);
     }
 }

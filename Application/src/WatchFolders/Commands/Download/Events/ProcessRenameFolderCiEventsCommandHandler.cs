@@ -65,6 +65,7 @@ public class ProcessRenameFolderCiEventsCommandHandler(
             Directory.Move(oldDirPath, ndirPath);
         }
 
+        await WatchDirectoryPathHelper.MoveDescendantPathsAsync(dbContext, folder, oldDirPath, cancellationToken);
         // Runs after the move so a throwing move leaves the database unchanged.
         await dbContext.SaveChangesAsync(cancellationToken);
     }
