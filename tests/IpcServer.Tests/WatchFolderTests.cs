@@ -98,6 +98,34 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         var report = Content(await server.RequestAsync("GenerateAuditReportCommand", new { DestinationPath = Path.Combine(server.DataPath, "audit.csv"), Path = watched, ReportBufferSize = 10 }));
         Assert.Equal((int)report["TotalRecords"]! + 1, (await File.ReadAllLinesAsync((string)report["FilePath"]!)).Length);
 
+        // A file renamed before its create is read is found by a rescan; a renamed folder takes its
+        // files' paths along, and a file deleted from it leaves the counts.
+        await File.WriteAllTextAsync(Path.Combine(watched, "e.txt"), "epsilon");
+        File.Move(Path.Combine(watched, "e.txt"), Path.Combine(watched, "e2.txt"));
+        await MirroredAsync(mirror, "e2.txt", "epsilon");
+        Directory.Move(Path.Combine(watched, "New"), Path.Combine(watched, "New2"));
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(500))
+        {
+            audit = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = watched, PageNumber = 1, PageSize = 100 }))["Items"]!;
+            if (audit.Any(entry => ((string?)entry["Message"])!.StartsWith("Folder renamed")) || DateTime.UtcNow > deadline)
+            {
+                break;
+            }
+        }
+
+        File.Delete(Path.Combine(watched, "New2", "d.txt"));
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(500))
+        {
+            folder = Content(await server.RequestAsync("GetWatchFoldersQuery", new { PageNumber = 1, PageSize = 10 }))["Items"]![0]!;
+            if ((int)folder["FileCount"]! == 4 && (int)folder["CompletedCount"]! == 4 || DateTime.UtcNow > deadline)
+            {
+                break;
+            }
+        }
+
+        Assert.Equal((4, 4, 2, 21L), ((int)folder["FileCount"]!, (int)folder["CompletedCount"]!, (int)folder["FolderCount"]!, (long)folder["Size"]!));
+
+
         // Folders created one after another each get the files already in them uploaded.
         var more = new List<string>();
         for (var index = 0; index < 10; index++)

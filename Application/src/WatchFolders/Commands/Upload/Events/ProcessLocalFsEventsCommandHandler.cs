@@ -288,11 +288,11 @@ public class ProcessLocalFsEventsCommandHandler(
                 return;
             }
 
-            // Only this directory's own Path and Name change. Paths of files and subdirectories
-            // beneath it are not rewritten here, unlike in a folder move.
+            // Paths of files and subdirectories beneath it are rewritten as in a folder move.
             existingWatchDirectory.Path = fsEvent.ResourcePath;
             existingWatchDirectory.Name = Path.GetFileName(fsEvent.ResourcePath);
             fsEvent.ProcessStatus = LocalFsEventProcessStatus.Processed;
+            await UpdateSubTreePathsRecursiveAsync(existingWatchDirectory, fsEvent.ResourcePath, cancellationToken);
 
             await _sender.Send(new RecordAuditEntryCommand(
                     $"Folder renamed: \"{fsEvent.PreviousResourcePath}\" -> \"{fsEvent.ResourcePath}\".",
@@ -311,10 +311,9 @@ public class ProcessLocalFsEventsCommandHandler(
 
             if (existingWatchFile == null)
             {
-                // Do we want to retry the event and create the watch file in case the Create event for watch file was missed? Hopefully on the next process run the Create event
-                // will have been processed and the file will be found, so we can process the rename event. But if the Create event is never processed, we will keep retrying this rename event until
-                // it either expires or we find a matching watch file (which is unlikely since the previous path doesn't exist anymore).
-                // Alternatively, we could check if a watch file exists matching the new path and update that if it exists... but that is even more confusing since there would be a new file but no events for it...
+                // A file renamed before its Create event could read it (or whose Create was missed)
+                // is not tracked; its directory is rescanned, which tracks it under its new name.
+                parentDirectory.NeedsRescan = true;
                 fsEvent.ProcessStatus = LocalFsEventProcessStatus.Skipped;
 
                 await _sender.Send(new RecordAuditEntryCommand(
@@ -359,13 +358,15 @@ public class ProcessLocalFsEventsCommandHandler(
     private async Task HandleDeleteByPathAsync(string pathToDelete, LocalFsEvent fsEvent, WatchDirectory parentDirectory, CancellationToken cancellationToken)
     {
         // Directories are checked before files. A directory match is removed without checking
-        // files, and nothing here adjusts the parent's counts.
+        // files, and its totals are taken off its ancestors.
         var existingWatchDirectory = await _dbContext.WatchDirectories
             .FirstOrDefaultAsync(wd => wd.Path == pathToDelete && wd.WatchFolderId == parentDirectory.WatchFolderId, cancellationToken);
 
         if (existingWatchDirectory != null)
         {
             _dbContext.WatchDirectories.Remove(existingWatchDirectory);
+            if (existingWatchDirectory.ParentWatchDirectoryId is long parentId)
+                await UpdateDirectoryCountsAsync(parentId, existingWatchDirectory, -1, cancellationToken);
             fsEvent.ProcessStatus = LocalFsEventProcessStatus.Processed;
 
             await _sender.Send(new RecordAuditEntryCommand(
@@ -385,6 +386,7 @@ public class ProcessLocalFsEventsCommandHandler(
         if (existingWatchFile != null)
         {
             _dbContext.WatchFiles.Remove(existingWatchFile);
+            await UpdateDirectoryCountsAsync(existingWatchFile.WatchDirectoryId, existingWatchFile, -1, cancellationToken);
             fsEvent.ProcessStatus = LocalFsEventProcessStatus.Processed;
 
             await _sender.Send(new RecordAuditEntryCommand(
@@ -409,7 +411,7 @@ public class ProcessLocalFsEventsCommandHandler(
     private async Task HandleMoveEventAsync(LocalFsEvent fsEvent, WatchDirectory parentDirectory, CancellationToken cancellationToken)
     {
         // If the Path is not in the same watch folder we should treat this as a delete of the previous path
-        if (fsEvent.ResourcePath.StartsWith(parentDirectory.WatchFolder.RootDirectory.Path) == false)
+        if (fsEvent.ResourcePath.StartsWith(parentDirectory.WatchFolder.RootDirectory.Path + Path.DirectorySeparatorChar) == false)
         {
             await _sender.Send(new RecordAuditEntryCommand(
                     "Move event treated as delete - target path is outside of watch folder.",
@@ -462,6 +464,9 @@ public class ProcessLocalFsEventsCommandHandler(
         }
 
 
+        if (existingWatchDirectory.ParentWatchDirectoryId is long oldParentId)
+            await UpdateDirectoryCountsAsync(oldParentId, existingWatchDirectory, -1, cancellationToken);
+        await UpdateDirectoryCountsAsync(parentDirectory.Id, existingWatchDirectory, 1, cancellationToken);
         existingWatchDirectory.Path = fsEvent.ResourcePath;
         existingWatchDirectory.Name = Path.GetFileName(fsEvent.ResourcePath);
         existingWatchDirectory.ParentWatchDirectoryId = parentDirectory.Id;
@@ -508,10 +513,12 @@ public class ProcessLocalFsEventsCommandHandler(
             return;
         }
 
+        await UpdateDirectoryCountsAsync(existingWatchFile.WatchDirectoryId, existingWatchFile, -1, cancellationToken);
+        await UpdateDirectoryCountsAsync(parentDirectory.Id, existingWatchFile, 1, cancellationToken);
         existingWatchFile.Name = Path.GetFileName(fsEvent.ResourcePath);
         existingWatchFile.Path = fsEvent.ResourcePath;
         // Both the foreign key and the navigation are set so the tracked graph and the key agree
-        // before saving. Directory file and size counts are not moved.
+        // before saving. Directory file and size counts move with the file.
         existingWatchFile.WatchDirectoryId = parentDirectory.Id;
         existingWatchFile.WatchDirectory = parentDirectory;
         fsEvent.ProcessStatus = LocalFsEventProcessStatus.Processed;
@@ -523,6 +530,25 @@ public class ProcessLocalFsEventsCommandHandler(
                 ResourcePath: existingWatchFile.Path,
                 PreviousResourcePath: fsEvent.PreviousResourcePath
             ), cancellationToken);
+    }
+
+    /// <summary>
+    /// Adds (sign 1) or takes off (sign -1) a file's size and counts on a directory and its
+    /// ancestors, as a create adds them.
+    /// </summary>
+    private Task UpdateDirectoryCountsAsync(long watchDirectoryId, WatchFile file, int sign, CancellationToken cancellationToken) =>
+        _sender.Send(new UpdateDirectoryCountsCommand(watchDirectoryId, sign * file.Size, sign, 0,
+            file.SyncStatus == WatchFolderSyncStatus.Completed ? sign : 0, file.SyncStatus == WatchFolderSyncStatus.Failed ? sign : 0), cancellationToken);
+
+    /// <summary>
+    /// The same for a directory, whose totals already hold everything beneath it. They are read
+    /// afresh, as count updates go straight to the database past the tracked rows.
+    /// </summary>
+    private async Task UpdateDirectoryCountsAsync(long watchDirectoryId, WatchDirectory directory, int sign, CancellationToken cancellationToken)
+    {
+        var totals = await _dbContext.WatchDirectories.AsNoTracking().SingleAsync(wd => wd.Id == directory.Id, cancellationToken);
+        await _sender.Send(new UpdateDirectoryCountsCommand(watchDirectoryId, sign * totals.Size, sign * totals.FileCount, sign * (totals.FolderCount + 1),
+            sign * totals.CompletedCount, sign * totals.FailedCount), cancellationToken);
     }
 
     private async Task UpdateSubTreePathsRecursiveAsync(WatchDirectory watchDirectory, string newPath, CancellationToken cancellationToken)
@@ -648,20 +674,19 @@ public class ProcessLocalFsEventsCommandHandler(
     }
 
     /// <summary>
-    /// Keeps only the latest event of each group, ordered with rename events first and then by creation time.
+    /// Keeps only the latest event of each group, ordered by creation time.
     /// </summary>
     /// <param name="eventGroups"></param>
     /// <returns></returns>
     private List<LocalFsEvent> DeduplicateEvents<TKey>(List<IGrouping<TKey, LocalFsEvent>> eventGroups)
     {
         // Only the newest event in each group survives; older duplicates are neither processed nor
-        // marked, so they stay Queued and can be picked up again by a later run. Renames sort
-        // first because false orders before true, so a directory rename updates stored paths
-        // before later events in the same batch look them up.
+        // marked, so they stay Queued and can be picked up again by a later run. Events run in the
+        // order they happened, so an item's Create comes before its Rename, and events after a
+        // directory rename look up the paths it stored.
         return [.. eventGroups
             .Select(g => g.OrderByDescending(e => e.CreatedOn).First())
-            .OrderBy(e => e.Kind != LocalFsEventType.Renamed) // Rename events first
-            .ThenBy(e => e.CreatedOn)
+            .OrderBy(e => e.CreatedOn)
             ];
     }
 }
