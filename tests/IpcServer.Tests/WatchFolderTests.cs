@@ -125,7 +125,6 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
 
         Assert.Equal((4, 4, 2, 21L), ((int)folder["FileCount"]!, (int)folder["CompletedCount"]!, (int)folder["FolderCount"]!, (long)folder["Size"]!));
 
-
         // Folders created one after another each get the files already in them uploaded.
         var more = new List<string>();
         for (var index = 0; index < 10; index++)
@@ -139,6 +138,10 @@ public class WatchFolderTests(StubsFixture stubs) : IClassFixture<StubsFixture>
         {
             await MirroredAsync(more[index], "f.txt", $"f{index}");
         }
+
+        // An empty path finds no entries beside the watch folder's own.
+        var own = Content(await server.RequestAsync("GetWatchAuditEntriesQuery", new { Path = "", WatchFolderId = id, PageNumber = 1, PageSize = 1000 }))["Items"]!;
+        Assert.All(own, entry => Assert.StartsWith(watched, (string)entry["ResourcePath"]!));
     }
 
     [Fact]
