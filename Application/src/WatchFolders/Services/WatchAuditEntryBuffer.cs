@@ -9,7 +9,6 @@ namespace Application.WatchFolders.Services;
 public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
 {
     private readonly IServiceScopeFactory _scopeFactory;
-    private readonly ICurrentUser _user;
     private readonly ILogger<WatchAuditEntryBuffer> _logger;
     private const int BatchSize = 500;
 
@@ -25,12 +24,10 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
 
     public WatchAuditEntryBuffer(
         IServiceScopeFactory scopeFactory,
-        ICurrentUser user,
         ILogger<WatchAuditEntryBuffer> logger,
         IHostApplicationLifetime lifetime)
     {
         _scopeFactory = scopeFactory;
-        _user = user;
         _logger = logger;
         // The last entries are written once the host has stopped, while its services still live.
         lifetime.ApplicationStopped.Register(() => FlushBufferAsync(CancellationToken.None).GetAwaiter().GetResult());
@@ -96,7 +93,10 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
             _buffer = [];
         }
 
-        if (bufferToFlush.Count > 0)
+        if (bufferToFlush.Count <= 0) return;
+
+        var writtenEntries = new List<WatchAuditEntry>();
+        try
         {
             _logger.LogInformation("Flushing {Count} watch audit entries to the database", bufferToFlush.Count);
 
@@ -123,11 +123,8 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
 
             foreach (var entry in bufferToFlush.Where(e => existingWatchFolderIds.Contains(e.WatchFolderId)))
             {
-                // Throws if there is no current user, after the buffer was already swapped out, so
-                // the entries of this flush are lost.
-                entry.CreatedById = _user.GetUserId()!.Value;
-                // Every entry in one flush gets nearly the same timestamp, the time of the flush
-                // rather than the time the activity was seen.
+                // Each entry keeps the user it was recorded for. Every entry in one flush gets nearly
+                // the same timestamp, the time of the flush rather than the time the activity was seen.
                 entry.CreatedOn = DateTime.UtcNow;
 
                 entry.WatchFolderId = entry.WatchFolderId;
@@ -153,12 +150,22 @@ public class WatchAuditEntryBuffer : IWatchAuditEntryBuffer, IAsyncDisposable
                 // Each chunk of 500 is written separately, so if a later chunk fails the earlier
                 // chunks stay inserted.
                 await dbContext.BulkInsertEntitiesAsync(chunk.ToList(), cancellationToken: cancellationToken);
+                writtenEntries.AddRange(chunk);
             }
             // 4. Update LastActivityOn for all affected folders in ONE query
             await dbContext.WatchFolders
                 .Where(wf => watchFolderIdsToUpdateLastActivity.Contains(wf.Id))
                 .ExecuteUpdateAsync(updates => updates.SetProperty(wf => wf.LastActivityOn, DateTime.UtcNow),
                     cancellationToken);
+        }
+        catch
+        {
+            // Entries not yet written go back into the buffer, so the next flush writes them.
+            lock (_lock)
+            {
+                _buffer.UnionWith(bufferToFlush.Except(writtenEntries));
+            }
+            throw;
         }
     }
 
