@@ -38,7 +38,7 @@ internal class ApplicationInitializer(
                 environmentService.GetEnvironmentVariable("APP_REVISION")
             );
 
-            // Reset batch prepare status to NotStarted
+            // Reset batch prepare status to Pending
             var _ = await dbContext.BatchTransfers
                 .Where(b => b.PrepareStatus == PrepareStatus.Preparing)
                 .ExecuteUpdateAsync(b =>
